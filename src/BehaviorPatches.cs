@@ -46,8 +46,6 @@ namespace EnvReporter
         }
     }
 
-    [HarmonyPatch(typeof(Player), "AddKnownItem")]
-    [HarmonyPatch(typeof(Game), "Start")]
     [HarmonyPatch(typeof(StoreGui), "Show")]
     static class TraderInteractPatch
     {

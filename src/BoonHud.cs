@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace EnvReporter;
 
-/// <summary>Boons HUD controller: tracks boon level-ups, pending draws and banked rerolls,
+/// <summary>Boons HUD controller: tracks boon level-ups, pending draws and the offer's rerolls,
 /// and drives the in-screen chooser. A draw banks until picked; closing the chooser doesn't erase it.
 /// Keys: [B]=toggle boons chooser, Esc closes.</summary>
 internal sealed class BoonHud : MonoBehaviour
@@ -40,6 +40,7 @@ internal sealed class BoonHud : MonoBehaviour
         BoonChooserUI.Ensure();
     }
     private List<Boon> _offer;
+    private int _rerolls;
     private bool _choosing;
     private float _applyTimer;
     private float _blink;
@@ -47,40 +48,17 @@ internal sealed class BoonHud : MonoBehaviour
     internal static bool Modal;           // set while the boon window is open
     internal static bool Choosing => _inst != null && _inst._choosing;
     internal static List<Boon> Offer => _inst?._offer;
-    internal static int RerollsLeft => State?.BankedRerolls ?? 0;
+    internal static int RerollsLeft => _inst?._rerolls ?? 0;
     internal static void PickIndex(int i)
     {
         // An index out of range, or no open offer, is ignored rather than thrown.
         if (_inst?._offer != null && i >= 0 && i < _inst._offer.Count) _inst.Choose(_inst._offer[i]);
     }
-    internal static void DoReroll()
-    {
-        if (_inst == null || State == null || State.BankedRerolls <= 0) return;
-        // The reroll is spent and saved before the new draw, so the current offer is always
-        // replaced and never restored.
-        State.BankedRerolls--;                       // consume one up-front
-        State.Save(Player.m_localPlayer);
-        _inst._offer = BoonRoller.Draw();
-    }
-    /// <summary>Grants one banked reroll, never above RerollCap, and notifies the player.</summary>
-    internal static void GrantReroll()
-    {
-        if (State == null) return;
-        // At the cap the grant is dropped without any message.
-        if (State.BankedRerolls >= BoonCfg.RerollCap) return;     // already full
-        State.BankedRerolls++;
-        State.Save(Player.m_localPlayer);
-        string tip = $"The gods reward your vigor — boon reroll earned ({State.BankedRerolls}/{BoonCfg.RerollCap})";
-        // The coroutine delays the tip 4 seconds; without a HUD instance it is shown at once
-        // instead.
-        if (_inst != null) _inst.StartCoroutine(DelayedMessage(4f, tip));
-        else Player.m_localPlayer?.Message(MessageHud.MessageType.Center, tip);
-    }
-    private static IEnumerator DelayedMessage(float delay, string msg)
-    {
-        yield return new WaitForSeconds(delay);
-        Player.m_localPlayer?.Message(MessageHud.MessageType.Center, msg);
-    }
+    /// <summary>
+    /// A reroll replaces the whole offer. The count refills whenever a fresh offer is drawn after a
+    /// pick.
+    /// </summary>
+    internal static void DoReroll() { if (_inst != null && _inst._rerolls > 0) { _inst._rerolls--; _inst._offer = BoonRoller.Draw(); } }
     /// <summary>Opens or closes the drawing screen (claim each boon after another).</summary>
     internal static void ToggleDraw() // manual toggle (button/key)
     {
@@ -176,8 +154,9 @@ internal sealed class BoonHud : MonoBehaviour
     private void OpenDraw()
     {
         if (State.Pending <= 0) return;
-        // A banked offer is kept across close and reopen, so reopening never rerolls for free.
-        if (_offer == null) _offer = BoonRoller.Draw();
+        // An existing offer and its remaining rerolls are kept, so closing and reopening never
+        // redraws the offer.
+        if (_offer == null) { _offer = BoonRoller.Draw(); _rerolls = BoonCfg.Rerolls; }
         _choosing = true; Modal = true;
         BoonFx.PlayUi(true);                 // boons open sound
     }
@@ -200,8 +179,8 @@ internal sealed class BoonHud : MonoBehaviour
         State.Save(Player.m_localPlayer);
         BoonStats.Apply(Player.m_localPlayer, State);
         BoonFx.PlaySound(BoonCfg.PickSfx);                       // card-pick cue
-        // While draws remain, slide straight into a fresh selection; else close.
-        if (State.Pending > 0) _offer = BoonRoller.Draw(); else { _offer = null; CloseChooser(); }
+        // While draws remain, slide straight into a fresh selection and rerolls refill; else close.
+        if (State.Pending > 0) { _offer = BoonRoller.Draw(); _rerolls = BoonCfg.Rerolls; } else { _offer = null; CloseChooser(); }
     }
     /// <summary>Screen rect of the vanilla food bar (Hud m_foodBarRoot) in GUI coords.
     /// Returns false if the HUD isn't up.</summary>

@@ -11,7 +11,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
-using AssetUtils;
 using TMPro;
 using Color = UnityEngine.Color;
 using Logger = UnityEngine.Logger;
