@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("HostStandIn")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+ca2e61ff85978f94c90891d28dc0b5d0555cbc39")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+39616784d6795c0d6cf2a19a7558240c1b834bec")]
 [assembly: System.Reflection.AssemblyProductAttribute("HostStandIn")]
 [assembly: System.Reflection.AssemblyTitleAttribute("HostStandIn")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
