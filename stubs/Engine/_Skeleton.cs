@@ -1,12 +1,6 @@
 // Stand-in for the game engine: declarations only, replaced by the real stand-in files.
 namespace UnityEngine
 {
-    public partial class Object { }
-    public partial class Component : Object { }
-    public partial class Behaviour : Component { }
-    public partial class MonoBehaviour : Behaviour { }
-    public partial class GameObject : Object { }
-    public partial class Transform : Component { }
     public partial class RectTransform : Transform { }
     public partial class Canvas : Behaviour { }
     public partial class Texture2D : Object { }
@@ -15,12 +9,6 @@ namespace UnityEngine
     public partial class ParticleSystem : Component { }
     public partial class Rigidbody : Component { }
     public partial class Logger { }
-    public partial class ScriptableObject : Object { }
-    public partial struct Vector2 { }
-    public partial struct Vector3 { }
-    public partial struct Color { }
-    public partial struct Rect { }
-    public enum KeyCode { None, Y, B, Escape }
 }
 namespace UnityEngine.UI
 {
