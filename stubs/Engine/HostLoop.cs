@@ -172,7 +172,7 @@ namespace UnityEngine
         internal static void Report(Exception e, string where)
         {
             Exceptions.Add(e);
-            Console.WriteLine($"[HostLoop] exception in {where}: {e}");
+            System.Console.WriteLine($"[HostLoop] exception in {where}: {e}");
         }
     }
 }

@@ -84,7 +84,12 @@ public partial class StatusEffect : ScriptableObject
     public Character m_character;
 
     public int NameHash() => name.GetStableHashCode();
-    public StatusEffect Clone() => (StatusEffect)MemberwiseClone();
+    public StatusEffect Clone()
+    {
+        StatusEffect se = Instantiate(this);
+        se.name = name;
+        return se;
+    }
 
     public virtual void Setup(Character character)
     {
