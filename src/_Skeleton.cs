@@ -1,5 +1,0 @@
-// Declarations only, replaced by the real files.
-namespace EnvReporter
-{
-    public static partial class Common { }
-}
