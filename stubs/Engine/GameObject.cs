@@ -69,6 +69,7 @@ namespace UnityEngine
                 _transform = t;
             }
             else ComponentList.Add(c);
+            c.OnAttached();
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -195,6 +196,8 @@ namespace UnityEngine
     {
         internal GameObject _gameObject;
         public GameObject gameObject => _gameObject;
+        /// <summary>Called once the component sits on its GameObject, before Awake.</summary>
+        internal virtual void OnAttached() { }
         public Transform transform => _gameObject?.transform;
         internal override string GetName() => _gameObject != null ? _gameObject.name : base.GetName();
         internal override void SetName(string value) { if (_gameObject != null) _gameObject.name = value; else base.SetName(value); }
