@@ -155,7 +155,8 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>Copies component fields (references into the copied tree point at the copies) and wakes the copy.</summary>
+        /// <summary>Copies component fields (references into the copied tree point at the copies; listener events
+        /// start empty) and wakes the copy.</summary>
         internal void FinishCopy(Dictionary<Object, Object> map)
         {
             foreach (var pair in map)
@@ -187,6 +188,7 @@ namespace UnityEngine
             {
                 object v = f.GetValue(src);
                 if (v is Object o && map.TryGetValue(o, out var mapped)) v = mapped;
+                else if (v is IRuntimeListeners) v = Activator.CreateInstance(v.GetType());
                 f.SetValue(dst, v);
             }
         }

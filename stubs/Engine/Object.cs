@@ -59,11 +59,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Scenes are not modelled: every object already survives, so this only checks the argument.</summary>
-        public static void DontDestroyOnLoad(Object target)
-        {
-            if (IsDead(target)) throw new ArgumentNullException(nameof(target));
-        }
+        /// <summary>Scenes are not modelled: every object already lives until destroyed or HostLoop.Reset.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, null);

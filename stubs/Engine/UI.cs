@@ -127,8 +127,11 @@ namespace UnityEngine
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
+    /// <summary>Listeners added at run time; a copied object (Instantiate) gets an empty event of its own.</summary>
+    internal interface IRuntimeListeners { }
+
     /// <summary>A list of listeners called in the order they were added.</summary>
-    public partial class UnityEvent
+    public partial class UnityEvent : IRuntimeListeners
     {
         private readonly List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
@@ -137,7 +140,7 @@ namespace UnityEngine
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
     }
 
-    public partial class UnityEvent<T0>
+    public partial class UnityEvent<T0> : IRuntimeListeners
     {
         private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
