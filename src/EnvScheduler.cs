@@ -240,6 +240,7 @@ namespace EnvReporter
             {
                 Plugin.WaterWalkExpiry = 0f;
                 EnvMan.instance?.ResetDebugWind();
+                VdsSwimSuppressor.Restore();
                 Player wp = Player.m_localPlayer;
                 if (wp != null)
                 {
@@ -292,6 +293,9 @@ namespace EnvReporter
 
             Player local2 = Player.m_localPlayer;
             if (local2 == null) return;
+
+            if (Input.GetKeyDown(Plugin.RelinquishKey) && Plugin._legendaryActivePrefab != null)
+                Plugin.DeactivateLegendaryWeapon(local2, true);
 
             if (Input.GetKeyDown(Plugin.CartReleaseKey))
             {
