@@ -311,17 +311,25 @@ public partial class ZPackage
 public partial class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
+    /// <summary>Set while ZNetScene.CreateObject makes the object of an existing ZDO.</summary>
+    static ZDO s_initZDO;
     ZDO m_zdo;
     readonly Dictionary<int, List<(Type[] types, Delegate handler)>> m_functions =
         new Dictionary<int, List<(Type[], Delegate)>>();
 
     void Awake()
     {
-        if (ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
-        m_zdo.m_prefab = GetPrefabName().GetStableHashCode();
+        if (s_initZDO != null) { m_zdo = s_initZDO; s_initZDO = null; }
+        else if (ZDOMan.instance == null) return;
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+            m_zdo.m_prefab = GetPrefabName().GetStableHashCode();
+        }
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
+
+    internal static void UseInitZDO(ZDO zdo) => s_initZDO = zdo;
 
     void OnDestroy()
     {
@@ -402,6 +410,16 @@ public partial class ZNetScene : MonoBehaviour
     }
 
     public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
+
+    /// <summary>Makes the object of a ZDO that has none (as when its area loads again), from its prefab.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.m_prefab);
+        if (prefab == null || HaveInstance(zdo)) return null;
+        ZNetView.UseInitZDO(zdo);
+        try { return Instantiate(prefab, zdo.GetPosition(), Quaternion.identity); }
+        finally { ZNetView.UseInitZDO(null); }
+    }
 
     public GameObject SpawnObject(Vector3 pos, Quaternion rot, GameObject prefab) => Instantiate(prefab, pos, rot);
 
