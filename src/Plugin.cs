@@ -37,6 +37,12 @@ namespace EnvReporter
         public static KeyCode HintPageKey    = KeyCode.R;
         public static KeyCode RelinquishKey  = KeyCode.Z;
 
+        /// <summary>
+        /// Set for the length of one Shift bed use, so the bed lets the player sleep without
+        /// becoming the spawn point (BedSleepNoSpawnPatch).
+        /// </summary>
+        internal static bool _suppressSpawnSet;
+
         private void Awake()
         {
             Log = Logger;
