@@ -59,12 +59,21 @@ namespace UnityEngine
             => new Sprite { texture = texture, rect = rect, pivot = pivot, name = "" };
     }
 
+    public partial class Shader : Object
+    {
+        /// <summary>A shader by name (the stand-in has any shader asked for).</summary>
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
     public partial class Material : Object
     {
+        public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
+        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source)
         {
             name = source.name;
+            shader = source.shader;
             color = source.color;
         }
     }

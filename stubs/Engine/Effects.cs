@@ -6,8 +6,19 @@ namespace UnityEngine
 {
     public partial class Renderer : Component
     {
+        private Material _own;
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
+        /// <summary>This renderer's own material: made on first use as a copy of the shared one, which it then replaces.</summary>
+        public Material material
+        {
+            get
+            {
+                if (_own == null && sharedMaterial != null) sharedMaterial = _own = new Material(sharedMaterial);
+                return _own;
+            }
+            set => sharedMaterial = _own = value;
+        }
     }
 
     public partial class Animator : Behaviour
