@@ -140,9 +140,7 @@ public partial class Humanoid : Character
     protected bool m_blocking, m_attackHold;
     protected Attack m_currentAttack;
     public float m_bowDrawTime = 1f;         // seconds to a full draw
-    public float m_equipDelay = 0.5f;        // a toggled item waits this long
     float m_attackDrawTime;
-    readonly List<(ItemDrop.ItemData item, float left)> m_equipQueue = new List<(ItemDrop.ItemData, float)>();
 
     protected override void Awake()
     {
@@ -154,15 +152,7 @@ public partial class Humanoid : Character
     {
         base.Update();
         if (m_dead) return;
-        float dt = Time.deltaTime;
-        UpdateAttack(dt);
-        for (int i = m_equipQueue.Count - 1; i >= 0; i--)
-        {
-            var (item, left) = m_equipQueue[i];
-            if ((left -= dt) > 0f) { m_equipQueue[i] = (item, left); continue; }
-            m_equipQueue.RemoveAt(i);
-            if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item);
-        }
+        UpdateAttack(Time.deltaTime);
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -187,11 +177,10 @@ public partial class Humanoid : Character
         if (m_leftItem == item) m_leftItem = null;
     }
 
-    // Equipping takes a moment: the toggle lands after m_equipDelay.
-    public bool ToggleEquipped(ItemDrop.ItemData item)
+    public virtual bool ToggleEquipped(ItemDrop.ItemData item)
     {
         if (item == null || !item.IsEquipable()) return false;
-        if (!m_equipQueue.Exists(q => q.item == item)) m_equipQueue.Add((item, m_equipDelay));
+        if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item);
         return true;
     }
 

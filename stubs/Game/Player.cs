@@ -21,6 +21,7 @@ public partial class Player : Humanoid
     public GameObject m_hovering;
     public bool m_inBed, m_teleporting;
     public bool m_placementInReach;
+    public float m_equipDelay = 0.5f;         // a toggled item waits this long
     // Every message the player was shown, oldest first.
     public readonly List<(MessageHud.MessageType type, string text, int amount)> m_messages =
         new List<(MessageHud.MessageType, string, int)>();
@@ -31,6 +32,7 @@ public partial class Player : Humanoid
     protected string m_guardianPowerName = "";
     protected float m_guardianPowerCooldown;
     protected bool m_sleeping;
+    readonly List<(ItemDrop.ItemData item, float left)> m_equipQueue = new List<(ItemDrop.ItemData, float)>();
     string m_playerName = "";
     long m_playerID;
 
@@ -56,7 +58,22 @@ public partial class Player : Humanoid
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         foreach (Food f in m_foods) f.m_time -= dt;
         m_foods.RemoveAll(f => f.m_time <= 0f);
+        for (int i = m_equipQueue.Count - 1; i >= 0; i--)
+        {
+            var (item, left) = m_equipQueue[i];
+            if ((left -= dt) > 0f) { m_equipQueue[i] = (item, left); continue; }
+            m_equipQueue.RemoveAt(i);
+            base.ToggleEquipped(item);
+        }
         UpdatePlacement(true, dt);
+    }
+
+    // A player's equipping takes a moment: the toggle lands after m_equipDelay.
+    public override bool ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (item == null || !item.IsEquipable()) return false;
+        if (!m_equipQueue.Exists(q => q.item == item)) m_equipQueue.Add((item, m_equipDelay));
+        return true;
     }
 
     public static List<Player> GetAllPlayers() => m_players;
