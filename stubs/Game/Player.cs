@@ -297,7 +297,16 @@ public partial class Game : MonoBehaviour
     public static Player SpawnLocalPlayer(string profileName, Vector3 spawnPoint = default)
     {
         if (instance == null) new GameObject("Game").AddComponent<Game>();
-        if (instance.m_playerProfile.GetName() != profileName) instance.m_playerProfile = new PlayerProfile(profileName);
+        if (instance.m_playerProfile.GetName() != profileName)
+        {
+            // Another character: the one playing now is saved to its own profile and leaves first.
+            if (Player.m_localPlayer != null)
+            {
+                instance.SavePlayerProfile();
+                DestroyImmediate(Player.m_localPlayer.gameObject);
+            }
+            instance.m_playerProfile = new PlayerProfile(profileName);
+        }
         return instance.SpawnPlayer(spawnPoint);
     }
 }
