@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using EnvReporter;
 using HarmonyLib;
 using UnityEngine;
@@ -26,11 +27,8 @@ public class StartTests
         Assert.Equal("Seeking", altar.Domain);
         Assert.Equal(KeyCode.Q, Plugin.CartReleaseKey);
 
-        var patched = Harmony.GetAllPatchedMethods()
-            .SelectMany(m => Harmony.GetPatchInfo(m).Owners.Any(o => o == Plugin.Guid)
-                ? Harmony.GetPatchInfo(m).Prefixes.Concat(Harmony.GetPatchInfo(m).Postfixes)
-                    .Concat(Harmony.GetPatchInfo(m).Finalizers).Concat(Harmony.GetPatchInfo(m).Transpilers)
-                : Enumerable.Empty<Patch>())
+        var patched = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+            .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Finalizers).Concat(i.Transpilers))
             .Where(p => p.owner == Plugin.Guid)
             .Select(p => p.PatchMethod.DeclaringType)
             .ToHashSet();
@@ -119,6 +117,32 @@ public class StartTests
 
         Plugin.RitualCooldownRemaining = 30f;
         Assert.Contains("<color=red>(30s)</color>", Hover(fp));
+    }
+
+    // A built piece with a collider and one snap point.
+    static void Piece(Vector3 pos, Vector3 snap)
+    {
+        var go = TestHost.Keep(new GameObject("wood_wall"));
+        go.transform.position = pos;
+        go.AddComponent<BoxCollider>();
+        go.AddComponent<WearNTear>();
+        go.AddComponent<Piece>();
+        new GameObject("_snappoint").transform.SetParent(go.transform);
+        go.transform.Find("_snappoint").position = snap;
+    }
+
+    [Fact]
+    public void HoverPanelCountsTheStructureAroundTheFire()
+    {
+        var fp = TestHost.HoveredFire();
+        Learn("fire_wall");
+        Vector3 at = fp.transform.position;
+        Piece(at + Vector3.right, at + Vector3.right * 2f);        // by the fire
+        Piece(at + Vector3.right * 3f, at + Vector3.right * 2f);   // snapped to it
+        Piece(at + Vector3.left * 9f, at + Vector3.left * 10f);    // apart
+        string text = Hover(fp);                                   // the count is made off the main thread
+        for (int i = 0; i < 200 && !text.Contains("connected"); i++) { Thread.Sleep(10); text = Hover(fp); }
+        Assert.Contains("2 pieces connected — will be consumed", text);
     }
 
     [Fact]

@@ -123,6 +123,13 @@ public static class TestHost
         return go;
     }
 
+    /// <summary>Keeps an object made in a test until the next Reset destroys it.</summary>
+    public static GameObject Keep(GameObject go)
+    {
+        _spawned.Add(go);
+        return go;
+    }
+
     /// <summary>A burning fire piece two metres ahead, hovered by the local player.</summary>
     public static Fireplace HoveredFire(string piece = "fire_pit")
     {
