@@ -79,6 +79,10 @@ public class StartTests
         Assert.Equal("GP_Eikthyr", _p.GetGuardianPowerName());
         Assert.Contains(_p.m_messages, m => m.text == "Eikthyr's power is yours.");
         Assert.True(Plugin.IsRitualKnown(_p, "seek_dungeon"));
+
+        // Kept with the character: saved and loaded again on the next spawn.
+        var again = Game.SpawnLocalPlayer(_p.GetPlayerName(), Vector3.zero);
+        Assert.True(Plugin.IsRitualKnown(again, "prime"));
     }
 
     [Fact]
