@@ -104,7 +104,9 @@ namespace EnvReporter
         {
             Player p = Player.m_localPlayer;
             if (p == null || !Cfg.Rituals.Enabled) return;
-            Fireplace fp = p.GetHoverObject()?.GetComponentInParent<Fireplace>();
+            GameObject hovered = p.GetHoverObject();
+            if (hovered == null) return;
+            Fireplace fp = hovered.GetComponentInParent<Fireplace>();
             if (fp == null || !fp.IsBurning() || !IsRitualFire(fp)) return;
             if (Input.GetKeyDown(HintToggleKey)) ShowHintsEnabled = !ShowHintsEnabled;
             else if (ShowHintsEnabled && Input.GetKeyDown(HintPageKey)) HintPage++;
