@@ -54,7 +54,7 @@ public static class TestHost
         db.m_items.Find(i => i.name == Plugin.SeekFood).GetComponent<ItemDrop>().m_itemData.m_shared.m_foodBurnTime = 600f;
         foreach (string n in new[] { "GP_Eikthyr", "Rested" })
         {
-            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            var se = n == "Rested" ? ScriptableObject.CreateInstance<SE_Rested>() : ScriptableObject.CreateInstance<StatusEffect>();
             se.name = n;
             db.m_StatusEffects.Add(se);
         }
