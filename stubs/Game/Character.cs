@@ -19,6 +19,7 @@ public partial class Character : MonoBehaviour
     protected ZSyncAnimation m_zanim;
     protected Rigidbody m_body;
     protected HitData m_lastHit;
+    WaterVolume m_waterVolume;
     protected bool m_run, m_inWater, m_swimming, m_groundContact, m_tamed, m_dead;
     protected Vector3 m_groundContactNormal;
     protected int m_level = 1;
@@ -43,6 +44,7 @@ public partial class Character : MonoBehaviour
         float dt = Time.deltaTime;
         m_seman.Update(dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
+        m_inWater = Floating.GetWaterLevel(transform.position, ref m_waterVolume) > transform.position.y;
         m_swimming = false;
         if (m_inWater) OnSwimming(Vector3.zero, dt);
     }
