@@ -65,8 +65,13 @@ namespace EnvReporter
             if (!CacheEnabled) return;
             if (_cratePrefabGo == null)
             {
+                // Kept under an inactive holder, so the prefab never acts in the world while its
+                // copies (dropped caches) wake as usual.
+                var holder = new GameObject("PilgrimCratePrefabs");
+                holder.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(holder);
                 var go = new GameObject(CratePrefabName);
-                UnityEngine.Object.DontDestroyOnLoad(go);
+                go.transform.SetParent(holder.transform);
                 // The prefab's own view must not register an object in the world.
                 _suppressZNetViewAwake = true;
                 try { go.AddComponent<ZNetView>(); }
@@ -74,6 +79,7 @@ namespace EnvReporter
                 var drop = go.AddComponent<ItemDrop>();
                 var shared = drop.m_itemData.m_shared;
                 shared.m_name         = CrateName;
+                shared.m_itemType     = ItemDrop.ItemData.ItemType.Misc;
                 shared.m_description  = "A pilgrim's pack of its own. Use it to open.";
                 shared.m_maxStackSize = 1;
                 shared.m_maxQuality   = CrateUpgrades.Length - 1;

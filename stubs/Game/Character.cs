@@ -220,6 +220,14 @@ public partial class Humanoid : Character
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack() || m_rightItem == null) return false;
+        // A weapon that shoots takes one of its ammo from the inventory, or does not fire.
+        string ammoType = m_rightItem.m_shared.m_ammoType;
+        if (!string.IsNullOrEmpty(ammoType))
+        {
+            ItemDrop.ItemData ammo = m_inventory.GetAmmoItem(ammoType);
+            if (ammo == null) return false;
+            m_inventory.RemoveItem(ammo, 1);
+        }
         m_currentAttack = new Attack { m_character = this, m_weapon = m_rightItem, m_target = target };
         return true;
     }
