@@ -228,6 +228,19 @@ public class BoonTests
     }
 
     [Fact]
+    public void PyrrhicMakesPlainAxesRarerInOffers()
+    {
+        double PlainShare()
+        {
+            var rolls = Enumerable.Range(0, 200).SelectMany(_ => BoonRoller.Draw()).SelectMany(b => b.Rolls).ToList();
+            return rolls.Count(r => Axes.IsBaseline(r.Axis)) / (double)rolls.Count;
+        }
+        double before = PlainShare();
+        Own(KeystoneId.Pyrrhic);
+        Assert.True(PlainShare() < before * 0.75, $"plain share {before:F2} did not drop");
+    }
+
+    [Fact]
     public void OneGainCanCrossSeveralLevelsWithRisingCost()
     {
         Assert.Equal(new[] { 21, 22, 23, 24, 26 }, Enumerable.Range(1, 5).Select(BoonCfg.NeedForNext));
