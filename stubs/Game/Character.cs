@@ -7,9 +7,8 @@ public partial class Character : MonoBehaviour
 {
     static readonly List<Character> s_characters = new List<Character>();
 
-    public string m_name = "";
     public float m_health = 100f;            // max health
-    public float m_speed = 4f, m_runSpeed = 7f, m_crouchSpeed = 2f;
+    public float m_crouchSpeed = 2f;
     public float m_jumpForce = 8f;
     public float m_staggerDamageFactor = 0.4f; // share of max health that staggers
 

@@ -24,9 +24,6 @@ public partial class EnvMan : MonoBehaviour
 
     public EnvSetup GetEnv(string name) => m_environments.Find(e => e.m_name == name);
 
-    public EnvSetup GetCurrentEnvironment() =>
-        GetEnv(m_debugEnv) ?? (m_environments.Count > 0 ? m_environments[0] : null);
-
     // Share of the current day gone by, from the world clock.
     public float GetDayFraction()
     {

@@ -20,8 +20,8 @@ public partial class HitData
         public float m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-        public float GetTotalBlockableDamage() => GetTotalPhysicalDamage() + GetTotalElementalDamage() + m_poison + m_spirit;
+        public float GetTotalBlockableDamage() =>
+            GetTotalPhysicalDamage() + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalDamage() => m_damage + m_chop + m_pickaxe + GetTotalBlockableDamage();
 
         public void Modify(float multiplier)

@@ -28,7 +28,6 @@ public partial class Player : Humanoid
 
     protected List<Food> m_foods = new List<Food>();
     protected Skills m_skills;
-    protected StatusEffect m_guardianPower;
     protected string m_guardianPowerName = "";
     protected float m_guardianPowerCooldown;
     protected bool m_sleeping;
@@ -85,8 +84,6 @@ public partial class Player : Humanoid
     public bool IsTeleporting() => m_teleporting;
     public int GetComfortLevel() => m_comfortLevel;
     public List<Food> GetFoods() => m_foods;
-    public bool InBed() => m_inBed;
-    public bool IsSleeping() => m_sleeping;
 
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
@@ -168,19 +165,9 @@ public partial class Player : Humanoid
         if (!sleep) m_seman.AddStatusEffect("Rested".GetStableHashCode(), true);
     }
 
-    public void SetGuardianPower(string name)
-    {
-        m_guardianPowerName = name ?? "";
-        m_guardianPower = ObjectDB.instance?.GetStatusEffect(m_guardianPowerName.GetStableHashCode());
-    }
+    public void SetGuardianPower(string name) => m_guardianPowerName = name ?? "";
 
     public string GetGuardianPowerName() => m_guardianPowerName;
-
-    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
-    {
-        se = m_guardianPower;
-        cooldown = m_guardianPowerCooldown;
-    }
 
     // Placement reach: whether the hovered point lies within m_maxPlaceDistance.
     public void UpdatePlacement(bool takeInput, float dt) =>
@@ -230,7 +217,6 @@ public partial class PlayerProfile
     readonly string m_playerName;
     readonly long m_playerID;
     Vector3? m_customSpawnPoint;
-    Vector3 m_homePoint;
     byte[] m_playerData;
 
     public PlayerProfile(string name)
@@ -242,11 +228,8 @@ public partial class PlayerProfile
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
     public void SetCustomSpawnPoint(Vector3 point) => m_customSpawnPoint = point;
-    public void ClearCustomSpawnPoint() => m_customSpawnPoint = null;
     public bool HaveCustomSpawnPoint() => m_customSpawnPoint.HasValue;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint ?? Vector3.zero;
-    public void SetHomePoint(Vector3 point) => m_homePoint = point;
-    public Vector3 GetHomePoint() => m_homePoint;
 
     public void SavePlayerData(Player player)
     {

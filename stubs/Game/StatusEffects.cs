@@ -74,11 +74,8 @@ public partial class SEMan
 public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "", m_tooltip = "", m_startMessage = "", m_stopMessage = "";
-    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
-    public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
     public Sprite m_icon;
     public float m_ttl;                       // 0 lasts until removed
-    public float m_cooldown;
     public EffectList m_startEffects = new EffectList();
     public float m_time;
     public Character m_character;
@@ -94,7 +91,7 @@ public partial class StatusEffect : ScriptableObject
     public virtual void Setup(Character character)
     {
         m_character = character;
-        if (!string.IsNullOrEmpty(m_startMessage)) character.Message(m_startMessageType, m_startMessage);
+        if (!string.IsNullOrEmpty(m_startMessage)) character.Message(MessageHud.MessageType.TopLeft, m_startMessage);
     }
 
     public virtual void SetLevel(int itemLevel, float skillLevel) { }
@@ -104,7 +101,7 @@ public partial class StatusEffect : ScriptableObject
 
     public virtual void Stop()
     {
-        if (!string.IsNullOrEmpty(m_stopMessage)) m_character?.Message(m_stopMessageType, m_stopMessage);
+        if (!string.IsNullOrEmpty(m_stopMessage)) m_character?.Message(MessageHud.MessageType.TopLeft, m_stopMessage);
     }
 
     public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(m_ttl - m_time) + "s" : "";
