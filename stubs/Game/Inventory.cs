@@ -231,7 +231,7 @@ public partial class Inventory
         else fromInventory.m_items.Remove(item);
         int before = moving.m_stack;
         bool all = AddItem(moving, new Vector2i(x, y));
-        int moved = before - moving.m_stack;
+        int moved = all ? before : before - moving.m_stack;
         if (moving != item) item.m_stack -= moved;
         else if (!all) fromInventory.m_items.Add(item);
         fromInventory.Changed();
