@@ -112,10 +112,13 @@ public class CacheTests : IDisposable
         Assert.Null(_gui.m_containerGrid.GetInventory());
         Assert.Equal(4f + 23f * 0.5f, Inv.GetTotalWeight(), 3);
 
+        // After a save and load, opening the inventory opens the carried cache with what it held.
         Player again = Reload();
-        Inventory kept = Plugin.GetCrateInvForRead(again);
-        Assert.Equal((20, 30), (kept.CountItems("Flint"), kept.CountItems("ArrowWood")));
         Assert.Equal(4f + 23f * 0.5f, again.GetInventory().GetTotalWeight(), 3);
+        _gui.Hide();
+        _gui.Show(null);
+        Inventory kept = _gui.m_containerGrid.GetInventory();
+        Assert.Equal((20, 30), (kept.CountItems("Flint"), kept.CountItems("ArrowWood")));
     }
 
     [Fact]
