@@ -240,7 +240,7 @@ namespace EnvReporter
             ItemDrop.ItemData weapon = player.GetInventory().AddItem(def.Prefab, 1, 1, 0, 0, "", false, false);
             if (weapon == null)
             {
-                player.Message(MessageHud.MessageType.Center, "The call finds no room in your pack.");
+                player.Message(MessageHud.MessageType.Center, "No weapon answers the call.");
                 return;
             }
             _legendaryPrevItem = held;

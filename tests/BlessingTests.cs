@@ -1,0 +1,199 @@
+using System.Linq;
+using EnvReporter;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+// J13 personal blessings and J16 their timers: each offering made on a hovered burning fire pit
+// (×1) with the shipped settings, then frames stepped until its time runs out.
+public class BlessingTests
+{
+    readonly Player _p;
+
+    public BlessingTests() { _p = TestHost.Reset(); }
+
+    // Learns the ritual by picking its item up, then offers one from hotbar slot 1.
+    void Offer(string item)
+    {
+        TestHost.PickUp(item);
+        TestHost.HoveredFire();
+        TestHost.Hotbar(item);
+        _p.UseHotbarItem(1);
+    }
+
+    static bool Has(Player p, string se) => p.GetSEMan().HaveStatusEffect(se.GetStableHashCode());
+    static string Sky => EnvMan.instance.m_debugEnv;
+
+    static void KnowEnv(string name)
+    {
+        if (EnvMan.instance.GetEnv(name) == null) EnvMan.instance.m_environments.Add(new EnvSetup { m_name = name });
+    }
+
+    static GameObject Item(string name, Skills.SkillType skill)
+    {
+        var go = ObjectDB.instance.GetItemPrefab(name) ?? TestHost.Register(TestHost.NewItem(name, 1));
+        var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        shared.m_skillType = skill;
+        return go;
+    }
+
+    [Fact]
+    public void RestorePowerReadiesTheGuardianPowerUnderAPassingStorm()
+    {
+        KnowEnv("Rain");
+        _p.SetGuardianPower("GP_Eikthyr");
+        Traverse.Create(_p).Field("m_guardianPowerCooldown").SetValue(600f);
+        Offer("MushroomYellow");
+        _p.GetGuardianPowerHUD(out _, out float cooldown);
+        Assert.Equal(0f, cooldown);
+        Assert.Equal("Rain", Sky);
+        Assert.Equal("The storm answers.", TestHost.LastMessage);
+        HostLoop.Seconds(61f);
+        Assert.Equal("", Sky);
+        Assert.Equal("The rain passes.", TestHost.LastMessage);
+    }
+
+    [Fact]
+    public void FeatherFallSlowsTheFallForItsDuration()
+    {
+        if (ObjectDB.instance.m_StatusEffects.All(s => s.name != Plugin.FeatherFallEffect))
+        {
+            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = Plugin.FeatherFallEffect;
+            ObjectDB.instance.m_StatusEffects.Add(se);
+        }
+        Offer(Plugin.FeatherFood);
+        Assert.True(Has(_p, Plugin.FeatherFallEffect));
+        HostLoop.Seconds(119f);
+        Assert.True(Has(_p, Plugin.FeatherFallEffect));
+        HostLoop.Seconds(2f);
+        Assert.False(Has(_p, Plugin.FeatherFallEffect));
+    }
+
+    [Fact]
+    public void ClearSkiesHoldsTheSkyClearThenLetsItGo()
+    {
+        KnowEnv("Clear");
+        Offer("GreydwarfEye");
+        Assert.Equal("Clear", Sky);
+        HostLoop.Seconds(301f);
+        Assert.Equal("", Sky);
+        Assert.Equal("The skies begin to darken again.", TestHost.LastMessage);
+    }
+
+    [Fact]
+    public void WaterWalkStillsTheWindUntilItEnds()
+    {
+        Offer("Stone");
+        Assert.True(Has(_p, "SE_WaterWalk"));
+        Assert.Equal(0f, EnvMan.instance.GetWindIntensity());
+        Assert.Equal("2m 00s", _p.GetSEMan().GetStatusEffect("SE_WaterWalk".GetStableHashCode()).GetIconText());
+        HostLoop.Seconds(121f);
+        Assert.False(Has(_p, "SE_WaterWalk"));
+        Assert.Equal(0.5f, EnvMan.instance.GetWindIntensity());
+        Assert.Equal("The sea stirs once more.", TestHost.LastMessage);
+    }
+
+    [Fact]
+    public void KindleRefuelsTheFiresAround()
+    {
+        var cold = TestHost.Spawn("fire_pit", _p.transform.position + Vector3.right * 5f).GetComponent<Fireplace>();
+        cold.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
+        Assert.False(cold.IsBurning());
+        Offer(Plugin.KindleFood);
+        Assert.True(cold.IsBurning());
+        Assert.StartsWith("Fire ( 10/10 )", cold.GetHoverText());
+        Assert.Equal("The darkness yields.", TestHost.LastMessage);
+    }
+
+    [Fact]
+    public void GiantGrowsThePlayerAndShrinksThemWhenItEnds()
+    {
+        Offer(Plugin.GiantFood);
+        Assert.True(Has(_p, "SE_Giant"));
+        HostLoop.Seconds(3f);
+        Assert.Equal(2f, _p.transform.localScale.x, 2);
+        Assert.Equal(2f, _p.GetComponent<ZNetView>().GetZDO().GetFloat("ath_scale"));
+        HostLoop.Seconds(181f);
+        Assert.False(Has(_p, "SE_Giant"));
+        Assert.Contains(_p.m_messages, m => m.text == "You return to mortal size.");
+        Assert.Equal(1f, _p.transform.localScale.x, 2);
+    }
+
+    [Fact]
+    public void BurdenRaisesTheCarryLimitForItsDuration()
+    {
+        float before = _p.GetMaxCarryWeight();
+        Offer(Plugin.BurdenFood);
+        Assert.Equal(before + 150f, _p.GetMaxCarryWeight());
+        Assert.True(Has(_p, "SE_Burden"));
+        HostLoop.Seconds(301f);
+        Assert.Equal(before, _p.GetMaxCarryWeight());
+        Assert.False(Has(_p, "SE_Burden"));
+    }
+
+    // Holding an iron sword, the obsidian offering calls the flaming sword into the hand.
+    ItemDrop.ItemData CallSword()
+    {
+        Item("SwordFlame", Skills.SkillType.Swords);
+        var iron = Item("SwordIron", Skills.SkillType.Swords).GetComponent<ItemDrop>().m_itemData.Clone();
+        _p.GetInventory().AddItem(iron, new Vector2i(7, 3));
+        _p.EquipItem(iron);
+        Offer("Obsidian");
+        Assert.Equal("SwordFlame", _p.GetCurrentWeapon()?.m_dropPrefab.name);
+        Assert.True(Has(_p, "SE_LegendaryWeapon"));
+        return iron;
+    }
+
+    [Fact]
+    public void LegendaryWeaponStaysInHandUntilItsTimeRunsOut()
+    {
+        var iron = CallSword();
+        _p.DropItem(_p.GetInventory(), _p.GetCurrentWeapon(), 1);
+        Assert.Equal("You cannot drop a legendary weapon.", TestHost.LastMessage);
+        HostLoop.Seconds(61f);
+        Assert.Same(iron, _p.GetCurrentWeapon());
+        Assert.DoesNotContain(_p.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "SwordFlame");
+        Assert.False(Has(_p, "SE_LegendaryWeapon"));
+        Assert.Equal("The legendary weapon fades.", TestHost.LastMessage);
+    }
+
+    [Fact]
+    public void RelinquishKeyGivesTheWeaponUpAtOnce()
+    {
+        var iron = CallSword();
+        Input.Press(Plugin.RelinquishKey);
+        HostLoop.Step(0.02f);
+        Assert.Same(iron, _p.GetCurrentWeapon());
+        Assert.Equal(0f, Plugin.FlamingSwordExpiry);
+        Assert.Equal("You give the legendary weapon back.", TestHost.LastMessage);
+    }
+
+    [Fact]
+    public void LegendaryOfferingIsRefusedAndKeptWithoutTheRightWeapon()
+    {
+        Offer("Obsidian");
+        Assert.Equal("You must hold a sword to answer the call.", TestHost.LastMessage);
+        Assert.Equal(2, ItemUtil.CountByPrefab(_p.GetInventory(), "Obsidian"));
+    }
+
+    [Fact]
+    public void HuntCallsAStrongCreatureThatLeavesWhenTimeRunsOut()
+    {
+        if (ZNetScene.instance.GetPrefab("Boar") == null)
+            TestHost.Register(TestHost.NewPrefab("Boar", typeof(ZNetView), typeof(BaseAI), typeof(Character)));
+        Offer("Raspberry");
+        var boar = Object.FindObjectsOfType<Character>().Single(c => c.GetLevel() == 3);
+        Assert.Equal(40f, Vector3.Distance(boar.transform.position, _p.m_hovering.transform.position), 1);
+        Assert.Equal("A great boar stirs in the brush.", TestHost.LastMessage);
+        Assert.Equal(1, ItemUtil.CountByPrefab(_p.GetInventory(), "Raspberry"));
+
+        Plugin.RitualCooldownRemaining = 0f;
+        _p.UseHotbarItem(1);
+        Assert.Equal("The hunt is already on.", TestHost.LastMessage);
+        HostLoop.Seconds(301f);
+        Assert.True(boar == null);
+        Assert.Equal("The quarry slips away.", TestHost.LastMessage);
+    }
+}
