@@ -45,8 +45,7 @@ public class BlessingTests
         _p.SetGuardianPower("GP_Eikthyr");
         Traverse.Create(_p).Field("m_guardianPowerCooldown").SetValue(600f);
         Offer("MushroomYellow");
-        _p.GetGuardianPowerHUD(out _, out float cooldown);
-        Assert.Equal(0f, cooldown);
+        Assert.Equal(0f, Traverse.Create(_p).Field<float>("m_guardianPowerCooldown").Value);
         Assert.Equal("Rain", Sky);
         Assert.Equal("The storm answers.", TestHost.LastMessage);
         HostLoop.Seconds(61f);
