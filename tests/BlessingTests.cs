@@ -88,6 +88,10 @@ public class BlessingTests
         Assert.True(Has(_p, "SE_WaterWalk"));
         Assert.Equal(0f, EnvMan.instance.GetWindIntensity());
         Assert.Equal("2m 00s", _p.GetSEMan().GetStatusEffect("SE_WaterWalk".GetStableHashCode()).GetIconText());
+        // Sunk half a metre under a water surface, the walker is lifted back up.
+        TestHost.Keep(new GameObject("Water")).AddComponent<WaterVolume>().transform.position = Vector3.up * 0.5f;
+        HostLoop.Step(0.02f);
+        Assert.True(_p.GetComponent<Rigidbody>().velocity.y > 0f);
         HostLoop.Seconds(121f);
         Assert.False(Has(_p, "SE_WaterWalk"));
         Assert.Equal(0.5f, EnvMan.instance.GetWindIntensity());
