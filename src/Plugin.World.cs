@@ -26,7 +26,7 @@ namespace EnvReporter
         private const float WardRadius = 10f;        // players shielded around the fire
         private const float SanctuaryRadius = 15f;   // creatures kept this far from the fire
         private const float RepairRadius = 30f;      // pieces mended around the fire
-        private const float TarMoatRadius = 12f;     // the ring of tar around the fire
+        private const float TarMoatRadius = 12f;     // the smallest ring of tar around the fire
         private const float TarMoatSpacing = 4f;
         private const float FireWallSpacing = 2f;
         private const float TreeSpacing = 4f, RockSpacing = 6f;
@@ -76,27 +76,27 @@ namespace EnvReporter
                 return;
             }
             Vector3 center = fp.transform.position;
+            float ttl = WorldRitualDuration("ward_bubble", ShieldBubbleSE.m_ttl) * strength;
             int warded = Player.GetAllPlayers().Count(p =>
                 p != null && Vector3.Distance(p.transform.position, center) <= WardRadius);
-            SendToEverybody("Pilgrim_ShieldBubble", () => ApplyShieldBubble(center, WardRadius, strength),
-                center, WardRadius, strength);
+            SendToEverybody("Pilgrim_ShieldBubble", () => ApplyShieldBubble(center, WardRadius, ttl),
+                center, WardRadius, ttl);
             player.Message(MessageHud.MessageType.Center, message);
-            Log?.LogInfo($"[Pilgrim] Ward: {warded} players within {WardRadius}m, strength {strength:F2}");
+            Log?.LogInfo($"[Pilgrim] Ward: {warded} players within {WardRadius}m for {ttl:F0}s");
         }
 
         internal static void RegisterShieldBubbleRPC() =>
             ZRoutedRpc.instance.Register<Vector3, float, float>("Pilgrim_ShieldBubble",
-                (_, center, radius, strength) => ApplyShieldBubble(center, radius, strength));
+                (_, center, radius, ttl) => ApplyShieldBubble(center, radius, ttl));
 
-        // Each client shields its own player when it stands within the ward; the strength scales
-        // how long the shield lasts.
-        static void ApplyShieldBubble(Vector3 center, float radius, float strength)
+        // Each client shields its own player when it stands within the ward.
+        static void ApplyShieldBubble(Vector3 center, float radius, float ttl)
         {
             var p = Player.m_localPlayer;
             if (p == null || ShieldBubbleSE == null) return;
             if (Vector3.Distance(p.transform.position, center) > radius) return;
             var se = p.GetSEMan().AddStatusEffect(ShieldBubbleSE, true);
-            if (se != null) se.m_ttl = ShieldBubbleSE.m_ttl * strength;
+            if (se != null) se.m_ttl = ttl;
         }
 
         // ── Sanctuary: creatures are kept out of the fire's circle ───────────────
@@ -285,17 +285,20 @@ namespace EnvReporter
                 Log?.LogWarning($"[Pilgrim] Tar moat: prefab '{TarMoatPrefab}' not found");
                 return;
             }
-            // Pools about TarMoatSpacing apart on a ring around the fire.
+            // Pools about TarMoatSpacing apart on a ring around the fire, outside the structure
+            // joined to it (which stays as it is).
             Vector3 center = fp.transform.position;
-            int count = Mathf.Max(3, Mathf.RoundToInt(2f * Mathf.PI * TarMoatRadius / TarMoatSpacing));
+            float radius = ConnectedPieces(fp).Select(w => Vector3.Distance(w.transform.position, center) + TarMoatSpacing)
+                .Append(TarMoatRadius).Max();
+            int count = Mathf.RoundToInt(2f * Mathf.PI * radius / TarMoatSpacing);
             for (int i = 0; i < count; i++)
             {
                 float a = i * 2f * Mathf.PI / count;
-                Vector3 pos = center + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * TarMoatRadius;
+                Vector3 pos = center + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * radius;
                 UnityEngine.Object.Instantiate(prefab, ProjectToTerrain(pos), Quaternion.identity);
             }
             player.Message(MessageHud.MessageType.Center, message);
-            Log?.LogInfo($"[Pilgrim] Tar moat: {count} pools at {TarMoatRadius}m");
+            Log?.LogInfo($"[Pilgrim] Tar moat: {count} pools at {radius:F1}m");
         }
 
         /// <summary>

@@ -58,6 +58,16 @@ public static class TestHost
             se.name = n;
             db.m_StatusEffects.Add(se);
         }
+        // The game's shield effect, whose start effect holds the ward sphere (an active effect
+        // prefab, so its renderer is found).
+        var shield = ScriptableObject.CreateInstance<SE_Shield>();
+        shield.name = "SE_Shield";
+        shield.m_ttl = 30f;
+        var ward = new GameObject("vfx_shield");
+        new GameObject("Sphere").transform.SetParent(ward.transform);
+        ward.transform.Find("Sphere").gameObject.AddComponent<Renderer>().sharedMaterial = new Material((Shader)null) { name = "ward_sphere" };
+        shield.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ward } };
+        db.m_StatusEffects.Add(shield);
         foreach (string piece in Plugin.CampfirePrefabs.Append("piece_groundtorch_wood"))
             scene.m_prefabs.Add(NewPrefab(piece, typeof(ZNetView), typeof(Fireplace), typeof(WearNTear), typeof(Piece)));
         scene.m_prefabs.Add(NewPrefab("fx_frozenking_aspectspawn"));
