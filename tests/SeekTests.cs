@@ -1,0 +1,126 @@
+using System.Linq;
+using EnvReporter;
+using UnityEngine;
+using Xunit;
+
+// J12 the seeking rituals: each offering, used at a burning ritual fire, finds its target in the
+// world and Guiding Wind turns the wind toward it under the ritual's sky.
+public class SeekTests
+{
+    readonly Player _p;
+
+    public SeekTests()
+    {
+        _p = TestHost.Reset();
+        foreach (string sky in new[] { "LastLight", "VoidWhisper", "DreamWalk" })
+            if (EnvMan.instance.GetEnv(sky) == null)
+                EnvMan.instance.m_environments.Add(new EnvSetup { m_name = sky });
+    }
+
+    // Learns the ritual by picking its item up (it lands in hotbar slot 1) and offers it.
+    Fireplace Offer(string prefab)
+    {
+        TestHost.PickUp(prefab);
+        var fp = TestHost.HoveredFire();
+        _p.UseHotbarItem(1);
+        return fp;
+    }
+
+    static ZoneSystem World(string location, Vector3 pos)
+    {
+        var zs = TestHost.Keep(new GameObject("ZoneSystem")).AddComponent<ZoneSystem>();
+        if (location != null) zs.RegisterLocation(new ZoneSystem.ZoneLocation { m_prefabName = location }, pos);
+        return zs;
+    }
+
+    StatusEffect AssertGuided(Vector3 target, string sky, string ritual)
+    {
+        var wind = _p.GetSEMan().GetStatusEffect(Plugin.GuidingWindSE.NameHash());
+        Assert.NotNull(wind);
+        Vector3 to = target - _p.transform.position;
+        to.y = 0f;
+        Assert.True(Vector3.Dot(EnvMan.instance.GetWindDir().normalized, to.normalized) > 0.9998f);
+        Assert.Equal(sky, EnvMan.instance.m_debugEnv);
+        Assert.Equal(Plugin.Cfg.Rituals.Items[ritual].Message, TestHost.LastMessage);
+        return wind;
+    }
+
+    [Fact]
+    public void HoneyGuidesToNearestAltarForDurationTimesMultiplier()
+    {
+        World(Plugin.SeekAltarLocation, new Vector3(300f, 0f, 0f));
+        World(Plugin.SeekAltarLocation, new Vector3(-80f, 0f, 60f));
+        var fp = Offer(Plugin.SeekFood);
+        var wind = AssertGuided(new Vector3(-80f, 0f, 60f), "LastLight", "seek_altar");
+        Assert.Equal(60f * Plugin.RitualMultiplier(fp, _p), wind.m_ttl, 2);
+    }
+
+    [Fact]
+    public void DandelionGuidesToTheBed()
+    {
+        var bed = TestHost.Keep(new GameObject("bed"));
+        bed.transform.position = new Vector3(0f, 0f, -120f);
+        bed.AddComponent<ZNetView>();
+        bed.AddComponent<Bed>().Interact(_p, false, false);
+        Offer(Plugin.HomeFood);
+        AssertGuided(bed.transform.position, "DreamWalk", "seek_bed");
+    }
+
+    [Fact]
+    public void CoinsGuideToTheNearestMetTrader()
+    {
+        TestHost.Keep(new GameObject("Store")).AddComponent<StoreGui>();
+        var trader = TestHost.Keep(new GameObject("Trader"));
+        trader.transform.position = new Vector3(500f, 0f, 500f);
+        trader.AddComponent<Trader>().Interact(_p, false, false);
+        Offer(Plugin.TraderFood);
+        AssertGuided(trader.transform.position, "VoidWhisper", "seek_trader");
+    }
+
+    [Fact]
+    public void TrophyGuidesToTheNearestDungeon()
+    {
+        World(Plugin.DungeonLocations[1], new Vector3(150f, 0f, 200f)).RegisterLocation(
+            new ZoneSystem.ZoneLocation { m_prefabName = "Elsewhere" }, new Vector3(0f, 0f, -20f));
+        Offer("TrophyEikthyr");
+        AssertGuided(new Vector3(150f, 0f, 200f), "VoidWhisper", "seek_dungeon");
+    }
+
+    [Fact]
+    public void BlueberriesGuideToAnotherPlayer()
+    {
+        var friend = TestHost.Keep(new GameObject("Friend"));
+        friend.transform.position = new Vector3(-40f, 0f, -40f);
+        friend.AddComponent<ZNetView>();
+        friend.AddComponent<Player>().SetPlayerID(77L, "Friend");
+        Offer(Plugin.PlayerSeekFood);
+        AssertGuided(friend.transform.position, "VoidWhisper", "seek_player");
+    }
+
+    [Fact]
+    public void BoneFragmentsGuideToTheNewestTombstone()
+    {
+        var old = TombStone.Create(_p);
+        TestHost.Keep(old.gameObject);
+        ZNet.instance.m_netTime += 100;
+        _p.transform.position = new Vector3(30f, 0f, 0f);
+        var newest = TombStone.Create(_p);
+        TestHost.Keep(newest.gameObject);
+        _p.transform.position = new Vector3(30f, 0f, 90f);
+        Offer(Plugin.CorpseFood);
+        AssertGuided(newest.transform.position, "VoidWhisper", "seek_corpse");
+    }
+
+    [Fact]
+    public void NoTargetTellsThePlayerAndGivesNoWind()
+    {
+        World(null, Vector3.zero);
+        Offer(Plugin.SeekFood);
+        Assert.Equal("The wind finds no altar.", TestHost.LastMessage);
+        Assert.False(_p.GetSEMan().HaveStatusEffect(Plugin.GuidingWindSE.NameHash()));
+
+        Plugin.RitualCooldownRemaining = 0f;
+        Offer(Plugin.HomeFood);
+        Assert.Equal("You have no bed to return to.", TestHost.LastMessage);
+    }
+}
