@@ -25,7 +25,7 @@ public class BoonUiTests : IDisposable
         _inv = Under<InventoryGui>(canvas, "Inventory");
         _inv.m_openInventoryEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("sfx_inventory_open") } };
         _inv.m_closeInventoryEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("sfx_inventory_close") } };
-        HostLoop.Step(0.02f);
+        Frame();
     }
 
     public void Dispose() => BoonHud.ForceClose();
@@ -53,7 +53,7 @@ public class BoonUiTests : IDisposable
         hit.m_damage.m_slash = 10000f;
         hit.SetAttacker(_p);
         c.Damage(hit);
-        HostLoop.Step(0.02f);
+        Frame();
     }
 
     static void Frame() => HostLoop.Step(0.02f);
@@ -248,6 +248,7 @@ public class BoonUiTests : IDisposable
         Assert.Equal("Reroll (0)", Texts(Reroll()).Single());
         BoonHud.PickIndex(3);                   // no fourth card
         Assert.Empty(State.Boons);
+        Assert.Empty(HostLoop.Exceptions);
     }
 
     [Fact]
