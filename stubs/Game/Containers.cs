@@ -2,7 +2,7 @@
 // and the tombstone a dead player leaves. Written from the mod's calls, not the real thing.
 using UnityEngine;
 
-public partial class Container : MonoBehaviour, Hoverable, Interactable
+public partial class Container : MonoBehaviour
 {
     public string m_name = "Chest";
     public int m_width = 3;
@@ -50,25 +50,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         try { m_inventory.Load(new ZPackage(data)); }
         finally { m_loading = false; }
     }
-
-    public string GetHoverName() => m_name;
-    public string GetHoverText() => m_name + (m_inventory.GetAllItems().Count == 0 ? " (empty)" : "") +
-                                    "\n[<color=yellow><b>E</b></color>] Open";
-
-    /// <summary>Opens the container in the inventory window, unless someone else has it open.</summary>
-    public bool Interact(Humanoid character, bool hold, bool alt)
-    {
-        if (hold || !(character is Player player) || player != Player.m_localPlayer) return false;
-        if (IsInUse())
-        {
-            player.Message(MessageHud.MessageType.Center, "In use");
-            return true;
-        }
-        InventoryGui.instance?.Show(this);
-        return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>Holds a dead player's items where they fell.</summary>

@@ -24,7 +24,6 @@ public partial class Inventory
 {
     const int Version = 1;
     public string m_name;
-    public Sprite m_bkg;
     public Action m_onChanged;
     List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
     int m_width;
@@ -33,7 +32,6 @@ public partial class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -44,7 +42,6 @@ public partial class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_items.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_items.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int GetEmptySlots() => m_width * m_height - m_items.Count(i => InGrid(i.m_gridPos));
-    public bool HaveEmptySlot() => FindEmptySlot().HasValue;
     public float GetTotalWeight() => m_items.Sum(i => i.GetWeight());
     public void Changed() => m_onChanged?.Invoke();
 
@@ -139,7 +136,6 @@ public partial class Inventory
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName ?? "";
-        item.m_pickedUp = pickedUp;
         return AddItem(item) ? item : null;
     }
 
@@ -254,12 +250,6 @@ public partial class Inventory
         Changed();
     }
 
-    public void RemoveAll()
-    {
-        m_items.Clear();
-        Changed();
-    }
-
     public void Save(ZPackage pkg)
     {
         pkg.Write(Version);
@@ -268,15 +258,12 @@ public partial class Inventory
         {
             pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
             pkg.Write(item.m_stack);
-            pkg.Write(item.m_durability);
             pkg.Write(item.m_gridPos.x);
             pkg.Write(item.m_gridPos.y);
-            pkg.Write(item.m_equipped);
             pkg.Write(item.m_quality);
             pkg.Write(item.m_variant);
             pkg.Write(item.m_crafterID);
             pkg.Write(item.m_crafterName);
-            pkg.Write(item.m_pickedUp);
             pkg.Write(item.m_customData.Count);
             foreach (var kv in item.m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         }
@@ -292,14 +279,11 @@ public partial class Inventory
         {
             string prefab = pkg.ReadString();
             int stack = pkg.ReadInt();
-            float durability = pkg.ReadSingle();
             var pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
-            bool equipped = pkg.ReadBool();
             int quality = pkg.ReadInt();
             int variant = pkg.ReadInt();
             long crafterID = pkg.ReadLong();
             string crafterName = pkg.ReadString();
-            bool pickedUp = pkg.ReadBool();
             var custom = new Dictionary<string, string>();
             for (int c = pkg.ReadInt(); c > 0; c--) custom[pkg.ReadString()] = pkg.ReadString();
 
@@ -309,14 +293,11 @@ public partial class Inventory
             ItemDrop.ItemData item = drop.m_itemData.Clone();
             item.m_dropPrefab = go;
             item.m_stack = stack;
-            item.m_durability = durability;
             item.m_gridPos = pos;
-            item.m_equipped = equipped;
             item.m_quality = quality;
             item.m_variant = variant;
             item.m_crafterID = crafterID;
             item.m_crafterName = crafterName;
-            item.m_pickedUp = pickedUp;
             item.m_customData = custom;
             m_items.Add(item);
         }

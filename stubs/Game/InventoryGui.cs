@@ -73,7 +73,6 @@ public partial class InventoryGui : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_animator.GetBool("visible");
-    public bool IsContainerOpen() => m_currentContainer != null;
 
     /// <summary>Opens the window; with a container, that container's grid beside the player's.</summary>
     public void Show(Container container, int activeGroup = 1)

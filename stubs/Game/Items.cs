@@ -29,7 +29,6 @@ public partial class ItemDrop : MonoBehaviour
         ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
         if (drop == null) return null;
         drop.m_itemData = item.Clone();
-        drop.m_itemData.m_equipped = false;
         if (amount > 0) drop.m_itemData.m_stack = amount;
         return drop;
     }
@@ -53,14 +52,11 @@ public partial class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_variant;
-        public float m_durability = 100f;
-        public bool m_equipped;
         public Vector2i m_gridPos;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
         public long m_crafterID;
         public string m_crafterName = "";
-        public bool m_pickedUp;
 
         /// <summary>A copy with its own custom data; the shared data stays shared.</summary>
         public ItemData Clone()
@@ -144,9 +140,6 @@ public partial class ObjectDB : MonoBehaviour
 
     public StatusEffect GetStatusEffect(int nameHash) =>
         m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public partial class Recipe : ScriptableObject

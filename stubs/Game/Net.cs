@@ -29,7 +29,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -68,8 +67,6 @@ public partial class ZDO
     readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
-    readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
     readonly Dictionary<int, ZDOID> m_ids = new Dictionary<int, ZDOID>();
 
@@ -78,10 +75,8 @@ public partial class ZDO
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => ZNet.instance == null || m_owner == ZNet.instance.GetUID();
-    public bool HasOwner() => m_owner != 0L;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public int GetPrefab() => m_prefab;
 
     static TV Get<TV>(Dictionary<int, TV> d, int hash, TV defaultValue) => d.TryGetValue(hash, out TV v) ? v : defaultValue;
 
@@ -90,8 +85,6 @@ public partial class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value ?? "";
     public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
-    public void Set(int hash, Vector3 value) => m_vecs[hash] = value;
-    public void Set(int hash, Quaternion value) => m_quats[hash] = value;
     public void Set(int hash, byte[] value) => m_bytes[hash] = value;
     public void Set(int hash, ZDOID value) => m_ids[hash] = value;
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
@@ -99,8 +92,6 @@ public partial class ZDO
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
 
@@ -109,8 +100,6 @@ public partial class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vecs, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_bytes, hash, defaultValue);
     public ZDOID GetZDOID(int hash) => Get(m_ids, hash, ZDOID.None);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
@@ -118,8 +107,6 @@ public partial class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
 }
@@ -148,7 +135,6 @@ public partial class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => id != ZDOID.None && m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
-    public int NrOfObjects() => m_objectsByID.Count;
 }
 
 /// <summary>The session: this process is the server; the world clock runs with the host loop.</summary>
@@ -161,17 +147,16 @@ public partial class ZNet : MonoBehaviour
     long m_sessionID;
     ZDOMan m_zdoMan;
     ZRoutedRpc m_routedRpc;
-    bool m_started;
 
     void Awake()
     {
         instance = this;
         m_sessionID = Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1L;
         m_zdoMan = new ZDOMan(m_sessionID);
-        m_routedRpc = new ZRoutedRpc(true);
     }
 
-    void Start() => m_started = true;
+    // The session starts: from now on RPCs can be registered and routed.
+    void Start() => m_routedRpc = new ZRoutedRpc();
 
     void Update() => m_netTime += Time.deltaTime;
 
@@ -182,9 +167,6 @@ public partial class ZNet : MonoBehaviour
         if (ZRoutedRpc.instance == m_routedRpc) ZRoutedRpc.instance = null;
     }
 
-    public bool IsServer() => true;
-    public bool IsDedicated() => false;
-    public bool IsStarted() => m_started;
     public long GetUID() => m_sessionID;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => s_epoch.AddSeconds(m_netTime);
@@ -195,15 +177,10 @@ public partial class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
     public const long Everybody = 0L;
-    readonly bool m_server;
     readonly Dictionary<int, List<(Type[] types, Delegate handler)>> m_functions =
         new Dictionary<int, List<(Type[], Delegate)>>();
 
-    public ZRoutedRpc(bool server)
-    {
-        m_server = server;
-        instance = this;
-    }
+    public ZRoutedRpc() => instance = this;
 
     static long LocalUID => ZNet.instance != null ? ZNet.instance.GetUID() : 0L;
 
@@ -214,7 +191,6 @@ public partial class ZRoutedRpc
         list.Add((types, handler));
     }
 
-    public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
@@ -247,7 +223,7 @@ public partial class ZRoutedRpc
     }
 
     // What the wire would do: a package arrives as a fresh copy read from its start.
-    internal static object Convert(object value, Type type)
+    static object Convert(object value, Type type)
     {
         if (value is ZPackage pkg) return new ZPackage(pkg.GetArray());
         if (value == null) return type.IsValueType ? Activator.CreateInstance(type) : null;
@@ -276,46 +252,25 @@ public partial class ZPackage
         m_stream.Position = 0;
     }
 
-    public ZPackage(string base64) : this(System.Convert.FromBase64String(base64 ?? "")) { }
-
     public byte[] GetArray() => m_stream.ToArray();
-    public string GetBase64() => System.Convert.ToBase64String(GetArray());
-    public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-    public void Write(byte[] data) { m_writer.Write(data.Length); m_writer.Write(data); }
-    public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-    public void Write(ZDOID id) { Write(id.UserID); Write(id.ID); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
-    public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
 }
 
 /// <summary>Ties a GameObject to its ZDO: made and registered on Awake, released on destroy.</summary>
 public partial class ZNetView : MonoBehaviour
 {
-    public const long Everybody = 0L;
     /// <summary>Set while ZNetScene.CreateObject makes the object of an existing ZDO.</summary>
     static ZDO s_initZDO;
     ZDO m_zdo;
-    readonly Dictionary<int, List<(Type[] types, Delegate handler)>> m_functions =
-        new Dictionary<int, List<(Type[], Delegate)>>();
 
     void Awake()
     {
@@ -324,7 +279,7 @@ public partial class ZNetView : MonoBehaviour
         else
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
-            m_zdo.m_prefab = GetPrefabName().GetStableHashCode();
+            m_zdo.m_prefab = name.Replace("(Clone)", "").Trim().GetStableHashCode();
         }
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
@@ -336,45 +291,11 @@ public partial class ZNetView : MonoBehaviour
         if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
     }
 
-    /// <summary>The prefab this object was made from: its name without "(Clone)".</summary>
-    public string GetPrefabName() => name.Replace("(Clone)", "").Trim();
-
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
     internal void ResetZDO() => m_zdo = null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() { if (m_zdo != null && ZNet.instance != null) m_zdo.SetOwner(ZNet.instance.GetUID()); }
-
-    void Add(string name, Delegate handler, params Type[] types)
-    {
-        int hash = name.GetStableHashCode();
-        if (!m_functions.TryGetValue(hash, out var list)) m_functions[hash] = list = new List<(Type[], Delegate)>();
-        list.Add((types, handler));
-    }
-
-    public void Register(string name, Action<long> f) => Add(name, f);
-    public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-
-    /// <summary>To the owner; here that is this process.</summary>
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (!IsValid() || !m_functions.TryGetValue(method.GetStableHashCode(), out var list)) return;
-        long sender = ZNet.instance != null ? ZNet.instance.GetUID() : 0L;
-        parameters ??= Array.Empty<object>();
-        foreach (var (types, handler) in list.ToArray())
-        {
-            var args = new object[types.Length + 1];
-            args[0] = sender;
-            for (int i = 0; i < types.Length; i++)
-                args[i + 1] = ZRoutedRpc.Convert(i < parameters.Length ? parameters[i] : null, types[i]);
-            handler.DynamicInvoke(args);
-        }
-    }
 }
 
 /// <summary>The known prefabs and the live networked objects.</summary>

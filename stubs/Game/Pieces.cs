@@ -24,7 +24,6 @@ public partial class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
 
         /// <summary>What crafting at this quality takes: the base amount at 1, the per-level amount for each level above.</summary>
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -81,13 +80,12 @@ public partial class WearNTear : MonoBehaviour
 }
 
 /// <summary>Burns while it has fuel; fuel is kept in the ZDO and burns down with time.</summary>
-public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
+public partial class Fireplace : MonoBehaviour, Hoverable
 {
     public string m_name = "Fire";
     public float m_startFuel = 3f;
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3000f;
-    public ItemDrop m_fuelItem;
     ZNetView m_nview;
 
     void Awake()
@@ -108,22 +106,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     public bool IsBurning() => GetFuel() > 0f;
 
     public string GetHoverName() => m_name;
-    public string GetHoverText() =>
-        $"{m_name} ( {Mathf.CeilToInt(GetFuel())}/{m_maxFuel} )\n[<color=yellow><b>E</b></color>] Add fuel";
-
-    /// <summary>Adds one fuel item from the user's inventory.</summary>
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || m_fuelItem == null || m_nview == null || !m_nview.IsValid()) return false;
-        string fuelName = m_fuelItem.m_itemData.m_shared.m_name;
-        if (GetFuel() > m_maxFuel - 1f) { user.Message(MessageHud.MessageType.Center, "It's full"); return false; }
-        if (!user.GetInventory().HaveItem(fuelName)) { user.Message(MessageHud.MessageType.Center, "No " + fuelName); return false; }
-        user.GetInventory().RemoveItem(fuelName, 1);
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
-        return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => $"{m_name} ( {Mathf.CeilToInt(GetFuel())}/{m_maxFuel} )";
 }
 
 /// <summary>Claimed by its first user; using it sets the spawn point, and using it again when it is the spawn sleeps.</summary>

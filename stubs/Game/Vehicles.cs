@@ -81,5 +81,4 @@ public partial class Ship : MonoBehaviour
     }
 
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
-    public List<Player> GetPlayers() => m_players;
 }

@@ -26,8 +26,6 @@ public partial class Minimap : MonoBehaviour
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public void SetMapMode(MapMode mode) => m_mode = mode;
-
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
         var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked };
@@ -113,8 +111,6 @@ public partial class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
-
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
     {
         var made = new List<GameObject>();
@@ -156,9 +152,7 @@ public partial class StoreGui : MonoBehaviour
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public static bool IsVisible() => instance != null && instance.m_trader != null;
     public void Show(Trader trader) => m_trader = trader;
-    public void Hide() => m_trader = null;
 }
 
 /// <summary>Keeps the mist away within m_range of itself.</summary>
