@@ -63,7 +63,7 @@ public partial class Character : MonoBehaviour
     public bool IsStaggering() => m_staggerTimer > 0f;
 
     public float GetHealth() => m_hp;
-    public virtual float GetMaxHealth() => m_health;
+    public float GetMaxHealth() => m_health;
     public void SetHealth(float health) => m_hp = Mathf.Min(health, GetMaxHealth());
 
     public void Heal(float hp, bool showText = true)
