@@ -347,6 +347,13 @@ namespace EnvReporter
             return go;
         }
 
+        // Puts the effect on the player for the duration; nothing when it is not registered.
+        static void AddTimed(Player player, StatusEffect se, float duration)
+        {
+            StatusEffect added = se != null ? player.GetSEMan().AddStatusEffect(se, true) : null;
+            if (added != null) added.m_ttl = duration;
+        }
+
         // ── Seeking ─────────────────────────────────────────────────────────────
         // The seeking rituals — each finds its target (an altar, the bed, a met trader,
         // a dungeon, another player, the newest tombstone), then Guiding Wind turns the
@@ -570,9 +577,8 @@ namespace EnvReporter
         /// </summary>
         static void GuideTo(Player player, string ritual, Vector3 target, float duration, string message)
         {
-            var sem = player.GetSEMan();
             // A running wind is stopped first, since its stop drops the override target.
-            if (GuidingWindSE != null) sem.RemoveStatusEffect(GuidingWindSE.NameHash(), true);
+            if (GuidingWindSE != null) player.GetSEMan().RemoveStatusEffect(GuidingWindSE.NameHash(), true);
             string env = "VoidWhisper", fallback = "ThunderStorm";
             if (ritual == "seek_altar")
             {
@@ -591,8 +597,7 @@ namespace EnvReporter
                 }
                 else if (ritual == "seek_dungeon") DungeonEnvExpiry = Time.time + duration;
             }
-            var se = GuidingWindSE != null ? sem.AddStatusEffect(GuidingWindSE, true) : null;
-            if (se != null) se.m_ttl = duration;
+            AddTimed(player, GuidingWindSE, duration);
             BroadcastEnv(env, fallback);
             player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo($"[Pilgrim] {ritual}: guiding toward {target} for {duration:F0}s");
@@ -728,15 +733,6 @@ namespace EnvReporter
         {
             float d = Cfg.Rituals.Items.GetValueOrDefault(key)?.Duration ?? 0f;
             return (d > 0f ? d : fallback) * multiplier;
-        }
-
-        // Adds the effect to the player for the duration; null when the effect is not registered.
-        static StatusEffect AddTimed(Player player, StatusEffect se, float duration)
-        {
-            if (se == null) return null;
-            StatusEffect added = player.GetSEMan().AddStatusEffect(se, true);
-            if (added != null) added.m_ttl = duration;
-            return added;
         }
 
         /// <summary>
@@ -1017,10 +1013,8 @@ namespace EnvReporter
         static void ApplyShieldBubble(Vector3 center, float radius, float ttl)
         {
             var p = Player.m_localPlayer;
-            if (p == null || ShieldBubbleSE == null) return;
-            if (Vector3.Distance(p.transform.position, center) > radius) return;
-            var se = p.GetSEMan().AddStatusEffect(ShieldBubbleSE, true);
-            if (se != null) se.m_ttl = ttl;
+            if (p != null && Vector3.Distance(p.transform.position, center) <= radius)
+                AddTimed(p, ShieldBubbleSE, ttl);
         }
 
         // ── Sanctuary: creatures are kept out of the fire's circle ──────────────
