@@ -116,13 +116,19 @@ namespace EnvReporter
         /// Sets the sky for every client; the "Pilgrim_SetEnv" handler applies it on each. Before
         /// the network is up it is set here only.
         /// </summary>
-        public static void BroadcastEnv(string envName, string fallback)
+        public static void BroadcastEnv(string envName, string fallback) =>
+            SendToEverybody("Pilgrim_SetEnv", () => SetDebugEnvSafe(envName, fallback), envName, fallback);
+
+        /// <summary>
+        /// Sends the RPC to everybody, this client included; before the network is up only this
+        /// client acts.
+        /// </summary>
+        static void SendToEverybody(string rpc, Action local, params object[] args)
         {
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "Pilgrim_SetEnv",
-                    new object[] { envName, fallback });
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, rpc, args);
             else
-                SetDebugEnvSafe(envName, fallback);
+                local();
         }
 
         // ── Ritual core ─────────────────────────────────────────────────────────
@@ -326,25 +332,20 @@ namespace EnvReporter
             toPlayer.y = 0f;
             Quaternion rot = toPlayer.sqrMagnitude > 0.001f ? Quaternion.LookRotation(toPlayer) : Quaternion.identity;
             foreach (var (name, pos) in new[] { (RitualVfx, firePos), (RitualSfx, playerPos) })
-            {
-                if (ZRoutedRpc.instance != null)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "Pilgrim_SpawnVfx",
-                        new object[] { pos, rot, name, RitualVfxLife });
-                else if (ZNetScene.instance?.GetPrefab(name) is GameObject prefab)
-                    SpawnVfxLocal(prefab, pos, rot, RitualVfxLife);
-            }
+                SendToEverybody("Pilgrim_SpawnVfx",
+                    () => SpawnVfxLocal(ZNetScene.instance?.GetPrefab(name), pos, rot, RitualVfxLife),
+                    pos, rot, name, RitualVfxLife);
         }
 
         /// <summary>
-        /// A local copy of the effect, destroyed after destroyDelay seconds (kept when 0 or
-        /// less).
+        /// A local copy of the effect (none for a null prefab), destroyed after destroyDelay
+        /// seconds (kept when 0 or less).
         /// </summary>
-        public static GameObject SpawnVfxLocal(GameObject prefab, Vector3 pos, Quaternion rot, float destroyDelay)
+        public static void SpawnVfxLocal(GameObject prefab, Vector3 pos, Quaternion rot, float destroyDelay)
         {
-            if (prefab == null) return null;
+            if (prefab == null) return;
             GameObject go = UnityEngine.Object.Instantiate(prefab, pos, rot);
             if (destroyDelay > 0f) UnityEngine.Object.Destroy(go, destroyDelay);
-            return go;
         }
 
         // Puts the effect on the player for the duration; nothing when it is not registered.
@@ -974,17 +975,6 @@ namespace EnvReporter
 
         static float WorldRitualDuration(string key, float fallback) =>
             Cfg.Rituals.Items.GetValueOrDefault(key)?.Duration is float d && d > 0f ? d : fallback;
-
-        /// <summary>
-        /// Sends the RPC to everybody; before the network is up only this client acts.
-        /// </summary>
-        static void SendToEverybody(string rpc, Action local, params object[] args)
-        {
-            if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, rpc, args);
-            else
-                local();
-        }
 
         // ── Ward: every player near the fire is shielded ────────────────────────
 
