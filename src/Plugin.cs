@@ -348,6 +348,14 @@ namespace EnvReporter
             if (destroyDelay > 0f) UnityEngine.Object.Destroy(go, destroyDelay);
         }
 
+        /// <summary>
+        /// The ritual's Duration in seconds; a ritual left out of the settings or set to 0 gets
+        /// the fallback. Callers multiply it by the fire's strength where it applies, so giant at
+        /// 180 s on a ×1.5 fire lasts 270 s.
+        /// </summary>
+        static float RitualDuration(string key, float fallback) =>
+            Cfg.Rituals.Items.GetValueOrDefault(key)?.Duration is float d && d > 0f ? d : fallback;
+
         // Puts the effect on the player for the duration; nothing when it is not registered.
         static void AddTimed(Player player, StatusEffect se, float duration)
         {
@@ -391,9 +399,6 @@ namespace EnvReporter
         private static string _pendingSeekMessage;
         private static float _pendingSeekDuration;
 
-        static float SeekDuration(string key) =>
-            Cfg.Rituals.Items.GetValueOrDefault(key)?.Duration ?? 60f;
-
         static string SeekMessage(string key, string fallback) =>
             Cfg.Rituals.Items.GetValueOrDefault(key)?.Message ?? fallback;
 
@@ -405,7 +410,7 @@ namespace EnvReporter
             if (player == null) player = Player.m_localPlayer;
             if (player == null || ZRoutedRpc.instance == null) return;
             _pendingSeekMessage = message;
-            _pendingSeekDuration = SeekDuration("seek_altar") * multiplier;
+            _pendingSeekDuration = RitualDuration("seek_altar", 60f) * multiplier;
             Log?.LogInfo($"[Pilgrim] Seek: {prefab} offered, asking for the nearest {SeekAltarLocation}");
             SendToServer("Pilgrim_SeekAltarRequest", SeekAltarLocation, player.transform.position);
         }
@@ -433,7 +438,7 @@ namespace EnvReporter
             }
             Vector3 bed = profile.GetCustomSpawnPoint();
             if (Arrived(player, bed, SeekArrivedRange)) return;
-            GuideTo(player, "seek_bed", bed, SeekDuration("seek_bed"), message);
+            GuideTo(player, "seek_bed", bed, RitualDuration("seek_bed", 60f), message);
         }
 
         internal static void ActivateTraderSeek(Player player)
@@ -458,7 +463,7 @@ namespace EnvReporter
                 if (best == null)
                     player.Message(MessageHud.MessageType.Center, "The veil holds. No dungeon answers.");
                 else
-                    GuideTo(player, "seek_dungeon", best.Value, SeekDuration("seek_dungeon"), message);
+                    GuideTo(player, "seek_dungeon", best.Value, RitualDuration("seek_dungeon", 60f), message);
             };
             Log?.LogInfo($"[Pilgrim] DungeonSeek: {prefab} offered");
             var pkg = new ZPackage();
@@ -499,7 +504,7 @@ namespace EnvReporter
                 player.Message(MessageHud.MessageType.Center, "The bones find nothing of yours.");
                 return;
             }
-            GuideTo(player, "seek_corpse", pos, SeekDuration("seek_corpse"), msg);
+            GuideTo(player, "seek_corpse", pos, RitualDuration("seek_corpse", 60f), msg);
         }
 
         // Server side of "Pilgrim_SeekLocationsRequest": every placed location of the given
@@ -538,7 +543,7 @@ namespace EnvReporter
         {
             var player = Player.m_localPlayer;
             if (player == null || Arrived(player, pos, range)) return;
-            GuideTo(player, name, pos, SeekDuration(name), SeekMessage(name, "The wind turns."));
+            GuideTo(player, name, pos, RitualDuration(name, 60f), SeekMessage(name, "The wind turns."));
         }
 
         // "Pilgrim_SetEnv": an empty name clears the sky; one this world does not know gives way
@@ -727,22 +732,12 @@ namespace EnvReporter
         internal static float GetTod() => EnvMan.instance != null ? EnvMan.instance.GetDayFraction() : 0f;
 
         /// <summary>
-        /// The ritual's Duration in seconds times the multiplier; a ritual set to 0 gets the
-        /// fallback. Example: giant at 180 s on a ×1.5 fire lasts 270 s.
-        /// </summary>
-        static float BlessingDuration(string key, float multiplier, float fallback)
-        {
-            float d = Cfg.Rituals.Items.GetValueOrDefault(key)?.Duration ?? 0f;
-            return (d > 0f ? d : fallback) * multiplier;
-        }
-
-        /// <summary>
         /// The forsaken power is ready again, and a storm answers for a while.
         /// </summary>
         internal static void ActivateCooldownReset(Player player, string message, float multiplier)
         {
             Traverse.Create(player).Field("m_guardianPowerCooldown").SetValue(0f);
-            RainExpiry = Time.time + BlessingDuration("restore_power", multiplier, 60f);
+            RainExpiry = Time.time + RitualDuration("restore_power", 60f) * multiplier;
             BroadcastEnv("Rain", "");
             player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo("[Pilgrim] Restore power: guardian power ready");
@@ -757,7 +752,7 @@ namespace EnvReporter
                 player.Message(MessageHud.MessageType.Center, "The feathers find no wind.");
                 return;
             }
-            float duration = BlessingDuration("feather_fall", multiplier, 120f);
+            float duration = RitualDuration("feather_fall", 120f) * multiplier;
             AddTimed(player, slowFall, duration);
             player.Message(MessageHud.MessageType.Center, primed ? message + " The gods hold you aloft." : message);
             Log?.LogInfo($"[Pilgrim] Feather fall for {duration:F0}s");
@@ -765,7 +760,7 @@ namespace EnvReporter
 
         internal static void ActivateClearSkies(Player player, string message, float multiplier)
         {
-            ClearSkiesExpiry = Time.time + BlessingDuration("clear_skies", multiplier, 300f);
+            ClearSkiesExpiry = Time.time + RitualDuration("clear_skies", 300f) * multiplier;
             BroadcastEnv("Clear", "");
             player.Message(MessageHud.MessageType.Center, message);
         }
@@ -775,7 +770,7 @@ namespace EnvReporter
         /// </summary>
         internal static void ActivateWaterWalk(Player player, string message, float multiplier)
         {
-            WaterWalkExpiry = Time.time + BlessingDuration("water_walk", multiplier, 120f);
+            WaterWalkExpiry = Time.time + RitualDuration("water_walk", 120f) * multiplier;
             if (WaterWalkSE != null) player.GetSEMan().AddStatusEffect(WaterWalkSE, true);
             EnvMan.instance?.SetDebugWind(0f, 0f);
             VdsSwimSuppressor.Suppress();
@@ -806,7 +801,7 @@ namespace EnvReporter
         /// </summary>
         internal static void ActivateGiant(Player player, string message, float multiplier)
         {
-            float duration = BlessingDuration("giant", multiplier, 180f);
+            float duration = RitualDuration("giant", 180f) * multiplier;
             GiantExpiry = GiantRainExpiry = Time.time + duration;
             GiantTargetScale = GiantScale;
             AddTimed(player, GiantSE, duration);
@@ -827,7 +822,7 @@ namespace EnvReporter
         {
             // A second offering while it runs only extends it; the bonus is added once.
             if (BurdenExpiry <= 0f) player.m_maxCarryWeight += BurdenCarryBonus;
-            float duration = BlessingDuration("burden", multiplier, 300f);
+            float duration = RitualDuration("burden", 300f) * multiplier;
             BurdenExpiry = Time.time + duration;
             AddTimed(player, BurdenSE, duration);
             player.Message(MessageHud.MessageType.Center, message);
@@ -859,7 +854,7 @@ namespace EnvReporter
             _activeLegendaryDef = def;
             _legendaryActivePrefab = def.Prefab;
             player.EquipItem(weapon, true);
-            float duration = BlessingDuration(def.Key, multiplier, 60f);
+            float duration = RitualDuration(def.Key, 60f) * multiplier;
             FlamingSwordExpiry = Time.time + duration;
             AddTimed(player, LegendarySE, duration);
             player.Message(MessageHud.MessageType.Center, message);
@@ -915,7 +910,7 @@ namespace EnvReporter
             if (quarry != null) quarry.SetLevel(d.Level);
             _huntQuarry = quarry;
 
-            float duration = BlessingDuration(d.Key, 1f, 300f);
+            float duration = RitualDuration(d.Key, 300f);
             Scheduler?.RunDelayed(duration, () =>
             {
                 // Only this hunt's creature leaves, and only if it still lives.
@@ -973,9 +968,6 @@ namespace EnvReporter
             ["TrophyFader"]       = "GP_Fader",
         };
 
-        static float WorldRitualDuration(string key, float fallback) =>
-            Cfg.Rituals.Items.GetValueOrDefault(key)?.Duration is float d && d > 0f ? d : fallback;
-
         // ── Ward: every player near the fire is shielded ────────────────────────
 
         internal static void ActivateWard(Player player, Fireplace fp, string message, float strength)
@@ -986,7 +978,7 @@ namespace EnvReporter
                 return;
             }
             Vector3 center = fp.transform.position;
-            float ttl = WorldRitualDuration("ward_bubble", ShieldBubbleSE.m_ttl) * strength;
+            float ttl = RitualDuration("ward_bubble", ShieldBubbleSE.m_ttl) * strength;
             int warded = Player.GetAllPlayers().Count(p =>
                 p != null && Vector3.Distance(p.transform.position, center) <= WardRadius);
             SendToEverybody("Pilgrim_ShieldBubble", () => ApplyShieldBubble(center, WardRadius, ttl),
@@ -1231,7 +1223,7 @@ namespace EnvReporter
             SendStructureRitual("consume", pieces);
             var fires = spots.Select(pos =>
                 UnityEngine.Object.Instantiate(prefab, ProjectToTerrain(pos), Quaternion.identity)).ToList();
-            float duration = WorldRitualDuration("fire_wall", 60f);
+            float duration = RitualDuration("fire_wall", 60f);
             Scheduler?.RunDelayed(duration, () =>
             {
                 foreach (var f in fires)
@@ -1250,7 +1242,7 @@ namespace EnvReporter
         internal static void ActivateClearMist(Player player, Fireplace fp, string message, float multiplier)
         {
             Vector3 center = fp.transform.position;
-            float duration = WorldRitualDuration("clear_mist", 300f) * multiplier;
+            float duration = RitualDuration("clear_mist", 300f) * multiplier;
             SendToEverybody("Pilgrim_ClearMist", () => ClearMistLocal(center, MistClearRange, duration),
                 center, MistClearRange, duration);
             player.Message(MessageHud.MessageType.Center, message);
