@@ -693,9 +693,9 @@ namespace EnvReporter
                 DefaultActivateMsg = "Thunder rolls in your grip." },
         };
 
-        // The weapon called now: its definition and prefab name (null when none is).
+        // The weapon called now, and its prefab name; default (the name null) when none is.
         internal static LegendaryDef _activeLegendaryDef;
-        internal static string _legendaryActivePrefab;
+        internal static string _legendaryActivePrefab => _activeLegendaryDef.Prefab;
         // The weapon held before the call, taken up again when the legendary one goes.
         private static ItemDrop.ItemData _legendaryPrevItem;
 
@@ -852,7 +852,6 @@ namespace EnvReporter
             }
             _legendaryPrevItem = held;
             _activeLegendaryDef = def;
-            _legendaryActivePrefab = def.Prefab;
             player.EquipItem(weapon, true);
             float duration = RitualDuration(def.Key, 60f) * multiplier;
             FlamingSwordExpiry = Time.time + duration;
@@ -867,8 +866,9 @@ namespace EnvReporter
         /// </summary>
         internal static void DeactivateLegendaryWeapon(Player player, bool relinquished)
         {
+            // Cleared first, so the patches that guard the weapon let it be taken.
             string prefab = _legendaryActivePrefab;
-            _legendaryActivePrefab = null;
+            _activeLegendaryDef = default;
             FlamingSwordExpiry = 0f;
             Inventory inv = player.GetInventory();
             foreach (var item in inv.GetAllItems().Where(i => ItemUtil.PrefabName(i) == prefab).ToList())
@@ -880,7 +880,6 @@ namespace EnvReporter
                 player.EquipItem(_legendaryPrevItem, false);
             _legendaryPrevItem = null;
             if (LegendarySE != null) player.GetSEMan().RemoveStatusEffect(LegendarySE.NameHash(), true);
-            _activeLegendaryDef = default;
             player.Message(MessageHud.MessageType.Center,
                 relinquished ? "You give the legendary weapon back." : "The legendary weapon fades.");
         }
