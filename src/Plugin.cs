@@ -391,7 +391,8 @@ namespace EnvReporter
 
         internal static SE_GuidingWind GuidingWindSE;
 
-        // The seek answers waited on: the locations of seek_dungeon, the tombstone of seek_corpse.
+        // The answer seek_dungeon waits on. The tombstone answer calls CompleteCorpseSeek itself
+        // and only clears _pendingCorpseCallback, so nothing is kept there.
         internal static Action<Dictionary<string, List<Vector3>>> _pendingLocationsCallback;
         internal static Action<Vector3> _pendingCorpseCallback;
 
@@ -489,11 +490,11 @@ namespace EnvReporter
             ApplySeekTargetLocal("seek_player", other.transform.position, SeekArrivedRange);
         }
 
+        // The answer's handler shows the ritual's message from the settings.
         internal static void ActivateCorpseSeek(Player player, string message)
         {
-            if (ZRoutedRpc.instance == null) return;
-            _pendingCorpseCallback = pos => CompleteCorpseSeek(player, pos, message);
-            SendToServer("Pilgrim_CorpseSeekRequest", player.GetPlayerID());
+            if (ZRoutedRpc.instance != null)
+                SendToServer("Pilgrim_CorpseSeekRequest", player.GetPlayerID());
         }
 
         // The server's answer to seek_corpse; Vector3.zero when the player has no tombstone.
