@@ -18,7 +18,7 @@ namespace EnvReporter
     // The single rituals follow, a section each.
     // ---------------------------------------------------------------------------
     [BepInPlugin(Guid, "Pilgrim", "1.0.0")]
-    public partial class Plugin : BaseUnityPlugin
+    public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.jaldevo.pilgrim";
         /// <summary>
@@ -187,7 +187,7 @@ namespace EnvReporter
         /// <summary>
         /// Offering item (prefab name, or prefix when the flag is set), ritual key and label, in
         /// the order the hover panel lists them. Picking up an item teaches the rituals it names.
-        /// Built on first use, since the hunt and legendary definitions live in another file.
+        /// Built on first use, since the hunt and legendary definitions are set further down.
         /// </summary>
         public static (string item, bool prefix, string key, string label)[] RitualItemMap
             => _ritualItemMap ??= BuildRitualItemMap();
