@@ -298,8 +298,8 @@ namespace EnvReporter
             return fire * Mathf.Clamp(comfort, 1f, Mathf.Max(1f, Cfg.Rituals.ComfortPeakMultiplier));
         }
 
-        public static bool IsPrimed(Fireplace fp)
-            => !string.IsNullOrEmpty(fp?.GetComponent<ZNetView>()?.GetZDO()?.GetString("pilgrim_prime_day", ""));
+        // Only a primed fire gives more than 1.
+        public static bool IsPrimed(Fireplace fp) => PrimeMultiplier(fp) > 1f;
 
         /// <summary>
         /// 1 on an unprimed fire. A primed fire starts at ×1.5 and grows to ×2 over one game day
