@@ -979,12 +979,10 @@ namespace EnvReporter
             }
             Vector3 center = fp.transform.position;
             float ttl = RitualDuration("ward_bubble", ShieldBubbleSE.m_ttl) * strength;
-            int warded = Player.GetAllPlayers().Count(p =>
-                p != null && Vector3.Distance(p.transform.position, center) <= WardRadius);
             SendToEverybody("Pilgrim_ShieldBubble", () => ApplyShieldBubble(center, WardRadius, ttl),
                 center, WardRadius, ttl);
             player.Message(MessageHud.MessageType.Center, message);
-            Log?.LogInfo($"[Pilgrim] Ward: {warded} players within {WardRadius}m for {ttl:F0}s");
+            Log?.LogInfo($"[Pilgrim] Ward: {WardRadius}m for {ttl:F0}s");
         }
 
         internal static void RegisterShieldBubbleRPC() =>
