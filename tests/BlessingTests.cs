@@ -10,28 +10,18 @@ public class BlessingTests
 {
     readonly Player _p;
 
-    public BlessingTests() { _p = TestHost.Reset(); }
-
-    // Learns the ritual by picking its item up, then offers one from hotbar slot 1.
-    void Offer(string item)
+    public BlessingTests()
     {
-        TestHost.PickUp(item);
+        _p = TestHost.Reset();
         TestHost.HoveredFire();
-        TestHost.Hotbar(item);
-        _p.UseHotbarItem(1);
     }
 
     static bool Has(Player p, string se) => p.GetSEMan().HaveStatusEffect(se.GetStableHashCode());
     static string Sky => EnvMan.instance.m_debugEnv;
 
-    static void KnowEnv(string name)
-    {
-        if (EnvMan.instance.GetEnv(name) == null) EnvMan.instance.m_environments.Add(new EnvSetup { m_name = name });
-    }
-
     static GameObject Item(string name, Skills.SkillType skill)
     {
-        var go = ObjectDB.instance.GetItemPrefab(name) ?? TestHost.Register(TestHost.NewItem(name, 1));
+        var go = TestHost.Item(name, 1);
         var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
         shared.m_skillType = skill;
@@ -41,10 +31,9 @@ public class BlessingTests
     [Fact]
     public void RestorePowerReadiesTheGuardianPowerUnderAPassingStorm()
     {
-        KnowEnv("Rain");
         _p.SetGuardianPower("GP_Eikthyr");
         Traverse.Create(_p).Field("m_guardianPowerCooldown").SetValue(600f);
-        Offer("MushroomYellow");
+        TestHost.Offer("MushroomYellow");
         Assert.Equal(0f, Traverse.Create(_p).Field<float>("m_guardianPowerCooldown").Value);
         Assert.Equal("Rain", Sky);
         Assert.Equal("The storm answers.", TestHost.LastMessage);
@@ -56,13 +45,7 @@ public class BlessingTests
     [Fact]
     public void FeatherFallSlowsTheFallForItsDuration()
     {
-        if (ObjectDB.instance.m_StatusEffects.All(s => s.name != Plugin.FeatherFallEffect))
-        {
-            var se = ScriptableObject.CreateInstance<StatusEffect>();
-            se.name = Plugin.FeatherFallEffect;
-            ObjectDB.instance.m_StatusEffects.Add(se);
-        }
-        Offer(Plugin.FeatherFood);
+        TestHost.Offer(Plugin.FeatherFood);
         Assert.True(Has(_p, Plugin.FeatherFallEffect));
         HostLoop.Seconds(119f);
         Assert.True(Has(_p, Plugin.FeatherFallEffect));
@@ -73,8 +56,7 @@ public class BlessingTests
     [Fact]
     public void ClearSkiesHoldsTheSkyClearThenLetsItGo()
     {
-        KnowEnv("Clear");
-        Offer("GreydwarfEye");
+        TestHost.Offer("GreydwarfEye");
         Assert.Equal("Clear", Sky);
         HostLoop.Seconds(301f);
         Assert.Equal("", Sky);
@@ -84,7 +66,7 @@ public class BlessingTests
     [Fact]
     public void WaterWalkStillsTheWindUntilItEnds()
     {
-        Offer("Stone");
+        TestHost.Offer("Stone");
         Assert.True(Has(_p, "SE_WaterWalk"));
         Assert.Equal(0f, EnvMan.instance.GetWindIntensity());
         Assert.Equal("2m 00s", _p.GetSEMan().GetStatusEffect("SE_WaterWalk".GetStableHashCode()).GetIconText());
@@ -104,7 +86,7 @@ public class BlessingTests
         var cold = TestHost.Spawn("fire_pit", _p.transform.position + Vector3.right * 5f).GetComponent<Fireplace>();
         cold.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
         Assert.False(cold.IsBurning());
-        Offer(Plugin.KindleFood);
+        TestHost.Offer(Plugin.KindleFood);
         Assert.True(cold.IsBurning());
         Assert.StartsWith("Fire ( 10/10 )", cold.GetHoverText());
         Assert.Equal("The darkness yields.", TestHost.LastMessage);
@@ -113,7 +95,7 @@ public class BlessingTests
     [Fact]
     public void GiantGrowsThePlayerAndShrinksThemWhenItEnds()
     {
-        Offer(Plugin.GiantFood);
+        TestHost.Offer(Plugin.GiantFood);
         Assert.True(Has(_p, "SE_Giant"));
         HostLoop.Seconds(3f);
         Assert.Equal(2f, _p.transform.localScale.x, 2);
@@ -128,7 +110,7 @@ public class BlessingTests
     public void BurdenRaisesTheCarryLimitForItsDuration()
     {
         float before = _p.GetMaxCarryWeight();
-        Offer(Plugin.BurdenFood);
+        TestHost.Offer(Plugin.BurdenFood);
         Assert.Equal(before + 150f, _p.GetMaxCarryWeight());
         Assert.True(Has(_p, "SE_Burden"));
         HostLoop.Seconds(301f);
@@ -143,7 +125,7 @@ public class BlessingTests
         var iron = Item("SwordIron", Skills.SkillType.Swords).GetComponent<ItemDrop>().m_itemData.Clone();
         _p.GetInventory().AddItem(iron, new Vector2i(7, 3));
         _p.EquipItem(iron);
-        Offer("Obsidian");
+        TestHost.Offer("Obsidian");
         Assert.Equal("SwordFlame", _p.GetCurrentWeapon()?.m_dropPrefab.name);
         Assert.True(Has(_p, "SE_LegendaryWeapon"));
         return iron;
@@ -176,25 +158,23 @@ public class BlessingTests
     [Fact]
     public void LegendaryOfferingIsRefusedAndKeptWithoutTheRightWeapon()
     {
-        Offer("Obsidian");
+        TestHost.Offer("Obsidian");
         Assert.Equal("You must hold a sword to answer the call.", TestHost.LastMessage);
-        Assert.Equal(2, ItemUtil.CountByPrefab(_p.GetInventory(), "Obsidian"));
+        Assert.Equal(1, ItemUtil.CountByPrefab(_p.GetInventory(), "Obsidian"));
     }
 
     [Fact]
     public void HuntCallsAStrongCreatureThatLeavesWhenTimeRunsOut()
     {
-        if (ZNetScene.instance.GetPrefab("Boar") == null)
-            TestHost.Register(TestHost.NewPrefab("Boar", typeof(ZNetView), typeof(BaseAI), typeof(Character)));
-        Offer("Raspberry");
+        TestHost.Offer("Raspberry");
         var boar = Object.FindObjectsOfType<Character>().Single(c => c.GetLevel() == 3);
         Assert.Equal(40f, Vector3.Distance(boar.transform.position, _p.m_hovering.transform.position), 1);
         Assert.Equal("A great boar stirs in the brush.", TestHost.LastMessage);
-        Assert.Equal(1, ItemUtil.CountByPrefab(_p.GetInventory(), "Raspberry"));
+        Assert.Equal(0, ItemUtil.CountByPrefab(_p.GetInventory(), "Raspberry"));
 
-        Plugin.RitualCooldownRemaining = 0f;
-        _p.UseHotbarItem(1);
+        TestHost.Offer("Raspberry");
         Assert.Equal("The hunt is already on.", TestHost.LastMessage);
+        Assert.Equal(1, ItemUtil.CountByPrefab(_p.GetInventory(), "Raspberry"));
         HostLoop.Seconds(301f);
         Assert.True(boar == null);
         Assert.Equal("The quarry slips away.", TestHost.LastMessage);

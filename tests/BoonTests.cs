@@ -14,24 +14,8 @@ public class BoonTests
 
     static BoonState State => BoonHud.State;
 
-    // A creature that has not noticed the player, two metres ahead.
-    static Character Creature(float health)
-    {
-        if (ZNetScene.instance.GetPrefab("Boar") == null)
-            TestHost.Register(TestHost.NewPrefab("Boar", typeof(ZNetView), typeof(BaseAI), typeof(Character)));
-        var c = TestHost.Spawn("Boar", Vector3.forward * 2f).GetComponent<Character>();
-        c.m_health = health;
-        c.SetHealth(health);
-        return c;
-    }
-
-    static HitData Hit(Character from, float slash)
-    {
-        var hit = new HitData();
-        hit.m_damage.m_slash = slash;
-        hit.SetAttacker(from);
-        return hit;
-    }
+    static Character Creature(float health) => TestHost.Creature(health);
+    static HitData Hit(Character from, float slash) => TestHost.Hit(from, slash);
 
     // Banks a boon the way a pick does: kept, then the stats applied.
     static void Give(params (BoonAxis axis, int net)[] rolls)
@@ -51,7 +35,7 @@ public class BoonTests
     ItemDrop.ItemData Equip(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill,
         float dmg = 0f, float block = 0f)
     {
-        var prefab = ObjectDB.instance.GetItemPrefab(name) ?? TestHost.Register(TestHost.NewItem(name, 1));
+        var prefab = TestHost.Item(name, 1);
         var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_itemType = type;
         shared.m_skillType = skill;
@@ -190,10 +174,8 @@ public class BoonTests
         Assert.Equal(76f, boar.GetHealth(), 2);
 
         // Treasure: one coin picked, two more dropped beside it.
-        var coins = ObjectDB.instance.GetItemPrefab("Coins") ?? TestHost.Register(TestHost.NewItem("Coins", 999));
-        var pile = ZNetScene.instance.GetPrefab("CoinPile") ??
-            TestHost.Register(TestHost.NewPrefab("CoinPile", typeof(ZNetView), typeof(Pickable)));
-        pile.GetComponent<Pickable>().m_itemPrefab = coins;
+        TestHost.Prefab("CoinPile", typeof(ZNetView), typeof(Pickable)).GetComponent<Pickable>().m_itemPrefab =
+            TestHost.Item("Coins", 999);
         TestHost.Spawn("CoinPile", Vector3.forward).GetComponent<Pickable>().Interact(_p, false, false);
         Assert.Equal(1, _p.GetInventory().CountItems("Coins"));
         Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "Coins" && d.m_itemData.m_stack == 2);

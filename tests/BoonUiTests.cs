@@ -23,8 +23,8 @@ public class BoonUiTests : IDisposable
         canvas.AddComponent<Canvas>();
         _hud = Under<Hud>(canvas, "Hud");
         _inv = Under<InventoryGui>(canvas, "Inventory");
-        _inv.m_openInventoryEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("sfx_inventory_open") } };
-        _inv.m_closeInventoryEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("sfx_inventory_close") } };
+        _inv.m_openInventoryEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = TestHost.Prefab("sfx_inventory_open") } };
+        _inv.m_closeInventoryEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = TestHost.Prefab("sfx_inventory_close") } };
         Frame();
     }
 
@@ -39,20 +39,10 @@ public class BoonUiTests : IDisposable
         return go.AddComponent<T>();
     }
 
-    static GameObject Prefab(string name, params Type[] components) =>
-        ZNetScene.instance.GetPrefab(name) ?? TestHost.Register(TestHost.NewPrefab(name, components));
-
     // A creature killed by the player: 10 XP per 40 max health.
     void Kill(float health)
     {
-        Prefab("Boar", typeof(ZNetView), typeof(BaseAI), typeof(Character));
-        var c = TestHost.Spawn("Boar", Vector3.forward * 2f).GetComponent<Character>();
-        c.m_health = health;
-        c.SetHealth(health);
-        var hit = new HitData();
-        hit.m_damage.m_slash = 10000f;
-        hit.SetAttacker(_p);
-        c.Damage(hit);
+        TestHost.Creature(health).Damage(TestHost.Hit(_p, 10000f));
         Frame();
     }
 
@@ -154,9 +144,9 @@ public class BoonUiTests : IDisposable
     [Fact]
     public void LevelUpAndChooserPlayTheirEffects()
     {
-        var fx = Prefab("fx_boon_burst", typeof(ParticleSystem));
-        Prefab("fx_boon_glow");
-        Prefab("sfx_frozenking_charge_whoosh");
+        var fx = TestHost.Prefab("fx_boon_burst", typeof(ParticleSystem));
+        TestHost.Prefab("fx_boon_glow");
+        TestHost.Prefab("sfx_frozenking_charge_whoosh");
         Plugin.Cfg.Boons.LevelUpVfx = "fx_boon_burst density=2 scale=0.5 lifetime=3 tint=1,0,0; fx_boon_glow delay=1";
 
         Kill(84f);                              // 21 XP: level 2

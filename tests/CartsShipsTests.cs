@@ -29,26 +29,25 @@ public class CartsShipsTests : IDisposable
         if (_map != null) return;
         _map = new GameObject("Minimap").AddComponent<Minimap>();
         foreach (string n in new[] { "BronzeNails", "IronNails", "Iron" })
-            TestHost.Register(TestHost.NewItem(n, 100));
-        var sword = TestHost.Register(TestHost.NewItem("SwordBronze", 1));
-        sword.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            TestHost.Item(n, 100);
+        TestHost.Item("SwordBronze", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
 
         var cart = Vehicle("Cart", typeof(Vagon), 6, 3);
         new GameObject("Body").transform.SetParent(cart.transform);
         cart.transform.Find("Body").gameObject.AddComponent<Renderer>().sharedMaterial = new Material((Shader)null);
         Vehicle("Karve", typeof(Ship), 2, 2);
-        TestHost.Register(TestHost.NewPrefab("bed", typeof(ZNetView), typeof(Bed)));
+        TestHost.Prefab("bed", typeof(ZNetView), typeof(Bed));
     }
 
     static GameObject Vehicle(string name, Type kind, int width, int height)
     {
-        var go = TestHost.NewPrefab(name, typeof(ZNetView), typeof(Rigidbody), kind, typeof(WearNTear));
+        var go = TestHost.Prefab(name, typeof(ZNetView), typeof(Rigidbody), kind, typeof(WearNTear));
         var hold = new GameObject("Container");
         hold.transform.SetParent(go.transform);
         var c = hold.AddComponent<Container>();
         c.m_width = width;
         c.m_height = height;
-        return TestHost.Register(go);
+        return go;
     }
 
     Inventory Inv => _p.GetInventory();

@@ -8,22 +8,12 @@ using Xunit;
 public class SeekTests
 {
     readonly Player _p;
+    readonly Fireplace _fp;
 
     public SeekTests()
     {
         _p = TestHost.Reset();
-        foreach (string sky in new[] { "LastLight", "VoidWhisper", "DreamWalk" })
-            if (EnvMan.instance.GetEnv(sky) == null)
-                EnvMan.instance.m_environments.Add(new EnvSetup { m_name = sky });
-    }
-
-    // Learns the ritual by picking its item up (it lands in hotbar slot 1) and offers it.
-    Fireplace Offer(string prefab)
-    {
-        TestHost.PickUp(prefab);
-        var fp = TestHost.HoveredFire();
-        _p.UseHotbarItem(1);
-        return fp;
+        _fp = TestHost.HoveredFire();
     }
 
     static ZoneSystem World(string location, Vector3 pos)
@@ -50,9 +40,9 @@ public class SeekTests
     {
         World(Plugin.SeekAltarLocation, new Vector3(300f, 0f, 0f));
         World(Plugin.SeekAltarLocation, new Vector3(-80f, 0f, 60f));
-        var fp = Offer(Plugin.SeekFood);
+        TestHost.Offer(Plugin.SeekFood);
         var wind = AssertGuided(new Vector3(-80f, 0f, 60f), "LastLight", "seek_altar");
-        Assert.Equal(60f * Plugin.RitualMultiplier(fp, _p), wind.m_ttl, 2);
+        Assert.Equal(60f * Plugin.RitualMultiplier(_fp, _p), wind.m_ttl, 2);
     }
 
     [Fact]
@@ -62,7 +52,7 @@ public class SeekTests
         bed.transform.position = new Vector3(0f, 0f, -120f);
         bed.AddComponent<ZNetView>();
         bed.AddComponent<Bed>().Interact(_p, false, false);
-        Offer(Plugin.HomeFood);
+        TestHost.Offer(Plugin.HomeFood);
         AssertGuided(bed.transform.position, "DreamWalk", "seek_bed");
     }
 
@@ -73,7 +63,7 @@ public class SeekTests
         var trader = TestHost.Keep(new GameObject("Trader"));
         trader.transform.position = new Vector3(500f, 0f, 500f);
         trader.AddComponent<Trader>().Interact(_p, false, false);
-        Offer(Plugin.TraderFood);
+        TestHost.Offer(Plugin.TraderFood);
         AssertGuided(trader.transform.position, "VoidWhisper", "seek_trader");
     }
 
@@ -82,7 +72,7 @@ public class SeekTests
     {
         World(Plugin.DungeonLocations[1], new Vector3(150f, 0f, 200f)).RegisterLocation(
             new ZoneSystem.ZoneLocation { m_prefabName = "Elsewhere" }, new Vector3(0f, 0f, -20f));
-        Offer("TrophyEikthyr");
+        TestHost.Offer("TrophyEikthyr");
         AssertGuided(new Vector3(150f, 0f, 200f), "VoidWhisper", "seek_dungeon");
     }
 
@@ -93,7 +83,7 @@ public class SeekTests
         friend.transform.position = new Vector3(-40f, 0f, -40f);
         friend.AddComponent<ZNetView>();
         friend.AddComponent<Player>().SetPlayerID(77L, "Friend");
-        Offer(Plugin.PlayerSeekFood);
+        TestHost.Offer(Plugin.PlayerSeekFood);
         AssertGuided(friend.transform.position, "VoidWhisper", "seek_player");
     }
 
@@ -107,7 +97,7 @@ public class SeekTests
         var newest = TombStone.Create(_p);
         TestHost.Keep(newest.gameObject);
         _p.transform.position = new Vector3(30f, 0f, 90f);
-        Offer(Plugin.CorpseFood);
+        TestHost.Offer(Plugin.CorpseFood);
         AssertGuided(newest.transform.position, "VoidWhisper", "seek_corpse");
     }
 
@@ -115,12 +105,10 @@ public class SeekTests
     public void NoTargetTellsThePlayerAndGivesNoWind()
     {
         World(null, Vector3.zero);
-        Offer(Plugin.SeekFood);
+        TestHost.Offer(Plugin.SeekFood);
         Assert.Equal("The wind finds no altar.", TestHost.LastMessage);
         Assert.False(_p.GetSEMan().HaveStatusEffect(Plugin.GuidingWindSE.NameHash()));
-
-        Plugin.RitualCooldownRemaining = 0f;
-        Offer(Plugin.HomeFood);
+        TestHost.Offer(Plugin.HomeFood);
         Assert.Equal("You have no bed to return to.", TestHost.LastMessage);
     }
 }

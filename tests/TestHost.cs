@@ -31,7 +31,9 @@ public static class TestHost
         PluginInstance = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
         new GameObject("ZNet").AddComponent<ZNet>();
-        new GameObject("EnvMan").AddComponent<EnvMan>();
+        var env = new GameObject("EnvMan").AddComponent<EnvMan>();
+        foreach (string sky in new[] { "Clear", "Rain", "LastLight", "VoidWhisper", "DreamWalk" })
+            env.m_environments.Add(new EnvSetup { m_name = sky });
         _holder = new GameObject("prefabs");
         _holder.SetActive(false);
 
@@ -52,7 +54,7 @@ public static class TestHost
             scene.m_prefabs.Add(item);
         }
         db.m_items.Find(i => i.name == Plugin.SeekFood).GetComponent<ItemDrop>().m_itemData.m_shared.m_foodBurnTime = 600f;
-        foreach (string n in new[] { "GP_Eikthyr", "Rested" })
+        foreach (string n in new[] { "GP_Eikthyr", "Rested", Plugin.FeatherFallEffect })
         {
             var se = n == "Rested" ? ScriptableObject.CreateInstance<SE_Rested>() : ScriptableObject.CreateInstance<StatusEffect>();
             se.name = n;
@@ -72,6 +74,7 @@ public static class TestHost
             scene.m_prefabs.Add(NewPrefab(piece, typeof(ZNetView), typeof(Fireplace), typeof(WearNTear), typeof(Piece)));
         scene.m_prefabs.Add(NewPrefab("fx_frozenking_aspectspawn"));
         scene.m_prefabs.Add(NewPrefab("sfx_dverger_heal_finish"));
+        scene.m_prefabs.Add(NewPrefab("Boar", typeof(ZNetView), typeof(BaseAI), typeof(Character)));
         dbGo.SetActive(true);
         scGo.SetActive(true);
         HostLoop.Step(0.02f);   // ZNet.Start
@@ -112,8 +115,15 @@ public static class TestHost
         return go;
     }
 
-    /// <summary>Adds a prefab made after boot to ObjectDB (items) and ZNetScene.</summary>
-    public static GameObject Register(GameObject prefab)
+    /// <summary>The scene prefab of that name, made and registered the first time it is asked for.</summary>
+    public static GameObject Prefab(string name, params Type[] components) =>
+        ZNetScene.instance.GetPrefab(name) ?? Register(NewPrefab(name, components));
+
+    /// <summary>The item prefab of that name, made and registered the first time it is asked for.</summary>
+    public static GameObject Item(string name, int maxStack = 50) =>
+        ObjectDB.instance.GetItemPrefab(name) ?? Register(NewItem(name, maxStack));
+
+    static GameObject Register(GameObject prefab)
     {
         if (prefab.GetComponent<ItemDrop>() != null)
         {
@@ -140,6 +150,23 @@ public static class TestHost
         return go;
     }
 
+    /// <summary>A boar with that much health two metres ahead, not yet aware of the player.</summary>
+    public static Character Creature(float health)
+    {
+        var c = Spawn("Boar", Vector3.forward * 2f).GetComponent<Character>();
+        c.m_health = health;
+        c.SetHealth(health);
+        return c;
+    }
+
+    public static HitData Hit(Character from, float slash)
+    {
+        var hit = new HitData();
+        hit.m_damage.m_slash = slash;
+        hit.SetAttacker(from);
+        return hit;
+    }
+
     /// <summary>A burning fire piece two metres ahead, hovered by the local player.</summary>
     public static Fireplace HoveredFire(string piece = "fire_pit")
     {
@@ -164,6 +191,16 @@ public static class TestHost
     {
         var go = Spawn(prefab, Player.transform.position);
         Player.Pickup(go);
+    }
+
+    /// <summary>Learns the offering's ritual by picking one up, then offers it from its hotbar slot
+    /// to the hovered fire, the ritual cooldown spent.</summary>
+    public static void Offer(string prefab)
+    {
+        PickUp(prefab);
+        Plugin.RitualCooldownRemaining = 0f;
+        var item = Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == prefab);
+        Player.UseHotbarItem(item.m_gridPos.x + 1);
     }
 
     public static string LastMessage => Player.m_messages.Count > 0 ? Player.m_messages[^1].text : null;

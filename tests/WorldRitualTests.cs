@@ -17,17 +17,7 @@ public class WorldRitualTests
         _fp = TestHost.HoveredFire();
         _at = _fp.transform.position;
         foreach (var name in new[] { "TarPool", "FireWall", "FirTree", "RockDolmen_1", "RockDolmen_2", "RockDolmen_3", "Rock_3", "Rock_4", "Rock_7" })
-            if (ZNetScene.instance.GetPrefab(name) == null)
-                TestHost.Register(TestHost.NewPrefab(name, typeof(ZNetView)));
-    }
-
-    // Learns the ritual by picking its item up, then offers that item from its hotbar slot.
-    void Offer(string prefab)
-    {
-        TestHost.PickUp(prefab);
-        Plugin.RitualCooldownRemaining = 0f;
-        var item = _p.GetInventory().GetAllItems().First(i => i.m_shared.m_name == prefab);
-        _p.UseHotbarItem(item.m_gridPos.x + 1);
+            TestHost.Prefab(name, typeof(ZNetView));
     }
 
     // A 2 m wall along x with a snap point at each end, kept until the next test.
@@ -68,7 +58,7 @@ public class WorldRitualTests
     [Fact]
     public void WardShieldsThePlayerAtTheFire()
     {
-        Offer(Plugin.WardFood);
+        TestHost.Offer(Plugin.WardFood);
         var se = _p.GetSEMan().GetStatusEffect(Plugin.ShieldBubbleSE.NameHash());
         Assert.NotNull(se);
         Assert.Equal(60f, se.m_ttl);                 // the ritual's duration at fixed strength
@@ -82,7 +72,7 @@ public class WorldRitualTests
         var wolf = Creature(_at + Vector3.right * 3f);
         var pet = Creature(_at + Vector3.left * 3f);
         pet.SetTamed(true);
-        Offer(Plugin.CampfireWardFood);
+        TestHost.Offer(Plugin.CampfireWardFood);
         HostLoop.Step(0.1f);
         Assert.Equal(15f, Vector3.Distance(wolf.transform.position, _at), 2);
         Assert.Equal(3f, Vector3.Distance(pet.transform.position, _at), 2);
@@ -103,12 +93,12 @@ public class WorldRitualTests
         var (joined, apart) = Structure();
         joined[0].ApplyDamage(40f);
         apart.ApplyDamage(70f);
-        Offer(Plugin.RepairFood);
+        TestHost.Offer(Plugin.RepairFood);
         Assert.Equal(1f, joined[0].GetHealthPercentage());
         Assert.Equal(1f, apart.GetHealthPercentage());
         Assert.Contains(_p.m_messages, m => m.text == "2 pieces mended.");
 
-        Offer(Plugin.RepairFood);
+        TestHost.Offer(Plugin.RepairFood);
         Assert.Equal("Nothing here needs mending.", TestHost.LastMessage);
     }
 
@@ -116,7 +106,7 @@ public class WorldRitualTests
     public void TarMoatRingsTheFireOutsideTheStructure()
     {
         var (joined, _) = Structure();
-        Offer(Plugin.TarMoatFood);
+        TestHost.Offer(Plugin.TarMoatFood);
         var tar = Spawned("TarPool");
         Assert.Equal(19, tar.Length);                   // 4 m apart on a 12 m ring
         Assert.All(tar, t => Assert.Equal(12f, Vector3.Distance(t.transform.position, _at), 2));
@@ -127,11 +117,11 @@ public class WorldRitualTests
     [Fact]
     public void FireWallTakesTheJoinedStructureAndBurnsForItsDuration()
     {
-        Offer(Plugin.FireWallFood);
+        TestHost.Offer(Plugin.FireWallFood);
         Assert.Equal("The fire finds no structure to burn.", TestHost.LastMessage);
 
         var (joined, apart) = Structure();
-        Offer(Plugin.FireWallFood);
+        TestHost.Offer(Plugin.FireWallFood);
         Assert.All(joined, w => Assert.True(w == null));
         Assert.True(apart != null);
         var fires = Spawned("FireWall");
@@ -144,8 +134,8 @@ public class WorldRitualTests
     [Fact]
     public void ClearMistOnAPrimedFireThinsTheMistLongerAndUsesThePrime()
     {
-        Offer(Plugin.PrimeFood);
-        Offer(Plugin.MistFood);
+        TestHost.Offer(Plugin.PrimeFood);
+        TestHost.Offer(Plugin.MistFood);
         Assert.False(Plugin.IsPrimed(_fp));
         var demister = UnityEngine.Object.FindObjectsOfType<Demister>().Single();
         Assert.Equal(40f, demister.m_range);
@@ -170,10 +160,10 @@ public class WorldRitualTests
         vat.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
         var fermenter = vat.AddComponent<Fermenter>();
 
-        Offer(Plugin.GrowthFood);
-        Offer(Plugin.TameFood);
-        Offer(Plugin.MeadFood);
-        Offer(Plugin.GrowthFood);
+        TestHost.Offer(Plugin.GrowthFood);
+        TestHost.Offer(Plugin.TameFood);
+        TestHost.Offer(Plugin.MeadFood);
+        TestHost.Offer(Plugin.GrowthFood);
         Assert.Equal("The seed's blessing already waits in your dreams.", TestHost.LastMessage);
         Assert.True(crop != null && !boar.IsTamed() && !fermenter.IsReady());
 
@@ -191,8 +181,8 @@ public class WorldRitualTests
     public void StandsTakeTheStructureOnSleepAndRaiseTreesAndStonesOnWaking()
     {
         var (joined, apart) = Structure();
-        Offer("FirCone");
-        Offer("WitheredBone");
+        TestHost.Offer("FirCone");
+        TestHost.Offer("WitheredBone");
         Assert.Equal("The bones remember stone. Sleep, and the earth will answer.", TestHost.LastMessage);
         Assert.All(joined, w => Assert.True(w != null));
 
@@ -212,7 +202,7 @@ public class WorldRitualTests
     [Fact]
     public void StandWithoutAStructureIsNotRecorded()
     {
-        Offer("WitheredBone");
+        TestHost.Offer("WitheredBone");
         Assert.Equal("The offering finds no structure around the fire.", TestHost.LastMessage);
         Assert.False(_p.m_customData.ContainsKey("ath_rock_stand_positions"));
     }
