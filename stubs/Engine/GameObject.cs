@@ -17,7 +17,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         private Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -31,8 +30,6 @@ namespace UnityEngine
 
         public Transform transform => _transform;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
             => !_destroyed && _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
@@ -109,8 +106,6 @@ namespace UnityEngine
 
         // --- finding components (T may be an interface, as with the game's Hoverable) ---
         public T GetComponent<T>() => ComponentList.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => ComponentList.FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponents<T>() => ComponentList.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -138,7 +133,7 @@ namespace UnityEngine
         // --- copying (Instantiate) ---
         internal GameObject CopyTree(Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(name) { layer = layer, tag = tag, _activeSelf = _activeSelf };
+            var copy = new GameObject(name) { layer = layer, _activeSelf = _activeSelf };
             map[this] = copy;
             if (_transform.GetType() != typeof(Transform)) copy.Attach((Transform)Activator.CreateInstance(_transform.GetType(), true));
             map[_transform] = copy._transform;
@@ -203,12 +198,8 @@ namespace UnityEngine
         public Transform transform => _gameObject?.transform;
         internal override string GetName() => _gameObject != null ? _gameObject.name : base.GetName();
         internal override void SetName(string value) { if (_gameObject != null) _gameObject.name = value; else base.SetName(value); }
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-        public bool CompareTag(string t) => _gameObject.CompareTag(t);
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
@@ -244,20 +235,17 @@ namespace UnityEngine
         internal void Deactivate()
         {
             if (_enabled && _awoken) Messages.Send(this, "OnDisable");
-            HostLoop.StopCoroutines(this, null);
+            HostLoop.StopCoroutines(this);
         }
 
         /// <summary>Called as the behaviour is destroyed: OnDisable if it was running, OnDestroy if it had woken.</summary>
         internal void Retire(bool active)
         {
-            if (active) Deactivate(); else HostLoop.StopCoroutines(this, null);
+            if (active) Deactivate(); else HostLoop.StopCoroutines(this);
             if (_awoken) Messages.Send(this, "OnDestroy");
         }
 
         public Coroutine StartCoroutine(IEnumerator routine) => HostLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) => HostLoop.StopCoroutines(this, routine);
-        public void StopAllCoroutines() => HostLoop.StopCoroutines(this, null);
     }
 
     /// <summary>Finds and calls a behaviour's message methods (parameterless, any visibility) by name.</summary>

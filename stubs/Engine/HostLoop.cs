@@ -29,14 +29,13 @@ namespace UnityEngine
     public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Routine;
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private double _resumeAt;
         private int _lastFrame;
         private Coroutine _waitFor;
         internal bool Done { get; private set; }
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Routine = routine; _stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; _stack.Push(routine); }
 
         internal void Stop() => Done = true;
 
@@ -161,10 +160,10 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner, IEnumerator routine)
+        internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (var c in s_coroutines)
-                if (c.Owner == (object)owner && (routine == null || c.Routine == routine)) c.Stop();
+                if (c.Owner == (object)owner) c.Stop();
         }
 
         internal static void DestroyLater(Object obj, double at) => s_destroyLater.Add((obj, at));

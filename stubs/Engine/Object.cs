@@ -35,7 +35,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsDead(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && _destroyed;
         public override int GetHashCode() => _instanceId;
 
@@ -66,8 +65,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => Clone(original, parent, position, rotation);
 
         private static T Clone<T>(T original, Transform parent, Vector3? pos, Quaternion? rot) where T : Object
         {
