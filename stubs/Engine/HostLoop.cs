@@ -117,24 +117,6 @@ namespace UnityEngine
         /// <summary>Steps in frames of dt until the given seconds have passed.</summary>
         public static void Seconds(float seconds, float dt = 0.1f) => Frames(Mathf.CeilToInt(seconds / dt - 1e-4f), dt);
 
-        /// <summary>Forgets every live object (each then compares equal to null), coroutine, pending destroy,
-        /// exception and input; time goes on from where it was.</summary>
-        public static void Reset()
-        {
-            foreach (var go in GameObject.Live.ToArray())
-            {
-                foreach (var c in go.ComponentList) c._destroyed = true;
-                go._destroyed = true;
-            }
-            GameObject.Live.Clear();
-            foreach (var a in Object.Assets) a._destroyed = true;
-            Object.Assets.Clear();
-            s_coroutines.Clear();
-            s_destroyLater.Clear();
-            Exceptions.Clear();
-            Input.ResetAll();
-        }
-
         private static List<MonoBehaviour> Running()
             => GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.ComponentList)
                 .OfType<MonoBehaviour>().Where(m => m._enabled).ToList();

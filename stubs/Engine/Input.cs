@@ -41,13 +41,5 @@ namespace UnityEngine
             s_down.Clear();
             mouseScrollDelta = Vector2.zero;
         }
-
-        internal static void ResetAll()
-        {
-            s_down.Clear();
-            s_held.Clear();
-            mousePosition = Vector3.zero;
-            mouseScrollDelta = Vector2.zero;
-        }
     }
 }

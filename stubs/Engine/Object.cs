@@ -58,7 +58,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Scenes are not modelled: every object already lives until destroyed or HostLoop.Reset.</summary>
+        /// <summary>Scenes are not modelled: every object already lives until destroyed.</summary>
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null);
