@@ -444,9 +444,7 @@ namespace EnvReporter
 
         internal static void ActivateTraderSeek(Player player)
         {
-            Vector3? best = null;
-            if (player.m_customData.TryGetValue(TradersMetKey, out var met))
-                best = Nearest(player, met.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(ParsePos));
+            Vector3? best = Nearest(player, MetTraders(player));
             if (best == null)
             {
                 player.Message(MessageHud.MessageType.Center, "You have met no trader to seek.");
@@ -475,12 +473,9 @@ namespace EnvReporter
 
         internal static void ActivatePlayerSeek(Player player)
         {
-            Player other = null;
-            foreach (var p in Player.GetAllPlayers())
-                if (p != null && p != player && (other == null ||
-                    Vector3.Distance(p.transform.position, player.transform.position) <
-                    Vector3.Distance(other.transform.position, player.transform.position)))
-                    other = p;
+            Player other = Player.GetAllPlayers().Where(p => p != null && p != player)
+                .OrderBy(p => Vector3.Distance(p.transform.position, player.transform.position))
+                .FirstOrDefault();
             if (other == null)
             {
                 player.Message(MessageHud.MessageType.Center, "No other soul walks this world.");
@@ -569,13 +564,16 @@ namespace EnvReporter
         {
             var player = Player.m_localPlayer;
             if (player == null) return;
+            if (MetTraders(player).Any(t => Vector3.Distance(t, pos) < SeekArrivedRange)) return;
             player.m_customData.TryGetValue(TradersMetKey, out var met);
-            met ??= "";
-            if (met.Split(';', StringSplitOptions.RemoveEmptyEntries)
-                   .Any(s => Vector3.Distance(ParsePos(s), pos) < SeekArrivedRange)) return;
-            player.m_customData[TradersMetKey] = met + string.Format(CultureInfo.InvariantCulture,
-                "{0:F1},{1:F1},{2:F1};", pos.x, pos.y, pos.z);
+            player.m_customData[TradersMetKey] = met + FormatPos(pos) + ";";
         }
+
+        // The traders kept by MarkTraderMet, "x,y,z;" each.
+        static IEnumerable<Vector3> MetTraders(Player player) =>
+            player.m_customData.TryGetValue(TradersMetKey, out var met)
+                ? met.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(ParsePos)
+                : Enumerable.Empty<Vector3>();
 
         /// <summary>
         /// Starts Guiding Wind toward the target for the duration, with the ritual's sky: the altar
@@ -626,6 +624,10 @@ namespace EnvReporter
                     best = s;
             return best;
         }
+
+        // A position as "x,y,z" in the invariant culture, read back by ParsePos.
+        static string FormatPos(Vector3 v) =>
+            string.Format(CultureInfo.InvariantCulture, "{0:F2},{1:F2},{2:F2}", v.x, v.y, v.z);
 
         static Vector3 ParsePos(string s)
         {
@@ -1109,10 +1111,6 @@ namespace EnvReporter
             return kept;
         }
 
-        static string EncodePositions(IEnumerable<Vector3> positions) =>
-            string.Join("|", positions.Select(v => string.Format(CultureInfo.InvariantCulture,
-                "{0:F2},{1:F2},{2:F2}", v.x, v.y, v.z)));
-
         /// <summary>
         /// Asks the owners of the pieces to mend ("repair") or take ("consume") them; a piece is
         /// only changed by the client that owns it.
@@ -1290,7 +1288,7 @@ namespace EnvReporter
             }
             var spots = Spread(pieces, spacing);
             player.m_customData[key + "_pieces"] = string.Join("|", pieces.Select(PieceId));
-            player.m_customData[key + "_positions"] = prefix + EncodePositions(spots);
+            player.m_customData[key + "_positions"] = prefix + string.Join("|", spots.Select(FormatPos));
             Log?.LogInfo($"[Pilgrim] {key}: {pieces.Count} pieces, {spots.Count} spots");
             return true;
         }
