@@ -129,6 +129,7 @@ public class BoonTests
     [Fact]
     public void BoonsSurviveAReloadAndDeathClearsThem()
     {
+        Plugin.Cfg.Boons.GraceEnabled = false;  // an offered Grace would leave the player standing at 1 HP
         Creature(84f).Damage(Hit(_p, 1000f));   // 21 XP: level 2, one pick
         BoonHud.ToggleDraw();
         BoonHud.PickIndex(0);

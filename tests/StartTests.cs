@@ -144,9 +144,9 @@ public class StartTests
         Piece(at + Vector3.right, at + Vector3.right * 2f);        // by the fire
         Piece(at + Vector3.right * 3f, at + Vector3.right * 2f);   // snapped to it
         Piece(at + Vector3.left * 9f, at + Vector3.left * 10f);    // apart
-        string text = Hover(fp);                                   // the count is made off the main thread
-        for (int i = 0; i < 200 && !text.Contains("connected"); i++) { Thread.Sleep(10); text = Hover(fp); }
-        Assert.Contains("2 pieces connected — will be consumed", text);
+        // The count is made off the main thread: wait for it.
+        Assert.True(SpinWait.SpinUntil(() => Hover(fp).Contains("connected"), 10000));
+        Assert.Contains("2 pieces connected — will be consumed", Hover(fp));
     }
 
     [Fact]
