@@ -1403,7 +1403,7 @@ namespace EnvReporter
                 _cratePrefabGo = go;
                 Log?.LogInfo("[Pilgrim] Cache prefab created.");
             }
-            if (ZNetScene.instance != null) AddCrateToZNetScene(_cratePrefabGo);
+            AddCrateToZNetScene(_cratePrefabGo);
             if (odb == null || odb.m_items.Contains(_cratePrefabGo)) return;
             odb.m_items.Add(_cratePrefabGo);
             Log?.LogInfo("[Pilgrim] Cache item registered in ObjectDB.");
@@ -1464,12 +1464,14 @@ namespace EnvReporter
         {
             ItemDrop.ItemData item = FindCacheItem(player);
             if (item == null) return null;
-            if (item != _crateItem || _crateInventory == null) LoadCrateInv(item);
+            LoadCrateInv(item);
             return _crateInventory;
         }
 
+        // Loads the item's contents, unless they are the ones loaded already.
         private static void LoadCrateInv(ItemDrop.ItemData item)
         {
+            if (item == _crateItem && _crateInventory != null) return;
             _crateItem = item;
             _crateInventory = new Inventory(CrateName, null, CrateWidth, CrateRows(item.m_quality));
             if (item.m_customData.TryGetValue(CrateItemsKey, out string raw) && !string.IsNullOrEmpty(raw))
@@ -1498,7 +1500,7 @@ namespace EnvReporter
         internal static void OpenCrateUI(Player player, ItemDrop.ItemData item)
         {
             if (!CacheEnabled || player == null || item == null || InventoryGui.instance == null) return;
-            if (item != _crateItem || _crateInventory == null) LoadCrateInv(item);
+            LoadCrateInv(item);
 
             if (_fakeCrateGo == null)
             {
