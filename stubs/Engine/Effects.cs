@@ -7,7 +7,6 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         private Material _own;
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         /// <summary>This renderer's own material: made on first use as a copy of the shared one, which it then replaces.</summary>
         public Material material
@@ -52,9 +51,7 @@ namespace UnityEngine
 
         public partial struct Burst
         {
-            public float time;
             public MinMaxCurve count;
-            public Burst(float time, float count) { this.time = time; this.count = new MinMaxCurve(count); }
         }
 
         /// <summary>A view on the system: setting a property writes through to it.</summary>

@@ -10,16 +10,13 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
-        private bool _sleeping;
         public Vector3 velocity { get; set; }
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
-        public void Sleep() => _sleeping = true;
-        public void WakeUp() => _sleeping = false;
-        public bool IsSleeping() => _sleeping;
+        public void WakeUp() { }
     }
 
     public partial class Collider : Component
@@ -45,24 +42,13 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        private static readonly HashSet<(int, int)> s_ignored = new HashSet<(int, int)>();
-
         /// <summary>Enabled colliders on active objects that reach within radius of position.</summary>
         public static Collider[] OverlapSphere(Vector3 position, float radius)
             => GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.ComponentList).OfType<Collider>()
                 .Where(c => c.enabled && Vector3.Distance(c.Nearest(position), position) <= radius).ToArray();
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            var key = Key(collider1, collider2);
-            if (ignore) s_ignored.Add(key); else s_ignored.Remove(key);
-        }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignored.Contains(Key(collider1, collider2));
-        private static (int, int) Key(Collider a, Collider b)
-        {
-            int x = a.GetInstanceID(), y = b.GetInstanceID();
-            return x < y ? (x, y) : (y, x);
-        }
+        /// <summary>Nothing collides here, so there is nothing to ignore.</summary>
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
     }
 
     public static partial class LayerMask

@@ -40,6 +40,5 @@ namespace TMPro
         }
         public Vector2 GetPreferredValues() => GetPreferredValues(text);
         public float preferredWidth => GetPreferredValues().x;
-        public float preferredHeight => GetPreferredValues().y;
     }
 }

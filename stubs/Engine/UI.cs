@@ -135,8 +135,6 @@ namespace UnityEngine
     {
         private readonly List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
     }
 
@@ -144,8 +142,6 @@ namespace UnityEngine
     {
         private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in _listeners.ToArray()) l(arg0); }
     }
 }
@@ -186,7 +182,7 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
     }
 
-    public partial class Button : Selectable, IPointerClickHandler
+    public partial class Button : Selectable
     {
         public partial class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
@@ -225,15 +221,10 @@ namespace UnityEngine.EventSystems
 
     public partial class BaseEventData { }
 
-    public partial class PointerEventData : BaseEventData
-    {
-        public Vector2 position { get; set; }
-    }
+    public partial class PointerEventData : BaseEventData { }
 
-    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
-
-    /// <summary>Runs the entries whose eventID matches the pointer event it receives.</summary>
-    public partial class EventTrigger : MonoBehaviour, IPointerClickHandler
+    /// <summary>A click runs the entries registered for clicks.</summary>
+    public partial class EventTrigger : MonoBehaviour
     {
         public partial class TriggerEvent : UnityEvent<BaseEventData> { }
         public partial class Entry
@@ -244,15 +235,11 @@ namespace UnityEngine.EventSystems
 
         public List<Entry> triggers { get; set; } = new List<Entry>();
 
-        public void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
-        public void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
-        public void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
-
-        private void Execute(EventTriggerType id, BaseEventData eventData)
+        public void OnPointerClick(PointerEventData eventData)
         {
             if (!isActiveAndEnabled) return;
             foreach (var e in triggers.ToArray())
-                if (e.eventID == id) e.callback.Invoke(eventData);
+                if (e.eventID == EventTriggerType.PointerClick) e.callback.Invoke(eventData);
         }
     }
 }
