@@ -1,9 +1,8 @@
 namespace EnvReporter
 {
     /// <summary>
-    /// Shared by the cart, ship and cache patches through <c>using static</c>. Every helper those
-    /// files call now lives in its own class (CartUpgrade, ItemUtil, InventorySavePatch), so
-    /// nothing is left here.
+    /// Named by the cart, ship and cache patches through <c>using static</c>. The helpers they call
+    /// are in CartUpgrade, ItemUtil and InventorySavePatch, so it holds nothing.
     /// </summary>
     internal static class Common
     {

@@ -1,15 +1,16 @@
 namespace EnvReporter
 {
     /// <summary>
-    /// One ritual's settings, keyed by ritual name in RitualsConfig.Items. A null Message lets the
-    /// caller's own fallback text stand; an empty Domain lists the ritual under "Blessings".
+    /// One ritual's settings, keyed by ritual name in RitualsConfig.Items. Message is shown when
+    /// the ritual runs (a ritual left out of the file shows the code's own text); an empty Domain
+    /// lists the ritual under "Blessings".
     /// </summary>
     public class RitualItemConfig
     {
         public bool Enabled { get; set; } = true;
         public string Message { get; set; }
         /// <summary>
-        /// Seconds before the ritual's multiplier is applied; zero for rituals with no duration.
+        /// Seconds the ritual lasts, before the fire's multiplier; 0 gives the ritual's default.
         /// </summary>
         public float Duration { get; set; }
         public string Domain { get; set; } = "";
