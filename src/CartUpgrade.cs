@@ -100,10 +100,7 @@ namespace EnvReporter
         /// </summary>
         internal static void ResizeInventory(Inventory inv, int level)
         {
-            if (inv == null) return;
-            var height = Traverse.Create(inv).Field("m_height");
-            int rows = Heights[Tier(level)];
-            if (height.GetValue<int>() != rows) height.SetValue(rows);
+            if (inv != null) Traverse.Create(inv).Field("m_height").SetValue(Heights[Tier(level)]);
         }
 
         // Each tier makes the cart 10% bigger.
