@@ -9,15 +9,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public partial class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
     }
 
     public partial class BaseUnityPlugin : UnityEngine.MonoBehaviour
