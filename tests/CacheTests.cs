@@ -87,10 +87,8 @@ public class CacheTests : IDisposable
     [Fact]
     public void CacheIsCraftedOpenedFilledWeighedAndSavedIntoTheItem()
     {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab("Pilgrim's Cache");
-        Assert.NotNull(prefab);
-        Assert.Same(prefab, ObjectDB.instance.GetItemPrefab("Pilgrim's Cache".GetStableHashCode()));
-        Assert.Same(prefab, ZNetScene.instance.GetPrefab("PilgrimCrate"));
+        // Found by hash too, as saved inventories look their items up.
+        Assert.Same(ZNetScene.instance.GetPrefab("PilgrimCrate"), ObjectDB.instance.GetItemPrefab("Pilgrim's Cache".GetStableHashCode()));
 
         ItemDrop.ItemData cache = Craft();
         Assert.NotNull(cache);

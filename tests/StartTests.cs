@@ -21,10 +21,8 @@ public class StartTests
     [Fact]
     public void PluginLoadsSettingsSchedulerAndEveryPatch()
     {
-        Assert.NotNull(TestHost.PluginInstance);
         Assert.NotNull(Plugin.Scheduler);
-        Assert.True(Plugin.Cfg.Rituals.Items.TryGetValue("seek_altar", out var altar));
-        Assert.Equal("Seeking", altar.Domain);
+        Assert.Equal("Seeking", Plugin.Cfg.Rituals.Items["seek_altar"].Domain);
         Assert.Equal(KeyCode.Q, Plugin.CartReleaseKey);
 
         var patched = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
@@ -35,8 +33,14 @@ public class StartTests
         var declared = typeof(Plugin).Assembly.GetTypes()
             .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Any());
         Assert.All(declared, t => Assert.Contains(t, patched));
-        // ZNet start registered the mod's RPCs, ObjectDB awake its status effects.
-        Assert.NotNull(Plugin.GuidingWindSE);
+
+        // ZNet start registered the mod's RPCs: a sky sent through one is applied.
+        ZRoutedRpc.instance.InvokeRoutedRPC("Pilgrim_SetEnv", "Rain", "");
+        Assert.Equal("Rain", EnvMan.instance.m_debugEnv);
+        // ObjectDB awake registered the status effects, ZNetScene awake the cache item (its recipe
+        // comes once the item database is copied in: CacheTests).
+        Assert.NotNull(ObjectDB.instance.GetStatusEffect("SE_GuidingWind".GetStableHashCode()));
+        Assert.Same(ZNetScene.instance.GetPrefab("PilgrimCrate"), ObjectDB.instance.GetItemPrefab("Pilgrim's Cache"));
         Assert.Empty(HostLoop.Exceptions);
     }
 

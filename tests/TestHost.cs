@@ -19,7 +19,6 @@ public static class TestHost
     static readonly List<GameObject> _spawned = new List<GameObject>();
     static int _players;
 
-    public static Plugin PluginInstance;
     public static Player Player => Player.m_localPlayer;
     public static string SettingsPath =>
         Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), Plugin.SettingsFile);
@@ -28,7 +27,7 @@ public static class TestHost
     {
         if (_booted) return;
         _booted = true;
-        PluginInstance = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
         new GameObject("ZNet").AddComponent<ZNet>();
         var env = new GameObject("EnvMan").AddComponent<EnvMan>();
