@@ -773,10 +773,12 @@ namespace EnvReporter
         /// </summary>
         internal static void ActivateWaterWalk(Player player, string message, float multiplier)
         {
+            // A second offering while it runs only extends it: a second Suppress would forget the
+            // swim patches the first one took off, and the expiry could not put them back.
+            if (WaterWalkExpiry <= 0f) VdsSwimSuppressor.Suppress();
             WaterWalkExpiry = Time.time + RitualDuration("water_walk", 120f) * multiplier;
             if (WaterWalkSE != null) player.GetSEMan().AddStatusEffect(WaterWalkSE, true);
             EnvMan.instance?.SetDebugWind(0f, 0f);
-            VdsSwimSuppressor.Suppress();
             player.Message(MessageHud.MessageType.Center, message);
         }
 
