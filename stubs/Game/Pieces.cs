@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+// Hoverable and Interactable: implemented by the mod's own mast fitting on ships.
 public interface Hoverable
 {
     string GetHoverText();
@@ -80,7 +81,7 @@ public partial class WearNTear : MonoBehaviour
 }
 
 /// <summary>Burns while it has fuel; fuel is kept in the ZDO and burns down with time.</summary>
-public partial class Fireplace : MonoBehaviour, Hoverable
+public partial class Fireplace : MonoBehaviour
 {
     public string m_name = "Fire";
     public float m_startFuel = 3f;
@@ -105,12 +106,11 @@ public partial class Fireplace : MonoBehaviour, Hoverable
     float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) : 0f;
     public bool IsBurning() => GetFuel() > 0f;
 
-    public string GetHoverName() => m_name;
     public string GetHoverText() => $"{m_name} ( {Mathf.CeilToInt(GetFuel())}/{m_maxFuel} )";
 }
 
 /// <summary>Claimed by its first user; using it sets the spawn point, and using it again when it is the spawn sleeps.</summary>
-public partial class Bed : MonoBehaviour, Hoverable, Interactable
+public partial class Bed : MonoBehaviour
 {
     public string m_name = "Bed";
     ZNetView m_nview;
@@ -129,8 +129,6 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
         return IsMine() && profile != null && profile.HaveCustomSpawnPoint() &&
                Vector3.Distance(profile.GetCustomSpawnPoint(), GetSpawnPoint()) < 1f;
     }
-
-    public string GetHoverName() => m_name;
 
     public string GetHoverText()
     {
@@ -178,12 +176,10 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
         m_sleeper.SetSleeping(false);
         m_sleeper = null;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>Holds one item put on it; the attached item's prefab name is kept in the ZDO.</summary>
-public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
+public partial class ItemStand : MonoBehaviour
 {
     public string m_name = "Item stand";
     ZNetView m_nview;
@@ -195,7 +191,6 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
     /// <summary>The hash of the attached item's prefab name; 0 when empty.</summary>
     public int GetAttachedItem() => HaveAttachment() ? AttachedName().GetStableHashCode() : 0;
 
-    public string GetHoverName() => m_name;
     public string GetHoverText() => HaveAttachment()
         ? m_name + "\n[<color=yellow><b>E</b></color>] Take"
         : m_name + "\n[<color=yellow><b>1-8</b></color>] Attach";
@@ -220,7 +215,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
 }
 
 /// <summary>Picked once: gives m_amount of its item to whoever picks it.</summary>
-public partial class Pickable : MonoBehaviour, Hoverable, Interactable
+public partial class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -232,9 +227,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) m_picked = m_nview.GetZDO().GetBool(ZDOVars.s_picked);
     }
-
-    public string GetHoverName() => m_itemPrefab != null ? m_itemPrefab.name : "";
-    public string GetHoverText() => m_picked ? "" : GetHoverName() + "\n[<color=yellow><b>E</b></color>] Pick";
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
@@ -248,8 +240,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         }
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>Grows into its grown prefab once its grow time has passed since it was planted.</summary>
@@ -299,11 +289,5 @@ public partial class Fermenter : MonoBehaviour
             return false;
         var start = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_startTime));
         return (ZNet.instance.GetTime() - start).TotalSeconds >= m_fermentationDuration;
-    }
-
-    public string GetHoverText()
-    {
-        string content = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_content) : "";
-        return content == "" ? "Fermenter (empty)" : $"Fermenter ({content}, {(IsReady() ? "ready" : "fermenting")})";
     }
 }

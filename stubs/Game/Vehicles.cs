@@ -3,7 +3,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Vagon : MonoBehaviour, Hoverable, Interactable
+public partial class Vagon : MonoBehaviour
 {
     public string m_name = "Cart";
     /// <summary>How far behind its puller an attached cart rolls.</summary>
@@ -23,7 +23,6 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     public bool IsAttached() => m_attachedTo != null;
     public bool IsAttached(Character character) => character != null && m_attachedTo == character;
 
-    public string GetHoverName() => m_name;
     public string GetHoverText() =>
         m_name + (IsAttached() ? "\n[<color=yellow><b>E</b></color>] Detach" : "\n[<color=yellow><b>E</b></color>] Attach");
 
@@ -36,8 +35,6 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         else return false;
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     void Update()
     {

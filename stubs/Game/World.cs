@@ -126,21 +126,14 @@ public partial class EffectList
     }
 }
 
-public partial class Trader : MonoBehaviour, Hoverable, Interactable
+public partial class Trader : MonoBehaviour
 {
-    public string m_name = "Trader";
-
-    public string GetHoverName() => m_name;
-    public string GetHoverText() => m_name + "\n[<color=yellow><b>E</b></color>] Trade";
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || StoreGui.instance == null) return false;
         StoreGui.instance.Show(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>The trader's store window: open for one trader at a time.</summary>
