@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace EnvReporter;
 
-/// <summary>Shared uGUI building blocks for the boon chooser and the character sheet:
+/// <summary>Shared UI building blocks for the boon chooser and the character sheet:
 /// images, texts, buttons and the generated sprites they are drawn with.</summary>
 internal static class UiKit
 {
