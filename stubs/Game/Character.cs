@@ -74,7 +74,6 @@ public partial class Character : MonoBehaviour
 
     public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
-    public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
 
@@ -160,7 +159,7 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
     ItemDrop.ItemData GetCurrentBlocker() => m_leftItem ?? m_rightItem;
     public override bool IsBlocking() => m_blocking && GetCurrentBlocker() != null;
-    public override bool InAttack() => m_currentAttack != null;
+    public bool InAttack() => m_currentAttack != null;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)

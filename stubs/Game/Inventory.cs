@@ -23,7 +23,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
 public partial class Inventory
 {
     const int Version = 1;
-    public string m_name;
     public Action m_onChanged;
     List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
     int m_width;
@@ -31,7 +30,6 @@ public partial class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

@@ -8,7 +8,6 @@ using UnityEngine;
 public partial class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
-    ZNetView m_nview;
 
     /// <summary>
     /// A copy made from a prefab gets its own item data (the shared data stays shared); an item
@@ -16,7 +15,6 @@ public partial class ItemDrop : MonoBehaviour
     /// </summary>
     public void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null && name.EndsWith("(Clone)"))
             m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(name.Replace("(Clone)", "").Trim());

@@ -72,7 +72,6 @@ public partial class ZDO
 
     public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => ZNet.instance == null || m_owner == ZNet.instance.GetUID();
     public Vector3 GetPosition() => m_position;
@@ -104,7 +103,6 @@ public partial class ZDO
     public ZDOID GetZDOID(int hash) => Get(m_ids, hash, ZDOID.None);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);

@@ -30,9 +30,6 @@ public partial class Piece : MonoBehaviour
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
-    public string m_name = "";
-    public Requirement[] m_resources = new Requirement[0];
-
     /// <summary>The piece's snap points: its children named "_snappoint".</summary>
     public void GetSnapPoints(List<Transform> points)
     {
@@ -162,7 +159,6 @@ public partial class Bed : MonoBehaviour
             player.Message(MessageHud.MessageType.Center, "You can only sleep at night");
             return false;
         }
-        player.m_inBed = true;
         player.SetSleeping(true);
         m_sleeper = player;
         return true;
@@ -172,7 +168,6 @@ public partial class Bed : MonoBehaviour
     void Update()
     {
         if (m_sleeper == null || EnvMan.IsNight()) return;
-        m_sleeper.m_inBed = false;
         m_sleeper.SetSleeping(false);
         m_sleeper = null;
     }

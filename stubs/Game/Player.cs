@@ -19,7 +19,7 @@ public partial class Player : Humanoid
     public float m_maxPlaceDistance = 5f;
     public int m_comfortLevel = 1;            // what the shelter around the player gives
     public GameObject m_hovering;
-    public bool m_inBed, m_teleporting;
+    public bool m_teleporting;
     public bool m_placementInReach;
     public float m_equipDelay = 0.5f;         // a toggled item waits this long
     // Every message the player was shown, oldest first.

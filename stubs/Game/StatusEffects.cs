@@ -48,7 +48,6 @@ public partial class SEMan
 
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s.NameHash() == nameHash);
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     // Ticked from the character's update; an effect whose time has run out stops and goes.
     public void Update(float dt)

@@ -9,14 +9,10 @@ public partial class Vagon : MonoBehaviour
     /// <summary>How far behind its puller an attached cart rolls.</summary>
     public float m_attachOffset = 2.5f;
     Container m_container;
-    ZNetView m_nview;
-    Rigidbody m_body;
     Character m_attachedTo;
 
     void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
         if (m_container == null) m_container = GetComponentInChildren<Container>();
     }
 
@@ -53,14 +49,6 @@ public partial class Ship : MonoBehaviour
     /// <summary>The deck, in the ship's own axes, centred on it: a player inside it is aboard.</summary>
     public Vector3 m_deckSize = new Vector3(4f, 4f, 12f);
     readonly List<Player> m_players = new List<Player>();
-    ZNetView m_nview;
-    Rigidbody m_body;
-
-    void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
-    }
 
     void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
 

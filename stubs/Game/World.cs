@@ -13,10 +13,8 @@ public partial class Minimap : MonoBehaviour
     public partial class PinData
     {
         public string m_name = "";
-        public PinType m_type;
         public Vector3 m_pos;
         public bool m_save;
-        public bool m_checked;
     }
 
     public static Minimap instance;
@@ -28,7 +26,7 @@ public partial class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked };
+        var pin = new PinData { m_pos = pos, m_name = name ?? "", m_save = save };
         m_pins.Add(pin);
         return pin;
     }
