@@ -100,6 +100,8 @@ public class BlessingTests
         HostLoop.Seconds(3f);
         Assert.Equal(2f, _p.transform.localScale.x, 2);
         Assert.Equal(2f, _p.GetComponent<ZNetView>().GetZDO().GetFloat("ath_scale"));
+        _p.Damage(TestHost.Hit(TestHost.Creature(10f), 50f));  // a giant takes a tenth of a blow
+        Assert.Equal(95f, _p.GetHealth(), 2);
         HostLoop.Seconds(181f);
         Assert.False(Has(_p, "SE_Giant"));
         Assert.Contains(_p.m_messages, m => m.text == "You return to mortal size.");
@@ -137,6 +139,9 @@ public class BlessingTests
         var iron = CallSword();
         _p.DropItem(_p.GetInventory(), _p.GetCurrentWeapon(), 1);
         Assert.Equal("You cannot drop a legendary weapon.", TestHost.LastMessage);
+        var chest = new Inventory("chest", null, 4, 2);      // nor put it in a chest
+        Assert.False(chest.MoveItemToThis(_p.GetInventory(), _p.GetCurrentWeapon(), 1, 0, 0));
+        Assert.Equal("You cannot transfer a legendary weapon.", TestHost.LastMessage);
         HostLoop.Seconds(61f);
         Assert.Same(iron, _p.GetCurrentWeapon());
         Assert.DoesNotContain(_p.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "SwordFlame");
