@@ -145,6 +145,7 @@ public class CartsShipsTests : IDisposable
         _gui.Show(cart.GetComponentInChildren<Container>());
         HostLoop.Step(0.02f);
         Assert.Equal(6 * 64f + 110f, _gui.m_container.sizeDelta.y);
+        Assert.Equal(1.2f, cart.transform.localScale.x, 3);     // and its tier's size
         Inv.MoveAll(Hold(cart));
         Assert.Empty(Hold(cart).GetAllItems());
         Assert.Equal(10, Inv.CountItems("Wood"));
@@ -225,19 +226,24 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J27_EquippingWhileRunningIsInstantAndWalkingWaits()
+    public void J27_EquippingWhileRunningOrBlockingIsInstantAndWalkingWaits()
     {
         Give("SwordBronze", 1);
         var sword = Inv.GetAllItems().Single(i => i.m_shared.m_name == "SwordBronze");
 
+        _p.SetControls(false, false, false, false, true);     // running
         _p.ToggleEquipped(sword);
-        Assert.False(_p.IsItemEquiped(sword));
-        HostLoop.Seconds(0.6f);
         Assert.True(_p.IsItemEquiped(sword));
 
-        _p.SetControls(false, false, false, false, true);
+        _p.SetControls(false, false, false, false, false);    // walking: the game's timed equip
         _p.ToggleEquipped(sword);
+        Assert.True(_p.IsItemEquiped(sword));
+        HostLoop.Seconds(0.6f);
         Assert.False(_p.IsItemEquiped(sword));
+
+        _p.SetControls(false, false, true, false, false);     // blocking
+        _p.ToggleEquipped(sword);
+        Assert.True(_p.IsItemEquiped(sword));
     }
 
     [Fact]
