@@ -972,6 +972,14 @@ namespace EnvReporter
             ["TrophyFader"]       = "GP_Fader",
         };
 
+        // Ward, Sanctuary and Clear the Mist send a centre, a radius and a time; every client, the
+        // sender included, applies them through the same method.
+        static void SendAreaRitual(string rpc, Action<Vector3, float, float> apply, Vector3 c, float r, float t) =>
+            SendToEverybody(rpc, () => apply(c, r, t), c, r, t);
+
+        static void RegisterAreaRitual(string rpc, Action<Vector3, float, float> apply) =>
+            ZRoutedRpc.instance.Register<Vector3, float, float>(rpc, (_, c, r, t) => apply(c, r, t));
+
         // ── Ward: every player near the fire is shielded ────────────────────────
 
         internal static void ActivateWard(Player player, Fireplace fp, string message, float strength)
@@ -983,15 +991,13 @@ namespace EnvReporter
             }
             Vector3 center = fp.transform.position;
             float ttl = RitualDuration("ward_bubble", ShieldBubbleSE.m_ttl) * strength;
-            SendToEverybody("Pilgrim_ShieldBubble", () => ApplyShieldBubble(center, WardRadius, ttl),
-                center, WardRadius, ttl);
+            SendAreaRitual("Pilgrim_ShieldBubble", ApplyShieldBubble, center, WardRadius, ttl);
             player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo($"[Pilgrim] Ward: {WardRadius}m for {ttl:F0}s");
         }
 
         internal static void RegisterShieldBubbleRPC() =>
-            ZRoutedRpc.instance.Register<Vector3, float, float>("Pilgrim_ShieldBubble",
-                (_, center, radius, ttl) => ApplyShieldBubble(center, radius, ttl));
+            RegisterAreaRitual("Pilgrim_ShieldBubble", ApplyShieldBubble);
 
         // Each client shields its own player when it stands within the ward.
         static void ApplyShieldBubble(Vector3 center, float radius, float ttl)
@@ -1006,15 +1012,13 @@ namespace EnvReporter
         internal static void ActivateCampfireWard(Player player, Fireplace fp, string message, float duration)
         {
             Vector3 center = fp.transform.position;
-            SendToEverybody("Pilgrim_CampfireWard", () => StartSanctuary(center, SanctuaryRadius, duration),
-                center, SanctuaryRadius, duration);
+            SendAreaRitual("Pilgrim_CampfireWard", StartSanctuary, center, SanctuaryRadius, duration);
             player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo($"[Pilgrim] Sanctuary: {SanctuaryRadius}m for {duration:F0}s");
         }
 
         internal static void RegisterCampfireWardRPC() =>
-            ZRoutedRpc.instance.Register<Vector3, float, float>("Pilgrim_CampfireWard",
-                (_, center, radius, duration) => StartSanctuary(center, radius, duration));
+            RegisterAreaRitual("Pilgrim_CampfireWard", StartSanctuary);
 
         static void StartSanctuary(Vector3 center, float radius, float duration)
         {
@@ -1241,15 +1245,13 @@ namespace EnvReporter
         {
             Vector3 center = fp.transform.position;
             float duration = RitualDuration("clear_mist", 300f) * multiplier;
-            SendToEverybody("Pilgrim_ClearMist", () => ClearMistLocal(center, MistClearRange, duration),
-                center, MistClearRange, duration);
+            SendAreaRitual("Pilgrim_ClearMist", ClearMistLocal, center, MistClearRange, duration);
             player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo($"[Pilgrim] Clear mist: {MistClearRange}m for {duration:F0}s");
         }
 
         internal static void RegisterClearMistRPC() =>
-            ZRoutedRpc.instance.Register<Vector3, float, float>("Pilgrim_ClearMist",
-                (_, center, range, duration) => ClearMistLocal(center, range, duration));
+            RegisterAreaRitual("Pilgrim_ClearMist", ClearMistLocal);
 
         static void ClearMistLocal(Vector3 center, float range, float duration)
         {
