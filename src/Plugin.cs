@@ -1268,33 +1268,25 @@ namespace EnvReporter
         /// sleeps, and trees of the seed's kind rise where it stood on waking (TreeStandWakePatch).
         /// </summary>
         internal static void ActivateTreeStand(Player player, Fireplace fp, string seed, string message)
-        {
-            if (!RecordStand(player, fp, "ath_tree_stand", TreeSpacing, seed + ";"))
-                return;
-            player.Message(MessageHud.MessageType.Center, message);
-        }
+            => RecordStand(player, fp, "ath_tree_stand", TreeSpacing, seed + ";", message);
 
         // As the tree stand, with stones (RockStandWakePatch).
         internal static void ActivateRockStand(Player player, Fireplace fp, string message)
-        {
-            if (!RecordStand(player, fp, "ath_rock_stand", RockSpacing, ""))
-                return;
-            player.Message(MessageHud.MessageType.Center, message);
-        }
+            => RecordStand(player, fp, "ath_rock_stand", RockSpacing, "", message);
 
-        static bool RecordStand(Player player, Fireplace fp, string key, float spacing, string prefix)
+        static void RecordStand(Player player, Fireplace fp, string key, float spacing, string prefix, string message)
         {
             var pieces = ConnectedPieces(fp);
             if (pieces.Count == 0)
             {
                 player.Message(MessageHud.MessageType.Center, "The offering finds no structure around the fire.");
-                return false;
+                return;
             }
             var spots = Spread(pieces, spacing);
             player.m_customData[key + "_pieces"] = string.Join("|", pieces.Select(PieceId));
             player.m_customData[key + "_positions"] = prefix + string.Join("|", spots.Select(FormatPos));
+            player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo($"[Pilgrim] {key}: {pieces.Count} pieces, {spots.Count} spots");
-            return true;
         }
 
         /// <summary>
