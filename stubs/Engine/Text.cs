@@ -9,7 +9,7 @@ namespace TMPro
     public enum TextAlignmentOptions { Left, Center, Right, Top }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
     public partial class TMP_FontAsset : UnityEngine.Object { }
 

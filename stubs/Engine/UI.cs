@@ -13,7 +13,7 @@ namespace UnityEngine
         public static int height => 1080;
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     public partial class Camera : Behaviour { }
 
@@ -163,8 +163,8 @@ namespace UnityEngine.UI
 
     public partial class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple, Sliced, Filled }
+        public enum FillMethod { Horizontal, Vertical }
         private float _fillAmount = 1f;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -176,7 +176,7 @@ namespace UnityEngine.UI
 
     public partial class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
         public bool interactable { get; set; } = true;
@@ -196,10 +196,10 @@ namespace UnityEngine.UI
 
     public partial class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize }
         private float _scaleFactor = 1f;
         public ScaleMode uiScaleMode { get; set; }
-        /// <summary>In constant pixel size the canvas on the same object takes this factor.</summary>
+        /// <summary>The canvas on the same object takes this factor (constant pixel size, the one mode here).</summary>
         public float scaleFactor
         {
             get => _scaleFactor;
@@ -207,7 +207,7 @@ namespace UnityEngine.UI
             {
                 _scaleFactor = value;
                 var c = GetComponent<Canvas>();
-                if (c != null && uiScaleMode == ScaleMode.ConstantPixelSize) c.scaleFactor = value;
+                if (c != null) c.scaleFactor = value;
             }
         }
     }

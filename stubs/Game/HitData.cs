@@ -5,7 +5,7 @@ using UnityEngine;
 public partial class HitData
 {
     public enum DamageType { Damage, Blunt, Slash, Pierce, Chop, Pickaxe, Fire, Frost, Lightning, Poison, Spirit }
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
     public enum HitType { Undefined, Fall }
 
     public struct DamageModPair

@@ -15,8 +15,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i o && Equals(o);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y})";
 }
 

@@ -35,8 +35,8 @@ public partial class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, TwoHandedWeapon, Bow, Shield, Helmet, Chest, Legs,
-            Shoulder, Utility, Ammo, Tool, Torch, Trophy, Misc
+            None, Material, OneHandedWeapon, TwoHandedWeapon, Bow, Shield, Helmet, Chest, Legs,
+            Shoulder, Utility, Ammo, Tool, Torch, Misc
         }
 
         static readonly ItemType[] s_equipable =

@@ -7,8 +7,7 @@ public partial class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Unarmed,
-        Pickaxes, WoodCutting, Jump, Sneak, Run, Swim, All = 999,
+        None, Swords, Knives, Clubs, Blocking, Axes, Bows, Pickaxes, WoodCutting, Sneak, All = 999,
     }
 
     public class Skill

@@ -8,7 +8,7 @@ using UnityEngine;
 public partial class Minimap : MonoBehaviour
 {
     public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4 }
+    public enum PinType { Icon0 }
 
     public partial class PinData
     {
