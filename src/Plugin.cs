@@ -372,8 +372,8 @@ namespace EnvReporter
         /// Location prefabs the zone system is asked for: the altar of seek_altar and the
         /// dungeons of seek_dungeon.
         /// </summary>
-        internal static string SeekAltarLocation = "BossAltar";
-        internal static string[] DungeonLocations = { "Crypt", "Cave", "Burrow" };
+        internal const string SeekAltarLocation = "BossAltar";
+        internal static readonly string[] DungeonLocations = { "Crypt", "Cave", "Burrow" };
 
         // A target closer than this is already reached and gives no wind.
         private const float SeekArrivedRange = 10f;
@@ -665,7 +665,7 @@ namespace EnvReporter
         /// <summary>
         /// The slow-fall status effect feather_fall puts on the player, found in ObjectDB by name.
         /// </summary>
-        internal static string FeatherFallEffect = "SlowFall";
+        internal const string FeatherFallEffect = "SlowFall";
 
         // Registered by ObjectDBAwakePatch.
         internal static SE_WaterWalk WaterWalkSE;
