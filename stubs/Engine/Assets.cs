@@ -29,7 +29,7 @@ namespace UnityEngine
         {
             if (colors == null || colors.Length != width * height) throw new ArgumentException("Array size must be width*height.");
         }
-        /// <summary>Uploads to the graphics card in the engine; nothing to do here.</summary>
+        /// <summary>Nothing is drawn, so there is nothing to upload.</summary>
         public void Apply() { }
     }
 

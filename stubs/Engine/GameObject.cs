@@ -104,7 +104,7 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        // --- finding components (T may be an interface, as with the game's Hoverable) ---
+        // --- finding components (T may be an interface) ---
         public T GetComponent<T>() => ComponentList.OfType<T>().FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)

@@ -76,7 +76,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly List<(Object obj, double at)> s_destroyLater = new List<(Object, double)>();
 
-        /// <summary>Exceptions thrown by message methods and coroutines; logged and kept, as the engine does, not thrown.</summary>
+        /// <summary>Exceptions thrown by message methods and coroutines: logged and kept, not thrown, so the frame goes on.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
         public static void Step(float dt)

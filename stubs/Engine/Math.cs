@@ -88,7 +88,7 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, Mathf.Cos(h));
         }
 
-        /// <summary>Rotation about z, then x, then y (degrees), as the engine orders Euler angles.</summary>
+        /// <summary>Rotation about z, then x, then y (degrees).</summary>
         public static Quaternion Euler(float x, float y, float z)
             => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 

@@ -113,20 +113,20 @@ public partial class ZDO
 public partial class ZDOMan
 {
     public static ZDOMan instance;
-    readonly long m_sessionID;
+    readonly long m_userID;
     uint m_nextUid = 1;
     readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
-    public ZDOMan(long sessionID)
+    public ZDOMan(long userID)
     {
-        m_sessionID = sessionID;
+        m_userID = userID;
         instance = this;
     }
 
     public ZDO CreateNewZDO(Vector3 position)
     {
-        var zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), position);
-        zdo.SetOwner(m_sessionID);
+        var zdo = new ZDO(new ZDOID(m_userID, m_nextUid++), position);
+        zdo.SetOwner(m_userID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -135,25 +135,25 @@ public partial class ZDOMan
     public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
 }
 
-/// <summary>The session: this process is the server; the world clock runs with the host loop.</summary>
+/// <summary>The network: this process is the server and its only peer; the world clock runs with the host loop.</summary>
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     static readonly DateTime s_epoch = new DateTime(2000, 1, 1);
     /// <summary>World time in seconds.</summary>
     public double m_netTime;
-    long m_sessionID;
+    long m_uid;
     ZDOMan m_zdoMan;
     ZRoutedRpc m_routedRpc;
 
     void Awake()
     {
         instance = this;
-        m_sessionID = Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1L;
-        m_zdoMan = new ZDOMan(m_sessionID);
+        m_uid = Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1L;
+        m_zdoMan = new ZDOMan(m_uid);
     }
 
-    // The session starts: from now on RPCs can be registered and routed.
+    // The game starts: from now on RPCs can be registered and routed.
     void Start() => m_routedRpc = new ZRoutedRpc();
 
     void Update() => m_netTime += Time.deltaTime;
@@ -165,7 +165,7 @@ public partial class ZNet : MonoBehaviour
         if (ZRoutedRpc.instance == m_routedRpc) ZRoutedRpc.instance = null;
     }
 
-    public long GetUID() => m_sessionID;
+    public long GetUID() => m_uid;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => s_epoch.AddSeconds(m_netTime);
 }
