@@ -174,14 +174,11 @@ public partial class Player : Humanoid
         m_placementInReach = m_hovering != null &&
             Vector3.Distance(transform.position, m_hovering.transform.position) <= m_maxPlaceDistance;
 
-    static int Need(Piece.Requirement r, int qualityLevel) =>
-        qualityLevel <= 1 ? r.m_amount : r.m_amountPerLevel * (qualityLevel - 1);
-
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
     {
         foreach (Piece.Requirement r in recipe.m_resources)
             if (r.m_resItem != null &&
-                m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < Need(r, qualityLevel) * amount)
+                m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(qualityLevel) * amount)
                 return false;
         return true;
     }
@@ -190,7 +187,7 @@ public partial class Player : Humanoid
     {
         foreach (Piece.Requirement r in requirements)
             if (r.m_resItem != null)
-                m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, Need(r, qualityLevel) * multiplier, itemQuality, false);
+                m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(qualityLevel) * multiplier, itemQuality, false);
     }
 
     public void Save(ZPackage pkg)
