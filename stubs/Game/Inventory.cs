@@ -71,10 +71,7 @@ public partial class Inventory
         if (item == null || !CanAddItem(item)) return false;
         foreach (ItemDrop.ItemData stack in m_items.Where(i => SameKind(i, item)).ToList())
         {
-            int n = Mathf.Min(stack.m_shared.m_maxStackSize - stack.m_stack, item.m_stack);
-            if (n <= 0) continue;
-            stack.m_stack += n;
-            item.m_stack -= n;
+            TopUp(stack, item);
             if (item.m_stack == 0) break;
         }
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
@@ -110,29 +107,41 @@ public partial class Inventory
             Changed();
             return true;
         }
-        if (!SameKind(at, item)) return false;
-        int n = Mathf.Min(at.m_shared.m_maxStackSize - at.m_stack, item.m_stack);
-        if (n <= 0) return false;
-        at.m_stack += n;
-        item.m_stack -= n;
+        if (!SameKind(at, item) || TopUp(at, item) == 0) return false;
         Changed();
         return item.m_stack == 0;
+    }
+
+    /// <summary>Moves what fits of item onto the stack; gives how much moved.</summary>
+    static int TopUp(ItemDrop.ItemData stack, ItemDrop.ItemData item)
+    {
+        int n = Mathf.Max(0, Mathf.Min(stack.m_shared.m_maxStackSize - stack.m_stack, item.m_stack));
+        stack.m_stack += n;
+        item.m_stack -= n;
+        return n;
     }
 
     /// <summary>A new item made from the named item prefab; null when the prefab is unknown or it does not fit.</summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
         bool pickedUp = false, bool worldLevelBased = false)
     {
-        ItemDrop drop = ObjectDB.instance?.GetItemPrefab(name)?.GetComponent<ItemDrop>();
+        ItemDrop.ItemData item = NewItem(name, Mathf.Max(1, stack), quality, variant, crafterID, crafterName);
+        return item != null && AddItem(item) ? item : null;
+    }
+
+    /// <summary>A new item of the named item prefab; null when the object database does not know it.</summary>
+    static ItemDrop.ItemData NewItem(string prefab, int stack, int quality, int variant, long crafterID, string crafterName)
+    {
+        ItemDrop drop = ObjectDB.instance?.GetItemPrefab(prefab)?.GetComponent<ItemDrop>();
         if (drop == null) return null;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = drop.gameObject;
-        item.m_stack = Mathf.Max(1, stack);
+        item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName ?? "";
-        return AddItem(item) ? item : null;
+        return item;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
@@ -283,17 +292,9 @@ public partial class Inventory
             var custom = new Dictionary<string, string>();
             for (int c = pkg.ReadInt(); c > 0; c--) custom[pkg.ReadString()] = pkg.ReadString();
 
-            GameObject go = ObjectDB.instance?.GetItemPrefab(prefab);
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop == null) continue;
-            ItemDrop.ItemData item = drop.m_itemData.Clone();
-            item.m_dropPrefab = go;
-            item.m_stack = stack;
+            ItemDrop.ItemData item = NewItem(prefab, stack, quality, variant, crafterID, crafterName);
+            if (item == null) continue;
             item.m_gridPos = pos;
-            item.m_quality = quality;
-            item.m_variant = variant;
-            item.m_crafterID = crafterID;
-            item.m_crafterName = crafterName;
             item.m_customData = custom;
             m_items.Add(item);
         }
