@@ -255,11 +255,7 @@ public partial class Game : MonoBehaviour
     // a player already there is saved and removed first.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        if (Player.m_localPlayer != null)
-        {
-            SavePlayerProfile();
-            DestroyImmediate(Player.m_localPlayer.gameObject);
-        }
+        RemoveLocalPlayer();
         var go = new GameObject("Player");
         go.transform.position = m_playerProfile.HaveCustomSpawnPoint() ? m_playerProfile.GetCustomSpawnPoint() : spawnPoint;
         go.AddComponent<ZNetView>();
@@ -273,6 +269,13 @@ public partial class Game : MonoBehaviour
         return player;
     }
 
+    void RemoveLocalPlayer()
+    {
+        if (Player.m_localPlayer == null) return;
+        SavePlayerProfile();
+        DestroyImmediate(Player.m_localPlayer.gameObject);
+    }
+
     // For a host: a game with a profile of this name, and its local player spawned.
     public static Player SpawnLocalPlayer(string profileName, Vector3 spawnPoint = default)
     {
@@ -280,11 +283,7 @@ public partial class Game : MonoBehaviour
         if (instance.m_playerProfile.GetName() != profileName)
         {
             // Another character: the one playing now is saved to its own profile and leaves first.
-            if (Player.m_localPlayer != null)
-            {
-                instance.SavePlayerProfile();
-                DestroyImmediate(Player.m_localPlayer.gameObject);
-            }
+            instance.RemoveLocalPlayer();
             instance.m_playerProfile = new PlayerProfile(profileName);
         }
         return instance.SpawnPlayer(spawnPoint);
