@@ -9,10 +9,11 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        internal static double s_time, s_unscaled;
+        internal static double s_time;
         public static float time => (float)s_time;
         public static float deltaTime { get; internal set; }
-        public static float unscaledTime => (float)s_unscaled;
+        /// <summary>Time runs at one speed here, so unscaled time is time.</summary>
+        public static float unscaledTime => time;
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
@@ -83,7 +84,6 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.s_time += dt;
-            Time.s_unscaled += dt;
             Time.deltaTime = Time.unscaledDeltaTime = dt;
 
             foreach (var d in s_destroyLater.Where(d => Time.s_time >= d.at - 1e-4).ToList())
@@ -124,8 +124,7 @@ namespace UnityEngine
         private static void Run(string message)
         {
             foreach (var mb in Running())
-                if (!mb._destroyed && mb._enabled && mb.gameObject.activeInHierarchy && Messages.Find(mb.GetType(), message) != null)
-                    Messages.Send(mb, message);
+                if (!mb._destroyed && mb._enabled && mb.gameObject.activeInHierarchy) Messages.Send(mb, message);
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
