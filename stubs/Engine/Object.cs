@@ -3,14 +3,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
     public partial class Object
     {
         private static int s_nextId;
-        private readonly int _instanceId = ++s_nextId;
+        private int _instanceId = ++s_nextId;
         internal bool _destroyed;
         private string _name = "";
         /// <summary>Objects that are neither GameObjects nor components (fonts, sprites, status effects...).</summary>
@@ -73,7 +72,7 @@ namespace UnityEngine
             if (srcGo == null)
             {
                 var copy = (Object)original.MemberwiseClone();
-                typeof(Object).GetField(nameof(_instanceId), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++s_nextId);
+                copy._instanceId = ++s_nextId;
                 copy.name = original.name + "(Clone)";
                 Assets.Add(copy);
                 return (T)copy;
