@@ -103,25 +103,12 @@ public partial class EffectList
     public partial class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
-        public bool m_attach;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
-    {
-        var made = new List<GameObject>();
-        foreach (EffectData e in m_effectPrefabs)
-        {
-            if (!e.m_enabled || e.m_prefab == null) continue;
-            GameObject go = Object.Instantiate(e.m_prefab, basePos, baseRot);
-            if (e.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-            go.transform.localScale *= scale;
-            made.Add(go);
-        }
-        return made.ToArray();
-    }
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot) =>
+        m_effectPrefabs.Where(e => e.m_prefab != null).Select(e => Object.Instantiate(e.m_prefab, basePos, baseRot)).ToArray();
 }
 
 public partial class Trader : MonoBehaviour
