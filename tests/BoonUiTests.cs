@@ -132,7 +132,8 @@ public class BoonUiTests : IDisposable
 
         // Another alert style throbs instead; with the HUD hidden the gauge goes too.
         Plugin.Cfg.Boons.BoonAlert = "throb";
-        float widest = Enumerable.Range(0, 40).Max(_ => { Frame(); return Find("XpIcon").localScale.x; });
+        // Over one whole beat (1.25 s), wherever in it the clock stands.
+        float widest = Enumerable.Range(0, 64).Max(_ => { Frame(); return Find("XpIcon").localScale.x; });
         Assert.InRange(widest, 1.15f, 1.22f);
         Assert.False(Find("XpRing").gameObject.activeSelf);
         _hud.m_rootObject.SetActive(false);
