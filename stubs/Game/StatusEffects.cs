@@ -10,14 +10,14 @@ public partial class SEMan
 
     public SEMan(Character character, ZNetView nview) => m_character = character;
 
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false)
     {
         StatusEffect se = ObjectDB.instance?.GetStatusEffect(nameHash);
-        return se != null ? AddStatusEffect(se, resetTime, itemLevel, skillLevel) : null;
+        return se != null ? AddStatusEffect(se, resetTime) : null;
     }
 
     // The character gets its own copy; one already running is kept (its time restarted on resetTime).
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false)
     {
         StatusEffect have = GetStatusEffect(statusEffect.NameHash());
         if (have != null)
@@ -28,7 +28,6 @@ public partial class SEMan
         StatusEffect se = statusEffect.Clone();
         m_statusEffects.Add(se);
         se.Setup(m_character);
-        se.SetLevel(itemLevel, skillLevel);
         return se;
     }
 
@@ -93,7 +92,6 @@ public partial class StatusEffect : ScriptableObject
         if (!string.IsNullOrEmpty(m_startMessage)) character.Message(MessageHud.MessageType.TopLeft, m_startMessage);
     }
 
-    public virtual void SetLevel(int itemLevel, float skillLevel) { }
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time >= m_ttl;
     public virtual void ResetTime() => m_time = 0f;
@@ -195,10 +193,8 @@ public partial class SE_Rested : SE_Stats
     }
 }
 
-// A shield lasts longer the better the item that raised it.
+// The shield effect. Nothing here raises it from an item, so the time an item level adds is only held.
 public partial class SE_Shield : StatusEffect
 {
     public float m_ttlPerItemLevel = 30f;
-
-    public override void SetLevel(int itemLevel, float skillLevel) => m_ttl += m_ttlPerItemLevel * itemLevel;
 }
