@@ -58,12 +58,8 @@ public partial class Inventory
     int FreeStackSpace(ItemDrop.ItemData item) =>
         m_items.Where(i => SameKind(i, item)).Sum(i => Mathf.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
 
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
-    {
-        if (stack < 0) stack = item.m_stack;
-        int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
-        return FreeStackSpace(item) + GetEmptySlots() * max >= stack;
-    }
+    bool CanAddItem(ItemDrop.ItemData item) =>
+        FreeStackSpace(item) + GetEmptySlots() * Mathf.Max(1, item.m_shared.m_maxStackSize) >= item.m_stack;
 
     /// <summary>Fills stacks of the same item up to their max first, then takes free slots; all or nothing.</summary>
     public bool AddItem(ItemDrop.ItemData item)
