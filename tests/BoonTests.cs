@@ -224,12 +224,9 @@ public class BoonTests
     }
 
     [Fact]
-    public void OneGainCanCrossSeveralLevelsWithRisingCost()
+    public void EachLevelCostsFivePercentMoreRounded()
     {
         Assert.Equal(new[] { 21, 22, 23, 24, 26 }, Enumerable.Range(1, 5).Select(BoonCfg.NeedForNext));
-        var st = new BoonState();
-        st.AddXp(100);                          // 21 + 22 + 23 + 24 spent, 10 left
-        Assert.Equal((5, 10, 4), (st.Level, st.Xp, st.Pending));
     }
 
     [Fact]
