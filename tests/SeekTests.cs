@@ -43,6 +43,8 @@ public class SeekTests
         TestHost.Offer(Plugin.SeekFood);
         var wind = AssertGuided(new Vector3(-80f, 0f, 60f), "LastLight", "seek_altar");
         Assert.Equal(60f * Plugin.RitualMultiplier(_fp, _p), wind.m_ttl, 2);
+        HostLoop.Seconds(wind.m_ttl + 1f);      // the ritual's sky lifts with the wind
+        Assert.Equal("", EnvMan.instance.m_debugEnv);
     }
 
     [Fact]
