@@ -1,7 +1,6 @@
 // Stand-in for the game engine, written from the mod's calls; not the real thing.
 // UI: rect layout (anchors, pivot, size, corners in screen pixels), canvases, images, buttons, event
 // triggers and listener events. Values set are kept and read back; nothing is drawn.
-using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
