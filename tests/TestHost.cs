@@ -8,7 +8,8 @@ using UnityEngine;
 /// <summary>
 /// The stand-in host, booted once for all tests the way the game starts: the loader puts the
 /// plug-in on a GameObject (its Awake applies the patches, which are global), then the session
-/// (ZNet), the environment, the item database and the prefab scene wake and the session starts.
+/// (ZNet), the environment with the skies the rituals call, the item database and the prefab
+/// scene wake and the session starts.
 /// Reset() gives each test a freshly spawned local player, the shipped settings and no objects
 /// left from the test before.
 /// </summary>
@@ -20,7 +21,7 @@ public static class TestHost
     static int _players;
 
     public static Player Player => Player.m_localPlayer;
-    public static string SettingsPath =>
+    static string SettingsPath =>
         Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), Plugin.SettingsFile);
 
     public static void Boot()
@@ -37,7 +38,7 @@ public static class TestHost
         _holder.SetActive(false);
 
         // Every offering item of the ritual map (a prefix entry gets one item of that prefix),
-        // the fire pieces and the ritual effects.
+        // the fire pieces, the ritual effects and the boar (hunts, kills).
         var dbGo = new GameObject("ObjectDB");
         dbGo.SetActive(false);
         var db = dbGo.AddComponent<ObjectDB>();
