@@ -12,7 +12,7 @@ System.Console.WriteLine($"Settings read: {Plugin.Cfg.Rituals.Items.Count} ritua
 System.Console.WriteLine($"Patches applied: {Harmony.GetAllPatchedMethods().Count()} game methods");
 System.Console.WriteLine($"Scheduler: {(Plugin.Scheduler != null ? Plugin.Scheduler.gameObject.name : "missing")}");
 
-// The world: session, sky, item database and prefab scene.
+// The world: network, sky, item database and prefab scene.
 new GameObject("ZNet").AddComponent<ZNet>();
 var env = new GameObject("EnvMan").AddComponent<EnvMan>();
 env.m_environments.Add(new EnvSetup { m_name = "Clear" });

@@ -12,7 +12,7 @@ public class CartsShipsTests : IDisposable
 {
     readonly Player _p;
     readonly InventoryGui _gui;
-    // One map for all tests: the ship pin patch keeps its pin for the session.
+    // One map for all tests: the ship pin patch keeps its pin while the game runs.
     static Minimap _map;
 
     public CartsShipsTests()

@@ -7,9 +7,9 @@ using UnityEngine;
 
 /// <summary>
 /// The stand-in host, booted once for all tests the way the game starts: the loader puts the
-/// plug-in on a GameObject (its Awake applies the patches, which are global), then the session
+/// plug-in on a GameObject (its Awake applies the patches, which are global), then the network
 /// (ZNet), the environment with the skies the rituals call, the item database and the prefab
-/// scene wake and the session starts.
+/// scene wake and the network starts.
 /// Reset() gives each test a freshly spawned local player, the shipped settings and no objects
 /// left from the test before.
 /// </summary>
