@@ -577,8 +577,9 @@ namespace EnvReporter
 
         /// <summary>
         /// Starts Guiding Wind toward the target for the duration, with the ritual's sky: the altar
-        /// is the boss target with "LastLight", the bed "DreamWalk", every other seek "VoidWhisper"
-        /// (the dungeon's kept by its own expiry, the rest ended with the wind).
+        /// is the boss target with "LastLight", every other seek but the bed's "VoidWhisper" (the
+        /// dungeon's kept by its own expiry, the rest ended with the wind). The bed gets no wind:
+        /// "DreamWalk" for the duration, and crows sent to this player alone fly toward it.
         /// </summary>
         static void GuideTo(Player player, string ritual, Vector3 target, float duration, string message)
         {
@@ -592,17 +593,20 @@ namespace EnvReporter
                 SeekEnvExpiry = Time.time + duration;
                 env = "LastLight"; fallback = "Twilight_Clear";
             }
+            else if (ritual == "seek_bed")
+            {
+                HomeEnvExpiry = Time.time + duration;
+                env = "DreamWalk"; fallback = "Twilight_Clear";
+            }
             else
             {
                 SeekOverrideTarget = target;
-                if (ritual == "seek_bed")
-                {
-                    HomeEnvExpiry = Time.time + duration;
-                    env = "DreamWalk"; fallback = "Twilight_Clear";
-                }
-                else if (ritual == "seek_dungeon") DungeonEnvExpiry = Time.time + duration;
+                if (ritual == "seek_dungeon") DungeonEnvExpiry = Time.time + duration;
             }
-            AddTimed(player, GuidingWindSE, duration);
+            if (ritual != "seek_bed") AddTimed(player, GuidingWindSE, duration);
+            else if (ZRoutedRpc.instance != null && ZNet.instance != null)
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.instance.GetUID(), "Pilgrim_SendBird",
+                    target - player.transform.position, 10f);
             BroadcastEnv(env, fallback);
             player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo($"[Pilgrim] {ritual}: guiding toward {target} for {duration:F0}s");

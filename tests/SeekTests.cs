@@ -55,7 +55,17 @@ public class SeekTests
         bed.AddComponent<ZNetView>();
         bed.AddComponent<Bed>().Interact(_p, false, false);
         TestHost.Offer(Plugin.HomeFood);
-        AssertGuided(bed.transform.position, "DreamWalk", "seek_bed");
+        HostLoop.Seconds(4f);   // no wind paints over the bed's sky; the first crows are out
+        Assert.Equal("DreamWalk", EnvMan.instance.m_debugEnv);
+        Assert.False(_p.GetSEMan().HaveStatusEffect(Plugin.GuidingWindSE.NameHash()));
+        Assert.Equal(Plugin.Cfg.Rituals.Items["seek_bed"].Message, TestHost.LastMessage);
+        var crow = UnityEngine.Object.FindObjectsOfType<Transform>().First(t => t.gameObject.name == "Crow(Clone)");
+        Vector3 from = crow.position;
+        HostLoop.Seconds(1f);
+        Assert.True(Vector3.Dot((crow.position - from).normalized, -Vector3.forward) > 0.9f);
+        HostLoop.Seconds(Plugin.Cfg.Rituals.Items["seek_bed"].Duration);
+        Assert.Equal("", EnvMan.instance.m_debugEnv);
+        Assert.Empty(HostLoop.Exceptions);
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public static class TestHost
         _holder.SetActive(false);
 
         // Every offering item of the ritual map (a prefix entry gets one item of that prefix),
-        // the fire pieces, the ritual effects and the boar (hunts, kills).
+        // the fire pieces, the ritual effects, the boar (hunts, kills) and the crow (the bed seek).
         var dbGo = new GameObject("ObjectDB");
         dbGo.SetActive(false);
         var db = dbGo.AddComponent<ObjectDB>();
@@ -75,6 +75,7 @@ public static class TestHost
         scene.m_prefabs.Add(NewPrefab("fx_frozenking_aspectspawn"));
         scene.m_prefabs.Add(NewPrefab("sfx_dverger_heal_finish"));
         scene.m_prefabs.Add(NewPrefab("Boar", typeof(ZNetView), typeof(BaseAI), typeof(Character)));
+        scene.m_prefabs.Add(NewPrefab("Crow", typeof(ZNetView), typeof(BaseAI)));
         dbGo.SetActive(true);
         scGo.SetActive(true);
         HostLoop.Step(0.02f);   // ZNet.Start
