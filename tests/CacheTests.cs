@@ -127,11 +127,12 @@ public class CacheTests : IDisposable
         Assert.True(_p.EquipItem(bow));
         Assert.True(_p.StartAttack(null, false));
 
+        Give("Flint", 1);       // one of the torch's two carried, the other from the cache
         CraftPressed(_torch);
         Assert.Equal(1, Inv.CountItems("Torch"));
 
         Inventory kept = Plugin.GetCrateInvForRead(Reload());
-        Assert.Equal((29, 18), (kept.CountItems("ArrowWood"), kept.CountItems("Flint")));
+        Assert.Equal((29, 19), (kept.CountItems("ArrowWood"), kept.CountItems("Flint")));
     }
 
     [Fact]

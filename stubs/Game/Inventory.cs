@@ -162,12 +162,13 @@ public partial class Inventory
     /// <summary>Removes up to amount of the named item (of that quality when not -1), smallest stacks first.</summary>
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
+        int left = amount;
         foreach (ItemDrop.ItemData item in m_items.Where(i => Matches(i, name, itemQuality)).OrderBy(i => i.m_stack).ToList())
         {
-            if (amount <= 0) break;
-            int n = Mathf.Min(amount, item.m_stack);
+            if (left <= 0) break;
+            int n = Mathf.Min(left, item.m_stack);
             item.m_stack -= n;
-            amount -= n;
+            left -= n;
             if (item.m_stack <= 0) m_items.Remove(item);
         }
         Changed();
