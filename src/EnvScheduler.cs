@@ -300,13 +300,14 @@ namespace EnvReporter
             if (Input.GetKeyDown(Plugin.CartReleaseKey))
             {
                 Vagon nearest = null;
-                // Only carts closer than 15 m are considered, and the nearest one wins.
+                // Only carts closer than 15 m that the player pulls are considered, and the
+                // nearest one wins.
                 float nearestDist = 15f;
                 foreach (Vagon v in FindObjectsOfType<Vagon>())
                 {
                     float d = Vector3.Distance(local2.transform.position,
                         v.transform.position);
-                    if (d < nearestDist)
+                    if (d < nearestDist && v.IsAttached(local2))
                     {
                         nearestDist = d;
                         nearest = v;
@@ -314,8 +315,7 @@ namespace EnvReporter
                 }
                 if (nearest != null)
                 {
-                    // Interact on an attached cart toggles the attachment. The message assumes the
-                    // player was pulling this cart.
+                    // Interact on an attached cart toggles the attachment off.
                     nearest.Interact(local2, false, false);
                     local2.Message(MessageHud.MessageType.Center, "Cart released.");
                 }

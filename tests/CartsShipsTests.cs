@@ -98,14 +98,20 @@ public class CartsShipsTests : IDisposable
         HostLoop.Step(0.02f);
         Assert.Equal("Cart released.", TestHost.LastMessage);
         Assert.False(vagon.IsAttached(_p));
+        Input.Press(KeyCode.Q);     // a cart beside the player, pulled by none, stays where it is
+        HostLoop.Step(0.02f);
+        Assert.Equal("[Q] No cart nearby.", TestHost.LastMessage);
+        Assert.False(vagon.IsAttached(_p));
     }
 
     [Fact]
     public void J20_PinsFollowCartsAndShipsAndABrokenCartGivesItsMaterialsBack()
     {
         var cart = TestHost.Spawn("Cart", new Vector3(20f, 0f, 0f));
+        TestHost.Spawn("Cart", new Vector3(-20f, 0f, 0f));
         HostLoop.Step(0.02f);
         Assert.Contains(Pins, p => p.m_name == "Cart" && p.m_pos == new Vector3(20f, 0f, 0f));
+        Assert.Contains(Pins, p => p.m_name == "Cart" && p.m_pos == new Vector3(-20f, 0f, 0f));
         Zdo(cart).Set("ath_cart_level", 1);
         cart.transform.position = new Vector3(25f, 0f, 0f);
         HostLoop.Frames(110);
