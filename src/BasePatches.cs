@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -54,7 +55,8 @@ namespace EnvReporter
             // and ends the whole wake spawn.
             var positions = enc.Split('|').Select(s => s.Split(','))
                 .Where(p => p.Length == 3)
-                .Select(p => new Vector3(float.Parse(p[0]), float.Parse(p[1]), float.Parse(p[2])))
+                .Select(p => new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture),
+                    float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture)))
                 .ToList();
             Plugin.Log.LogInfo($"[Pilgrim] Rock stand wake: {positions.Count} positions encoded");
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -661,8 +662,8 @@ namespace EnvReporter
             var positions = posStr.Split('|')
                 .Select(s => s.Split(','))
                 .Where(p => p.Length == 3)
-                .Select(p => new Vector3(
-                    float.Parse(p[0]), float.Parse(p[1]), float.Parse(p[2])))
+                .Select(p => new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture),
+                    float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture)))
                 .ToList();
 
             int spawned = 0;

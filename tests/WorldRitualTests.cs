@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using EnvReporter;
 using UnityEngine;
@@ -189,11 +190,17 @@ public class WorldRitualTests
         _p.SetSleeping(true);
         Assert.All(joined, w => Assert.True(w == null));
         Assert.True(apart != null);
-        _p.SetSleeping(false);
+        // Waking on a machine that writes decimals with a comma and groups with a point.
+        var was = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+        CultureInfo.CurrentCulture = comma;
+        try { _p.SetSleeping(false); }
+        finally { CultureInfo.CurrentCulture = was; }
         // Trees at least 4 m apart and stones 6 m apart where the walls stood.
         Assert.Equal(new[] { 1f, 5f }, Spawned("FirTree").Select(t => t.transform.position.x).OrderBy(x => x));
         var stones = new[] { "RockDolmen_1", "RockDolmen_2", "RockDolmen_3", "Rock_3", "Rock_4", "Rock_7" }.SelectMany(Spawned);
-        Assert.Single(stones);
+        Assert.InRange(Assert.Single(stones).transform.position.x, 0f, 6f);
         Assert.Contains(_p.m_messages, m => m.text == "A stand of 2 fir trees has taken root.");
         Assert.Contains(_p.m_messages, m => m.text == "A stand of 1 stones has risen.");
         Assert.False(_p.m_customData.ContainsKey("ath_tree_stand_positions"));
