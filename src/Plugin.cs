@@ -659,6 +659,8 @@ namespace EnvReporter
 
         // Burden adds this much to the player's carry limit while it lasts.
         private const float BurdenCarryBonus = 150f;
+        // The body that holds the bonus, so a respawned one is not charged for it.
+        private static Player _burdenedPlayer;
 
         // Kindle refuels every fire within this range of the player.
         private const float KindleRange = 20f;
@@ -829,8 +831,9 @@ namespace EnvReporter
 
         internal static void ActivateBurden(Player player, string message, float multiplier)
         {
-            // A second offering while it runs only extends it; the bonus is added once.
-            if (BurdenExpiry <= 0f) player.m_maxCarryWeight += BurdenCarryBonus;
+            // A second offering while it runs only extends it; the bonus is added once a body.
+            if (_burdenedPlayer != player) player.m_maxCarryWeight += BurdenCarryBonus;
+            _burdenedPlayer = player;
             float duration = RitualDuration("burden", 300f) * multiplier;
             BurdenExpiry = Time.time + duration;
             AddTimed(player, BurdenSE, duration);
@@ -839,7 +842,8 @@ namespace EnvReporter
 
         internal static void DeactivateBurden(Player player)
         {
-            if (BurdenExpiry > 0f) player.m_maxCarryWeight -= BurdenCarryBonus;
+            if (_burdenedPlayer == player) player.m_maxCarryWeight -= BurdenCarryBonus;
+            _burdenedPlayer = null;
             BurdenExpiry = 0f;
             if (BurdenSE != null) player.GetSEMan().RemoveStatusEffect(BurdenSE.NameHash(), true);
             player.Message(MessageHud.MessageType.Center, "The weight settles back on mortal shoulders.");

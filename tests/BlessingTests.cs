@@ -118,6 +118,12 @@ public class BlessingTests
         HostLoop.Seconds(301f);
         Assert.Equal(before, _p.GetMaxCarryWeight());
         Assert.False(Has(_p, "SE_Burden"));
+
+        TestHost.Offer(Plugin.BurdenFood);   // dead while burdened: the new body keeps its own limit
+        _p.Damage(TestHost.Hit(TestHost.Creature(10f), 10000f));
+        Player reborn = Game.SpawnLocalPlayer(_p.GetPlayerName(), Vector3.zero);
+        HostLoop.Seconds(301f);
+        Assert.Equal(before, reborn.GetMaxCarryWeight());
     }
 
     // Holding an iron sword, the obsidian offering calls the flaming sword into the hand.
