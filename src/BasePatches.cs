@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -53,10 +52,8 @@ namespace EnvReporter
 
             // Only entries with three parts are kept, but float.Parse throws on a non-numeric part
             // and ends the whole wake spawn.
-            var positions = enc.Split('|').Select(s => s.Split(','))
-                .Where(p => p.Length == 3)
-                .Select(p => new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture),
-                    float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture)))
+            var positions = enc.Split('|').Where(s => s.Split(',').Length == 3)
+                .Select(Plugin.ParsePos)
                 .ToList();
             Plugin.Log.LogInfo($"[Pilgrim] Rock stand wake: {positions.Count} positions encoded");
 

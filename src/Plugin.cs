@@ -633,7 +633,7 @@ namespace EnvReporter
         static string FormatPos(Vector3 v) =>
             string.Format(CultureInfo.InvariantCulture, "{0:F2},{1:F2},{2:F2}", v.x, v.y, v.z);
 
-        static Vector3 ParsePos(string s)
+        internal static Vector3 ParsePos(string s)
         {
             var p = s.Split(',');
             return new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture),

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -660,10 +659,8 @@ namespace EnvReporter
             }
 
             var positions = posStr.Split('|')
-                .Select(s => s.Split(','))
-                .Where(p => p.Length == 3)
-                .Select(p => new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture),
-                    float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture)))
+                .Where(s => s.Split(',').Length == 3)
+                .Select(Plugin.ParsePos)
                 .ToList();
 
             int spawned = 0;

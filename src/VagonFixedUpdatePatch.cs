@@ -70,7 +70,7 @@ namespace EnvReporter
             if (pins != null)
             {
                 // Only a saved pin with the same label that no live cart holds is removed, so one
-                // leftover of an earlier session per call, matched by name rather than by cart.
+                // leftover of an earlier load per call, matched by name rather than by cart.
                 var stale = pins.Find(p => p.m_name == label && p.m_save && !_cartPins.ContainsValue(p));
                 if (stale != null) Minimap.instance.RemovePin(stale);
             }
