@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -54,18 +55,18 @@ namespace EnvReporter
             case "density":
               // A failed parse sets the value to 0, not back to its default, so "density=abc"
               // spawns with no particles.
-              float.TryParse(v, out density);
+              float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out density);
               break;
             case "scale":
               // As with density, an unparsable scale becomes 0 rather than 1.
-              float.TryParse(v, out scale);
+              float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out scale);
               break;
             case "life":
             case "lifetime":
-              float.TryParse(v, out life);
+              float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out life);
               break;
             case "delay":
-              float.TryParse(v, out delay);
+              float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out delay);
               break;
             case "tint":
               // R,G,B = start colour, 0..1
@@ -73,9 +74,9 @@ namespace EnvReporter
               // Extra components beyond three are ignored, and if any of R, G or B fails to parse
               // the tint stays unset.
               if (c.Length >= 3 &&
-                  float.TryParse(c[0], out float r) &&
-                  float.TryParse(c[1], out float g) &&
-                  float.TryParse(c[2], out float b))
+                  float.TryParse(c[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float r) &&
+                  float.TryParse(c[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float g) &&
+                  float.TryParse(c[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float b))
                 tint = new Color(r, g, b);
               break;
           }
@@ -243,9 +244,8 @@ namespace EnvReporter
         if (Mathf.Abs(lifetime - 1f) > 0.001f)
         {
           var l = main.startLifetime;
-          // All three fields are scaled because the curve mode picks which one applies; for
-          // example constantMin 0.5 and constantMax 2 with lifetime 2 become 1 and 4.
-          l.constant *= lifetime;
+          // Both fields are scaled because the curve mode picks which one applies (constant is
+          // constantMax); for example constantMin 0.5 and constantMax 2 with lifetime 2 become 1 and 4.
           l.constantMin *= lifetime;
           l.constantMax *= lifetime;
           main.startLifetime = l;
@@ -277,7 +277,8 @@ namespace EnvReporter
     {
       var em = ps.emission;
       var rate = em.rateOverTime;
-      rate.constant *= m; rate.constantMin *= m; rate.constantMax *= m;
+      // constant is constantMax, so scaling Min and Max covers every mode once.
+      rate.constantMin *= m; rate.constantMax *= m;
       em.rateOverTime = rate;
       // Burst counts are read into a buffer, scaled, and written back because the emission module
       // returns copies.
@@ -289,7 +290,7 @@ namespace EnvReporter
         for (int i = 0; i < nb; i++)
         {
           var cv = bursts[i].count;
-          cv.constant *= m; cv.constantMin *= m; cv.constantMax *= m;
+          cv.constantMin *= m; cv.constantMax *= m;
           bursts[i].count = cv;
         }
         em.SetBursts(bursts);

@@ -150,12 +150,17 @@ public class BoonUiTests : IDisposable
         TestHost.Prefab("sfx_frozenking_charge_whoosh");
         Plugin.Cfg.Boons.LevelUpVfx = "fx_boon_burst density=2 scale=0.5 lifetime=3 tint=1,0,0; fx_boon_glow delay=1";
 
-        Kill(84f);                              // 21 XP: level 2
+        var proto = fx.GetComponent<ParticleSystem>();
+        proto.emission.SetBursts(new[] { new ParticleSystem.Burst { count = new ParticleSystem.MinMaxCurve(5f) } });
+
+        TestHost.InCommaCulture(() => Kill(84f));   // 21 XP: level 2; the settings keep their points
         Assert.Equal("Boon level 2", TestHost.LastMessage);
         var burst = _p.transform.Find("fx_boon_burst(Clone)");
         var ps = burst.GetComponent<ParticleSystem>();
-        var proto = fx.GetComponent<ParticleSystem>();
         Assert.Equal(proto.emission.rateOverTime.constant * 2f, ps.emission.rateOverTime.constant);
+        var bursts = new ParticleSystem.Burst[1];
+        ps.emission.GetBursts(bursts);
+        Assert.Equal(10f, bursts[0].count.constant);
         Assert.Equal(proto.main.startLifetime.constant * 3f, ps.main.startLifetime.constant);
         Assert.Equal(Color.red, ps.main.startColor.color);
         Assert.Equal(0.5f, burst.localScale.x);

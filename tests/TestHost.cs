@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using EnvReporter;
@@ -202,6 +203,17 @@ public static class TestHost
         Plugin.RitualCooldownRemaining = 0f;
         var item = Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == prefab);
         Player.UseHotbarItem(item.m_gridPos.x + 1);
+    }
+
+    /// <summary>Runs the action on a machine that writes decimals with a comma and groups with a point.</summary>
+    public static void InCommaCulture(Action act)
+    {
+        var was = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+        CultureInfo.CurrentCulture = comma;
+        try { act(); }
+        finally { CultureInfo.CurrentCulture = was; }
     }
 
     public static string LastMessage => Player.m_messages.Count > 0 ? Player.m_messages[^1].text : null;

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using EnvReporter;
 using UnityEngine;
@@ -190,13 +189,7 @@ public class WorldRitualTests
         _p.SetSleeping(true);
         Assert.All(joined, w => Assert.True(w == null));
         Assert.True(apart != null);
-        // Waking on a machine that writes decimals with a comma and groups with a point.
-        var was = CultureInfo.CurrentCulture;
-        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
-        CultureInfo.CurrentCulture = comma;
-        try { _p.SetSleeping(false); }
-        finally { CultureInfo.CurrentCulture = was; }
+        TestHost.InCommaCulture(() => _p.SetSleeping(false));
         // Trees at least 4 m apart and stones 6 m apart where the walls stood.
         Assert.Equal(new[] { 1f, 5f }, Spawned("FirTree").Select(t => t.transform.position.x).OrderBy(x => x));
         var stones = new[] { "RockDolmen_1", "RockDolmen_2", "RockDolmen_3", "Rock_3", "Rock_4", "Rock_7" }.SelectMany(Spawned);

@@ -39,8 +39,10 @@ namespace UnityEngine
 
         public partial struct MinMaxCurve
         {
-            public float constant, constantMin, constantMax;
-            public MinMaxCurve(float constant) { this.constant = constantMin = constantMax = constant; }
+            public float constantMin, constantMax;
+            /// <summary>The single value of a constant curve: the same field as constantMax.</summary>
+            public float constant { get => constantMax; set => constantMax = value; }
+            public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
         }
 
         public partial struct MinMaxGradient
