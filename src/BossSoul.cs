@@ -99,19 +99,19 @@ namespace EnvReporter
         }
     }
 
-    // Registers the mod's status effects into ObjectDB once per session.
+    // Registers the mod's status effects into each ObjectDB once.
     // Plain ScriptableObject.CreateInstance — clean and minimal.
     [HarmonyPatch(typeof(ObjectDB), "Awake")]
     internal class ObjectDBAwakePatch
     {
-        static bool _done;
+        static ObjectDB _done;
 
         static void Postfix(ObjectDB __instance)
         {
-            // ObjectDB.Awake can run more than once a session; the flag stops duplicate effects
-            // being added to a later ObjectDB.
-            if (_done) return;
-            _done = true;
+            // ObjectDB.Awake runs again for each world loaded; the last database set up is kept so
+            // the same one never gets the effects twice, while a later one gets its own.
+            if (_done == __instance) return;
+            _done = __instance;
 
             var se = ScriptableObject.CreateInstance<SE_GuidingWind>();
             se.name             = "SE_GuidingWind";
@@ -336,6 +336,7 @@ namespace EnvReporter
     {
         const string VdsGuid = "blacks7ar.VikingsDoSwim";
         static readonly Harmony _h = new Harmony("com.jaldevo.pilgrim.vdssuppressor");
+        static readonly Harmony _owner = new Harmony(VdsGuid);
         static readonly System.Reflection.MethodInfo _target =
             typeof(Character).GetMethod("OnSwimming",
                 System.Reflection.BindingFlags.Instance |
@@ -366,14 +367,14 @@ namespace EnvReporter
             foreach (var s in _saved)
             {
                 var m = s.m;
-                // Restored patches are registered under this class's own Harmony id, not the
-                // original owner, so a later Suppress does not find them.
+                // Restored patches are registered under the original owner's id again, so a later
+                // Suppress finds them.
                 var hm = new HarmonyMethod(m);
                 switch (s.t)
                 {
-                    case HarmonyPatchType.Prefix:     _h.Patch(_target, prefix: hm);     break;
-                    case HarmonyPatchType.Postfix:    _h.Patch(_target, postfix: hm);    break;
-                    case HarmonyPatchType.Transpiler: _h.Patch(_target, transpiler: hm); break;
+                    case HarmonyPatchType.Prefix:     _owner.Patch(_target, prefix: hm);     break;
+                    case HarmonyPatchType.Postfix:    _owner.Patch(_target, postfix: hm);    break;
+                    case HarmonyPatchType.Transpiler: _owner.Patch(_target, transpiler: hm); break;
                 }
             }
             // Clearing after restore stops a second Restore from adding the same patches twice.

@@ -63,10 +63,19 @@ public class BlessingTests
         Assert.Equal("The skies begin to darken again.", TestHost.LastMessage);
     }
 
+    static bool OtherModSwims() => true;
+
     [Fact]
     public void WaterWalkStillsTheWindUntilItEnds()
     {
+        // Another mod's swimming patch is set aside while the sea is still, every time.
+        var onSwimming = AccessTools.Method(typeof(Character), "OnSwimming");
+        var other = new Harmony("blacks7ar.VikingsDoSwim");
+        other.Patch(onSwimming, prefix: new HarmonyMethod(typeof(BlessingTests), nameof(OtherModSwims)));
+        bool OtherPatched() => Harmony.GetPatchInfo(onSwimming).Prefixes.Any(p => p.owner == other.Id);
+
         TestHost.Offer("Stone");
+        Assert.False(OtherPatched());
         Assert.True(Has(_p, "SE_WaterWalk"));
         Assert.Equal(0f, EnvMan.instance.GetWindIntensity());
         Assert.Equal("2m 00s", _p.GetSEMan().GetStatusEffect("SE_WaterWalk".GetStableHashCode()).GetIconText());
@@ -78,6 +87,11 @@ public class BlessingTests
         Assert.False(Has(_p, "SE_WaterWalk"));
         Assert.Equal(0.5f, EnvMan.instance.GetWindIntensity());
         Assert.Equal("The sea stirs once more.", TestHost.LastMessage);
+        Assert.True(OtherPatched());
+        TestHost.Offer("Stone");
+        Assert.False(OtherPatched());
+        HostLoop.Seconds(121f);
+        other.UnpatchAll(other.Id);
     }
 
     [Fact]

@@ -41,6 +41,12 @@ public class StartTests
         // comes once the item database is copied in: CacheTests).
         Assert.NotNull(ObjectDB.instance.GetStatusEffect("SE_GuidingWind".GetStableHashCode()));
         Assert.Same(ZNetScene.instance.GetPrefab("PilgrimCrate"), ObjectDB.instance.GetItemPrefab("Pilgrim's Cache"));
+        // The next world loaded brings its own database: it gets them too.
+        var db = ObjectDB.instance;
+        var next = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        Assert.NotNull(next.GetStatusEffect("SE_GuidingWind".GetStableHashCode()));
+        ObjectDB.instance = db;
+        Object.Destroy(next.gameObject);
         Assert.Empty(HostLoop.Exceptions);
     }
 
