@@ -200,8 +200,9 @@ internal static class Conviction_NoStagger
 [HarmonyPatch(typeof(Humanoid), "BlockAttack")]
 internal static class Resent_Reflect
 {
-    private static void Prefix(Humanoid __instance, HitData hit, Character attacker)
+    private static void Prefix(Humanoid __instance, HitData hit, Character attacker, out HitData __state)
     {
+        __state = null;
         if (!BoonCfg.Enabled || __instance == null || __instance != Player.m_localPlayer)
             return;
 
@@ -228,7 +229,13 @@ internal static class Resent_Reflect
         ret.m_dir = (attacker.transform.position - __instance.transform.position).normalized;
         ret.SetAttacker(__instance);
 
-        attacker.Damage(ret); // excess block power back at the attacker
+        __state = ret; // measured before the block takes its share of the hit
+    }
+
+    // Only a hit the game did block sends the excess block power back at the attacker.
+    private static void Postfix(bool __result, Character attacker, HitData __state)
+    {
+        if (__result && __state != null) attacker.Damage(__state);
     }
 }
 

@@ -187,9 +187,12 @@ public class BoonTests
     {
         Own(KeystoneId.Grace, KeystoneId.Conviction, KeystoneId.Resent, KeystoneId.Grief, KeystoneId.Betrayal);
         Equip("ShieldTest", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, block: 30f);
-        _p.SetControls(false, false, true, false, false);
         var boar = Creature(100f);
 
+        _p.Damage(Hit(boar, 5f));               // an unblocked hit sends nothing back
+        Assert.Equal(100f, boar.GetHealth(), 2);
+        _p.Heal(5f);
+        _p.SetControls(false, false, true, false, false);
         _p.Damage(Hit(boar, 20f));              // 10 block power to spare goes back as blunt
         Assert.Equal(90f, boar.GetHealth(), 2);
         _p.Damage(Hit(boar, 100f));             // the block breaks (power 30.15 at block skill 1), yet no stagger
