@@ -396,9 +396,9 @@ namespace EnvReporter
                 { __result = false; return false; }
                 // Creation cost is fixed here at 10 Copper and 6 LeatherScraps per unit and must
                 // match the removal in CrateUpgradeConsumePatch, or a craft could pass this check
-                // and then take the wrong amount.
-                __result = __instance.GetInventory().CountItems("Copper") >= 10 * amount
-                        && __instance.GetInventory().CountItems("LeatherScraps") >= 6 * amount;
+                // and then take the wrong amount. Items are counted by their shared name.
+                __result = __instance.GetInventory().CountItems(CartUpgrade.DisplayName("Copper")) >= 10 * amount
+                        && __instance.GetInventory().CountItems(CartUpgrade.DisplayName("LeatherScraps")) >= 6 * amount;
                 return false;
             }
             else
@@ -407,7 +407,7 @@ namespace EnvReporter
                 if (qualityLevel >= Plugin.CrateUpgrades.Length) { __result = false; return false; }
                 (string itemName, int cost) = Plugin.CrateUpgrades[qualityLevel];
                 if (string.IsNullOrEmpty(itemName)) { __result = false; return false; }
-                __result = __instance.GetInventory().CountItems(itemName) >= cost * amount;
+                __result = __instance.GetInventory().CountItems(CartUpgrade.DisplayName(itemName)) >= cost * amount;
                 return false;
             }
         }
@@ -428,8 +428,8 @@ namespace EnvReporter
             if (qualityLevel <= 1)
             {
                 // Creation: base cost — Copper*10, LeatherScraps*6
-                __instance.GetInventory().RemoveItem("Copper", 10 * multiplier);
-                __instance.GetInventory().RemoveItem("LeatherScraps", 6 * multiplier);
+                __instance.GetInventory().RemoveItem(CartUpgrade.DisplayName("Copper"), 10 * multiplier);
+                __instance.GetInventory().RemoveItem(CartUpgrade.DisplayName("LeatherScraps"), 6 * multiplier);
                 return false;
             }
             else
@@ -438,7 +438,7 @@ namespace EnvReporter
                 if (qualityLevel >= Plugin.CrateUpgrades.Length) return false;
                 (string itemName, int cost) = Plugin.CrateUpgrades[qualityLevel];
                 if (!string.IsNullOrEmpty(itemName))
-                    __instance.GetInventory().RemoveItem(itemName, cost * multiplier);
+                    __instance.GetInventory().RemoveItem(CartUpgrade.DisplayName(itemName), cost * multiplier);
                 return false;
             }
         }

@@ -34,6 +34,9 @@ public class CacheTests : IDisposable
         var menu = go.AddComponent<ObjectDB>();
         foreach (var (name, weight) in new[] { ("Copper", 1f), ("LeatherScraps", 0.5f), ("Bronze", 1f), ("Flint", 1f), ("Torch", 1f) })
             Item(menu, name, weight, 50);
+        // The game names its metals and scraps by a display token, not by their prefab name.
+        foreach (string token in new[] { "Copper", "LeatherScraps", "Bronze" })
+            menu.m_items.Find(i => i.name == token).GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + token.ToLowerInvariant();
         var bow = Item(menu, "Bow", 2f, 1);
         bow.m_itemType = ItemDrop.ItemData.ItemType.Bow;
         bow.m_ammoType = "arrow";
@@ -92,7 +95,7 @@ public class CacheTests : IDisposable
 
         ItemDrop.ItemData cache = Craft();
         Assert.NotNull(cache);
-        Assert.Equal((0, 0), (Inv.CountItems("Copper"), Inv.CountItems("LeatherScraps")));
+        Assert.Equal((0, 0), (Inv.CountItems("$item_copper"), Inv.CountItems("$item_leatherscraps")));
 
         _p.UseItem(null, cache, false);
         Assert.True(InventoryGui.IsVisible());
@@ -143,7 +146,7 @@ public class CacheTests : IDisposable
         Give("LeatherScraps", 6);
         CraftPressed(Plugin._crateRecipe);
         Assert.Equal("You already carry a Pilgrim's Cache.", TestHost.LastMessage);
-        Assert.Equal(10, Inv.CountItems("Copper"));
+        Assert.Equal(10, Inv.CountItems("$item_copper"));
 
         ItemDrop dropped = ItemDrop.DropItem(cache, 1, Vector3.forward, Quaternion.identity);
         TestHost.Keep(dropped.gameObject);
@@ -169,12 +172,12 @@ public class CacheTests : IDisposable
         Give("Bronze", 10);
 
         _gui.SetRecipe(Plugin._crateRecipe, cache);
-        Assert.Equal(("Bronze", 10), Assert.Single(_gui.m_requirementList));
+        Assert.Equal(("$item_bronze", 10), Assert.Single(_gui.m_requirementList));
         _gui.OnCraftPressed();
 
         ItemDrop.ItemData upgraded = Plugin.FindCacheItem(_p);
         Assert.Equal(2, upgraded.m_quality);
-        Assert.Equal(0, Inv.CountItems("Bronze"));
+        Assert.Equal(0, Inv.CountItems("$item_bronze"));
         _p.UseItem(null, upgraded, false);
         Inventory shown = _gui.m_containerGrid.GetInventory();
         Assert.Equal((3, 20), (shown.GetHeight(), shown.CountItems("Flint")));
@@ -198,6 +201,6 @@ public class CacheTests : IDisposable
         Assert.Equal(20, Plugin.GetCrateInvForRead(_p).CountItems("Flint"));
         var grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Single(t => t.GetOwner() == _p.GetPlayerID());
         TestHost.Keep(grave.gameObject);
-        Assert.Equal(5, grave.GetComponent<Container>().GetInventory().CountItems("Copper"));
+        Assert.Equal(5, grave.GetComponent<Container>().GetInventory().CountItems("$item_copper"));
     }
 }
