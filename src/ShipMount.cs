@@ -270,17 +270,25 @@ namespace EnvReporter
                 string itemPrefab = zv.GetZDO().GetString(ItemZdoKey, "");
                 if (string.IsNullOrEmpty(itemPrefab)) itemPrefab = ResolveItemPrefab(spec.ItemToken);
                 if (!string.IsNullOrEmpty(itemPrefab))
-                    inv.AddItem(itemPrefab, 1, 1, 0, 0, "", false, false);
+                    Refund(player, itemPrefab, 1);
             }
             else
                 foreach (var (prefab, amount) in spec.Resources)
                     if (prefab != spec.Fuel)
-                        inv.AddItem(prefab, amount, 1, 0, 0, "", false, false);
+                        Refund(player, prefab, amount);
             zv.GetZDO().Set(ZdoKey, ZDOID.None);
             zv.GetZDO().Set(ItemZdoKey, "");
             zv.GetZDO().Set(PieceZdoKey, "");
             player.Message(MessageHud.MessageType.Center, "Removed " + spec.Noun);
             Plugin.Log.LogInfo($"[Pilgrim] Removed {spec.Noun} from {HullName(ship)}");
+        }
+
+        // What does not fit in the inventory is dropped at the player's feet, so nothing is lost.
+        private static void Refund(Player player, string prefab, int amount)
+        {
+            if (player.GetInventory().AddItem(prefab, amount, 1, 0, 0, "", false, false) != null) return;
+            var data = ObjectDB.instance?.GetItemPrefab(prefab)?.GetComponent<ItemDrop>()?.m_itemData;
+            if (data != null) ItemDrop.DropItem(data, amount, player.transform.position + Vector3.up, Quaternion.identity);
         }
 
         private static string ResolveItemPrefab(string token)

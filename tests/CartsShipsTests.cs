@@ -201,6 +201,18 @@ public class CartsShipsTests : IDisposable
         Assert.Equal(3, Inv.CountItems("Wood"));
         Assert.Equal(0, Inv.CountItems("Resin"));
         Assert.Null(karve.GetComponentInChildren<Fireplace>());
+
+        // With a full inventory the wood comes back at the player's feet.
+        Give("Resin", 1);
+        mast.Interact(_p, false, false);
+        Give("Wood", 48);
+        Give("Iron", 100 * Inv.GetEmptySlots());
+        mast.Interact(_p, false, false);
+        Assert.Equal("Removed torch", TestHost.LastMessage);
+        var dropped = Assert.Single(UnityEngine.Object.FindObjectsOfType<ItemDrop>(),
+            d => d.m_itemData.m_shared.m_name == "Wood" && Vector3.Distance(d.transform.position, _p.transform.position) < 2f);
+        TestHost.Keep(dropped.gameObject);
+        Assert.Equal(1, dropped.m_itemData.m_stack);
     }
 
     [Fact]
