@@ -16,6 +16,7 @@ namespace EnvReporter
     internal static class ShipPinPatch
     {
         private static Minimap.PinData _shipPin;
+        private static Minimap _pinMap;
         private static float _updateTimer;
         private static MethodInfo _addPinMethod;
 
@@ -45,9 +46,9 @@ namespace EnvReporter
                 _                    => "Ship"
             };
 
-            // Once created, the pin is only moved and renamed; it is never removed when the player
-            // leaves the boat.
-            if (_shipPin != null)
+            // Once created on this map, the pin is only moved and renamed; it is never removed when
+            // the player leaves the boat. The map of a world loaded again gets a new pin.
+            if (_shipPin != null && _pinMap == Minimap.instance)
             {
                 _shipPin.m_pos  = pos;
                 _shipPin.m_name = shipName;
@@ -85,6 +86,7 @@ namespace EnvReporter
                 args[i] = ps[i].DefaultValue ?? Activator.CreateInstance(ps[i].ParameterType);
 
             _shipPin = _addPinMethod.Invoke(Minimap.instance, args) as Minimap.PinData;
+            _pinMap = Minimap.instance;
         }
     }
 }

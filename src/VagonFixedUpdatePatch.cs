@@ -25,10 +25,11 @@ namespace EnvReporter
         private static readonly Dictionary<ZDOID, (float lin, float ang)> _origDrags
             = new Dictionary<ZDOID, (float, float)>();
 
-        private static float _pinUpdateTimer;
+        private static readonly Dictionary<ZDOID, float> _pinUpdateTimers = new Dictionary<ZDOID, float>();
 
         internal static readonly Dictionary<ZDOID, Minimap.PinData> _cartPins
             = new Dictionary<ZDOID, Minimap.PinData>();
+        private static Minimap _pinMap;
 
         private static System.Reflection.MethodInfo _addPinMethod;
 
@@ -39,6 +40,8 @@ namespace EnvReporter
         internal static void EnsurePin(Vagon vagon)
         {
             if (Minimap.instance == null) return;
+            // The pins held belong to the map they were added to; a world loaded again has a new one.
+            if (_pinMap != Minimap.instance) { _cartPins.Clear(); _pinMap = Minimap.instance; }
             ZNetView nv = vagon.GetComponent<ZNetView>();
             if (nv == null || !nv.IsValid()) return;
 
@@ -110,8 +113,8 @@ namespace EnvReporter
                 if (rb != null)
                 {
                     ZDOID id2 = nv.GetZDO().m_uid;
-                    // The first drag seen on the owner becomes the baseline; if the brake is
-                    // already on at that moment, 80 becomes the baseline.
+                    // The first drag seen on the owner becomes the baseline; only this owner
+                    // branch writes the drag, after the baseline is stored, so it is the cart's own.
                     if (!_origDrags.ContainsKey(id2))
                         _origDrags[id2] = (rb.drag, rb.angularDrag);
 
@@ -123,11 +126,12 @@ namespace EnvReporter
                 }
             }
 
-            // The timer is shared by all carts, so only one cart's pin is refreshed each 2 s,
-            // whichever updates first after it expires.
-            _pinUpdateTimer -= Time.deltaTime;
-            if (_pinUpdateTimer > 0f) return;
-            _pinUpdateTimer = 2f;
+            // Each cart keeps its own timer, so every cart's pin is refreshed each 2 s.
+            ZDOID pinId = nv.GetZDO().m_uid;
+            _pinUpdateTimers.TryGetValue(pinId, out float left);
+            _pinUpdateTimers[pinId] = left - Time.deltaTime;
+            if (_pinUpdateTimers[pinId] > 0f) return;
+            _pinUpdateTimers[pinId] = 2f;
 
             EnsurePin(__instance);
         }

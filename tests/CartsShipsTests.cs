@@ -12,7 +12,7 @@ public class CartsShipsTests : IDisposable
 {
     readonly Player _p;
     readonly InventoryGui _gui;
-    // One map for all tests: the ship pin patch keeps its pin while the game runs.
+    // One map for all tests but J20, which loads the world again and brings a new one.
     static Minimap _map;
 
     public CartsShipsTests()
@@ -108,19 +108,27 @@ public class CartsShipsTests : IDisposable
     public void J20_PinsFollowCartsAndShipsAndABrokenCartGivesItsMaterialsBack()
     {
         var cart = TestHost.Spawn("Cart", new Vector3(20f, 0f, 0f));
-        TestHost.Spawn("Cart", new Vector3(-20f, 0f, 0f));
+        var other = TestHost.Spawn("Cart", new Vector3(-20f, 0f, 0f));
         HostLoop.Step(0.02f);
         Assert.Contains(Pins, p => p.m_name == "Cart" && p.m_pos == new Vector3(20f, 0f, 0f));
         Assert.Contains(Pins, p => p.m_name == "Cart" && p.m_pos == new Vector3(-20f, 0f, 0f));
         Zdo(cart).Set("ath_cart_level", 1);
         cart.transform.position = new Vector3(25f, 0f, 0f);
-        HostLoop.Frames(110);
+        other.transform.position = new Vector3(-25f, 0f, 0f);
+        HostLoop.Seconds(4.5f, 0.25f);
         Assert.Contains(Pins, p => p.m_name == "Cart - Tier 1" && p.m_pos == new Vector3(25f, 0f, 0f));
+        Assert.Contains(Pins, p => p.m_name == "Cart" && p.m_pos == new Vector3(-25f, 0f, 0f));
 
         var karve = TestHost.Spawn("Karve", new Vector3(0f, 0f, 60f));
         _p.transform.position = new Vector3(0f, 0.5f, 60f);
         HostLoop.Frames(110);
         Assert.Contains(Pins, p => p.m_name == "Karve" && p.m_pos == karve.transform.position);
+        // The world is loaded again: its new map gets the ship's and the carts' pins.
+        UnityEngine.Object.Destroy(_map.gameObject);
+        _map = new GameObject("Minimap").AddComponent<Minimap>();
+        HostLoop.Frames(110);
+        Assert.Contains(Pins, p => p.m_name == "Karve");
+        Assert.Contains(Pins, p => p.m_name == "Cart - Tier 1" && p.m_pos == new Vector3(25f, 0f, 0f));
 
         _p.transform.position = new Vector3(20f, 0f, 0f);
         cart.GetComponent<WearNTear>().ApplyDamage(1000f);
