@@ -127,7 +127,7 @@ internal static class BoonStats
 
         float xp = t[BoonAxis.SkillXp];
         se.m_raiseSkill = xp != 0f ? Skills.SkillType.All : Skills.SkillType.None;
-        se.m_raiseSkillModifier = 1f + xp / 100f;
+        se.m_raiseSkillModifier = xp / 100f;
 
         var pct = new HitData.DamageTypes();
 

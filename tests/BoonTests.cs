@@ -82,7 +82,7 @@ public class BoonTests
     public void BoonStatsStretchFoodRestAndBlockAndRaiseSkillsJumpAndCrouch()
     {
         Give((BoonAxis.FoodDuration, 50), (BoonAxis.RestedDuration, 50), (BoonAxis.BlockForce, 20),
-             (BoonAxis.WoodCutting, 5), (BoonAxis.JumpHeight, 50), (BoonAxis.CrouchSpeed, 50));
+             (BoonAxis.WoodCutting, 5), (BoonAxis.JumpHeight, 50), (BoonAxis.CrouchSpeed, 50), (BoonAxis.SkillXp, 100));
         Assert.IsType<SE_Stats>(_p.GetSEMan().GetStatusEffect("PilgrimBoons".GetStableHashCode()));
 
         Assert.Equal(900f, Food(), 2);
@@ -97,6 +97,8 @@ public class BoonTests
         Assert.Equal(92f, _p.GetHealth(), 2);
 
         Assert.Equal(5f, _p.GetSkills().GetSkillLevel(Skills.SkillType.WoodCutting));
+        _p.RaiseSkill(Skills.SkillType.Pickaxes);    // counts twice: level 1, and 1 of the 2 that level 2 takes
+        Assert.Equal(1f, _p.GetSkills().GetSkillLevel(Skills.SkillType.Pickaxes));
         _p.SetControls(false, false, false, true, false);
         Assert.Equal(12f, _p.GetComponent<Rigidbody>().velocity.y, 2);
         Assert.Equal(8f, _p.m_jumpForce);       // scaled for the jump only

@@ -128,7 +128,7 @@ public partial class SE_Stats : StatusEffect
     public float m_addArmor, m_armorMultiplier;
     public float m_addMaxCarryWeight;
     public Skills.SkillType m_skillLevel = Skills.SkillType.None, m_raiseSkill = Skills.SkillType.None;
-    public float m_skillLevelModifier, m_raiseSkillModifier = 1f;
+    public float m_skillLevelModifier, m_raiseSkillModifier;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
 
     static bool Hits(Skills.SkillType target, Skills.SkillType skill) =>
@@ -147,7 +147,7 @@ public partial class SE_Stats : StatusEffect
 
     public override void ModifyRaiseSkill(Skills.SkillType skill, ref float value)
     {
-        if (Hits(m_raiseSkill, skill)) value *= m_raiseSkillModifier;
+        if (Hits(m_raiseSkill, skill)) value += m_raiseSkillModifier;
     }
 
     // The overall multiplier, then each damage type by its own percentage.
