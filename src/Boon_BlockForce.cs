@@ -6,11 +6,11 @@ namespace EnvReporter;
 [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetBlockPower), new[] { typeof(int), typeof(float) })]
 internal static class Boon_BlockForce
 {
-    private static void Postfix(ref float __result)
+    private static void Postfix(ItemDrop.ItemData __instance, ref float __result)
     {
-        // There is no owner check, so every item's block power is scaled while a local player
-        // exists.
-        if (!BoonCfg.Enabled || BoonStats.BlockForceMul == 1f || Player.m_localPlayer == null) return;
+        // Only items the local player carries are scaled, like the other boons.
+        if (!BoonCfg.Enabled || BoonStats.BlockForceMul == 1f || Player.m_localPlayer == null
+            || !Player.m_localPlayer.GetInventory().ContainsItem(__instance)) return;
         __result *= BoonStats.BlockForceMul;
     }
 }

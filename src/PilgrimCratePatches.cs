@@ -126,11 +126,11 @@ namespace EnvReporter
     internal static class FakeContainerIsOwnerPatch
     {
         /// <summary>
-        /// This applies to every container while the crate UI is open, not just the crate.
+        /// This applies only to the crate container while the crate UI is open.
         /// </summary>
         private static bool Prefix(Container __instance, ref bool __result)
         {
-            if (!Plugin._crateUIOpen) return true;
+            if (!Plugin._crateUIOpen || __instance != Plugin._fakeCrateContainer) return true;
             __result = true;
             return false;
         }
@@ -142,7 +142,7 @@ namespace EnvReporter
     {
         private static bool Prefix(Container __instance, ref bool __result)
         {
-            if (!Plugin._crateUIOpen) return true;
+            if (!Plugin._crateUIOpen || __instance != Plugin._fakeCrateContainer) return true;
             __result = false;
             return false;
         }
@@ -153,11 +153,11 @@ namespace EnvReporter
     internal static class FakeContainerSetInUsePatch
     {
         /// <summary>
-        /// All SetInUse calls are skipped while the crate UI is open.
+        /// The crate container's SetInUse calls are skipped while the crate UI is open.
         /// </summary>
         private static bool Prefix(Container __instance)
         {
-            return !Plugin._crateUIOpen;
+            return !Plugin._crateUIOpen || __instance != Plugin._fakeCrateContainer;
         }
     }
 
