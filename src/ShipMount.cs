@@ -270,12 +270,12 @@ namespace EnvReporter
                 string itemPrefab = zv.GetZDO().GetString(ItemZdoKey, "");
                 if (string.IsNullOrEmpty(itemPrefab)) itemPrefab = ResolveItemPrefab(spec.ItemToken);
                 if (!string.IsNullOrEmpty(itemPrefab))
-                    Refund(player, itemPrefab, 1);
+                    Refund(player, inv, itemPrefab, 1);
             }
             else
                 foreach (var (prefab, amount) in spec.Resources)
                     if (prefab != spec.Fuel)
-                        Refund(player, prefab, amount);
+                        Refund(player, inv, prefab, amount);
             zv.GetZDO().Set(ZdoKey, ZDOID.None);
             zv.GetZDO().Set(ItemZdoKey, "");
             zv.GetZDO().Set(PieceZdoKey, "");
@@ -284,9 +284,9 @@ namespace EnvReporter
         }
 
         // What does not fit in the inventory is dropped at the player's feet, so nothing is lost.
-        private static void Refund(Player player, string prefab, int amount)
+        private static void Refund(Player player, Inventory inv, string prefab, int amount)
         {
-            if (player.GetInventory().AddItem(prefab, amount, 1, 0, 0, "", false, false) != null) return;
+            if (inv.AddItem(prefab, amount, 1, 0, 0, "", false, false) != null) return;
             var data = ObjectDB.instance?.GetItemPrefab(prefab)?.GetComponent<ItemDrop>()?.m_itemData;
             if (data != null) ItemDrop.DropItem(data, amount, player.transform.position + Vector3.up, Quaternion.identity);
         }

@@ -129,9 +129,9 @@ namespace EnvReporter
             // Each cart keeps its own timer, so every cart's pin is refreshed each 2 s.
             ZDOID pinId = nv.GetZDO().m_uid;
             _pinUpdateTimers.TryGetValue(pinId, out float left);
-            _pinUpdateTimers[pinId] = left - Time.deltaTime;
-            if (_pinUpdateTimers[pinId] > 0f) return;
-            _pinUpdateTimers[pinId] = 2f;
+            left -= Time.deltaTime;
+            _pinUpdateTimers[pinId] = left > 0f ? left : 2f;
+            if (left > 0f) return;
 
             EnsurePin(__instance);
         }
