@@ -78,7 +78,8 @@ public class BlessingTests
         Assert.False(OtherPatched());
         Assert.True(Has(_p, "SE_WaterWalk"));
         Assert.Equal(0f, EnvMan.instance.GetWindIntensity());
-        Assert.Equal("2m 00s", _p.GetSEMan().GetStatusEffect("SE_WaterWalk".GetStableHashCode()).GetIconText());
+        HostLoop.Step(0.5f);  // half a second in, off the whole seconds the clock may round across
+        Assert.Equal("1m 59s", _p.GetSEMan().GetStatusEffect("SE_WaterWalk".GetStableHashCode()).GetIconText());
         // Sunk half a metre under a water surface, the walker is lifted back up.
         TestHost.Keep(new GameObject("Water")).AddComponent<WaterVolume>().transform.position = Vector3.up * 0.5f;
         HostLoop.Step(0.02f);
