@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-// J13 personal blessings and J16 their timers: each offering made on a hovered burning fire pit
+// Personal blessings and their timers: each offering made on a hovered burning fire pit
 // (×1) with the shipped settings, then frames stepped until its time runs out.
 public class BlessingTests
 {

@@ -3,7 +3,7 @@ using EnvReporter;
 using UnityEngine;
 using Xunit;
 
-// J1 kill XP and levels, J3 boon stats, J4 persistence and respec, J7 keystones; then the XP and
+// Kill XP and levels, boon stats, persistence and respec, keystones; then the XP and
 // save rules they rest on. Settings are the shipped defaults: 10 XP a kill at 40 max health, the
 // next level needing round(20 × 1.05^level).
 public class BoonTests

@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// J2 boon chooser, J5 XP HUD, J6 level-up and UI effects, J8 character sheet; then the rules they
+// Boon chooser, XP HUD, level-up and UI effects, character sheet; then the rules they
 // rest on. The game's HUD and inventory window stand on their canvas as they do once the world is
 // up; the inventory opens and closes with a sound of its own.
 public class BoonUiTests : IDisposable

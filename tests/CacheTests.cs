@@ -4,7 +4,7 @@ using EnvReporter;
 using UnityEngine;
 using Xunit;
 
-// J24 the Pilgrim's Cache: crafted from 10 Copper and 6 LeatherScraps, opened, filled, weighed at
+// The Pilgrim's Cache: crafted from 10 Copper and 6 LeatherScraps, opened, filled, weighed at
 // the shipped WeightScale 0.5, drawn from by the bow and by crafting, refused a second time,
 // upgraded with Bronze and kept on death.
 public class CacheTests : IDisposable

@@ -5,14 +5,14 @@ using EnvReporter;
 using UnityEngine;
 using Xunit;
 
-// J18-J23 carts and ships, J25 beds, J26 building reach, J27 instant equip, with the shipped
+// Carts and ships, beds, building reach, instant equip, with the shipped
 // settings: a cart has 6 columns and 3 rows, a karve's hold 2 x 2; nobody within 30 m means no
 // damage; the reach multiplier is 4.
 public class CartsShipsTests : IDisposable
 {
     readonly Player _p;
     readonly InventoryGui _gui;
-    // One map for all tests but J20, which loads the world again and brings a new one.
+    // One map for all tests but the pin test, which loads the world again and brings a new one.
     static Minimap _map;
 
     public CartsShipsTests()
@@ -58,7 +58,7 @@ public class CartsShipsTests : IDisposable
     static T Traverse<T>(object o, string field) => HarmonyLib.Traverse.Create(o).Field(field).GetValue<T>();
 
     [Fact]
-    public void J18_ReinforcingACartPaysTheTierAndShowsItInTheHover()
+    public void ReinforcingACartPaysTheTierAndShowsItInTheHover()
     {
         var cart = TestHost.Spawn("Cart", new Vector3(3f, 0f, 0f));
         Give("Wood", 25);
@@ -82,7 +82,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J19_TheBrakeKeyHoldsThePulledCartAndTheReleaseKeyLetsGo()
+    public void TheBrakeKeyHoldsThePulledCartAndTheReleaseKeyLetsGo()
     {
         var cart = TestHost.Spawn("Cart", new Vector3(0f, 0f, -3f));
         var vagon = cart.GetComponent<Vagon>();
@@ -105,7 +105,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J20_PinsFollowCartsAndShipsAndABrokenCartGivesItsMaterialsBack()
+    public void PinsFollowCartsAndShipsAndABrokenCartGivesItsMaterialsBack()
     {
         var cart = TestHost.Spawn("Cart", new Vector3(20f, 0f, 0f));
         var other = TestHost.Spawn("Cart", new Vector3(-20f, 0f, 0f));
@@ -142,7 +142,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J21_AReinforcedHoldKeepsItsRowsThroughAReloadWidensTheWindowAndEmpties()
+    public void AReinforcedHoldKeepsItsRowsThroughAReloadWidensTheWindowAndEmpties()
     {
         var cart = TestHost.Spawn("Cart", new Vector3(2f, 0f, 0f));
         Zdo(cart).Set("ath_cart_level", 2);
@@ -168,7 +168,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J22_ShipsAndCartsTakeNoDamageWithNobodyNear()
+    public void ShipsAndCartsTakeNoDamageWithNobodyNear()
     {
         var karve = TestHost.Spawn("Karve", new Vector3(0f, 0f, 100f));
         var cart = TestHost.Spawn("Cart", new Vector3(100f, 0f, 0f));
@@ -184,7 +184,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J23_ATorchIsMountedAtTheKarveMastPaidAndRefunded()
+    public void ATorchIsMountedAtTheKarveMastPaidAndRefunded()
     {
         var karve = TestHost.Spawn("Karve", new Vector3(0f, 0f, 40f));
         HostLoop.Step(0.02f);
@@ -224,7 +224,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J25_ShiftUseOfABedSleepsWithoutMovingTheSpawnPoint()
+    public void ShiftUseOfABedSleepsWithoutMovingTheSpawnPoint()
     {
         // The small hours of the next night.
         ZNet.instance.m_netTime = Math.Floor(ZNet.instance.m_netTime / 1800.0 + 1.0) * 1800.0 + 60.0;
@@ -240,7 +240,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J26_TheBuildReachIsMultiplied()
+    public void TheBuildReachIsMultiplied()
     {
         _p.m_hovering = TestHost.Keep(new GameObject("wood_wall"));
         _p.m_hovering.transform.position = new Vector3(0f, 0f, 15f);
@@ -252,7 +252,7 @@ public class CartsShipsTests : IDisposable
     }
 
     [Fact]
-    public void J27_EquippingWhileRunningOrBlockingIsInstantAndWalkingWaits()
+    public void EquippingWhileRunningOrBlockingIsInstantAndWalkingWaits()
     {
         Give("SwordBronze", 1);
         var sword = Inv.GetAllItems().Single(i => i.m_shared.m_name == "SwordBronze");

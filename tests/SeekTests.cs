@@ -3,7 +3,7 @@ using EnvReporter;
 using UnityEngine;
 using Xunit;
 
-// J12 the seeking rituals: each offering, used at a burning ritual fire, finds its target in the
+// The seeking rituals: each offering, used at a burning ritual fire, finds its target in the
 // world and Guiding Wind turns the wind toward it under the ritual's sky.
 public class SeekTests
 {

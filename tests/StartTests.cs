@@ -6,7 +6,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-// J0 (the start) and the ritual core: J9 discovery, J10 campfire panel, J11 offering.
+// The start and the ritual core: discovery, the campfire panel, offering.
 public class StartTests
 {
     readonly Player _p;

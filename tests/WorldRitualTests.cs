@@ -4,7 +4,7 @@ using EnvReporter;
 using UnityEngine;
 using Xunit;
 
-// J14 fire and structure rituals, J15 sleep blessings and stands, J17 forsaken powers.
+// Fire and structure rituals, sleep blessings and stands, forsaken powers.
 public class WorldRitualTests
 {
     readonly Player _p;
