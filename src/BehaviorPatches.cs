@@ -18,10 +18,10 @@ namespace EnvReporter
                 if (zv == null || !zv.IsValid()) return;
                 var zdoUid = zv.GetZDO().m_uid;
 
-                if (VagonFixedUpdatePatch._cartPins.TryGetValue(zdoUid, out var pin) && pin != null)
+                if (VagonUpdatePatch._cartPins.TryGetValue(zdoUid, out var pin) && pin != null)
                 {
                     Minimap.instance?.RemovePin(pin);
-                    VagonFixedUpdatePatch._cartPins.Remove(zdoUid);
+                    VagonUpdatePatch._cartPins.Remove(zdoUid);
                 }
 
                 if (!zv.IsOwner()) return;

@@ -72,8 +72,8 @@ namespace EnvReporter
 
                 RectTransform panel = null;
                 var containerObj = typeof(InventoryGui).GetField("m_container", RF)?.GetValue(__instance);
-                if (containerObj is RectTransform rt1) panel = rt1;
-                else if (containerObj is GameObject go1) panel = go1.GetComponent<RectTransform>();
+                if (containerObj is RectTransform rect) panel = rect;
+                else if (containerObj is GameObject go) panel = go.GetComponent<RectTransform>();
                 if (panel == null) return;
 
                 // Default height and child layout are captured once, on the first resize, and are
@@ -123,8 +123,8 @@ namespace EnvReporter
             if (_defaultH == 0f || _lastRows == -1) return;
             var containerObj = typeof(InventoryGui).GetField("m_container", RF)?.GetValue(gui);
             RectTransform panel = null;
-            if (containerObj is RectTransform rt2) panel = rt2;
-            else if (containerObj is GameObject go2) panel = go2.GetComponent<RectTransform>();
+            if (containerObj is RectTransform rect) panel = rect;
+            else if (containerObj is GameObject go) panel = go.GetComponent<RectTransform>();
             if (panel == null) return;
 
             panel.sizeDelta = new Vector2(panel.sizeDelta.x, _defaultH);

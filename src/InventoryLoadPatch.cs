@@ -8,7 +8,7 @@ using static EnvReporter.Common;
 namespace EnvReporter
 {
     // ---------------------------------------------------------------------------
-    // Mechanic 1c — After Load: enforce cart size and clamp out-of-bounds items
+    // After Load: enforce cart size and clamp out-of-bounds items
     // ---------------------------------------------------------------------------
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.Load), typeof(ZPackage))]
     internal static class InventoryLoadPatch

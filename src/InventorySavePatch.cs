@@ -6,7 +6,7 @@ using static EnvReporter.Common;
 namespace EnvReporter
 {
     // ---------------------------------------------------------------------------
-    // Mechanic 1b — Enforce cart size before every Inventory.Save()
+    // Enforce cart size before every Inventory.Save()
     // ---------------------------------------------------------------------------
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.Save))]
     internal static class InventorySavePatch

@@ -18,9 +18,9 @@ namespace EnvReporter
     internal static class MoveAllExpandedPatch
     {
         private static readonly BindingFlags RF = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        private static readonly FieldInfo _gpf = typeof(ItemDrop.ItemData).GetField("m_gridPos", RF);
-        private static readonly FieldInfo _gxf = _gpf?.FieldType.GetField("x", RF);
-        private static readonly FieldInfo _gyf = _gpf?.FieldType.GetField("y", RF);
+        private static readonly FieldInfo _gridPosField = typeof(ItemDrop.ItemData).GetField("m_gridPos", RF);
+        private static readonly FieldInfo _gridPosX = _gridPosField?.FieldType.GetField("x", RF);
+        private static readonly FieldInfo _gridPosY = _gridPosField?.FieldType.GetField("y", RF);
 
         /// <summary>
         /// Filled in Prefix and drained in Postfix of the same MoveAll call, so it only holds
@@ -34,20 +34,20 @@ namespace EnvReporter
             // Only containers registered as carts or ships are touched; every other MoveAll runs
             // unchanged.
             if (!InventorySavePatch.Contains(fromInventory)) return;
-            if (_gxf == null || _gyf == null) return;
+            if (_gridPosX == null || _gridPosY == null) return;
 
             _saved.Clear();
             foreach (var item in fromInventory.GetAllItems())
             {
-                object gp  = _gpf.GetValue(item);
-                int    ox  = (int)_gxf.GetValue(gp);
-                int    oy  = (int)_gyf.GetValue(gp);
+                object gp  = _gridPosField.GetValue(item);
+                int    ox  = (int)_gridPosX.GetValue(gp);
+                int    oy  = (int)_gridPosY.GetValue(gp);
                 _saved[item] = (ox, oy);
                 // Place outside inventory bounds so GetFreeGridSpace won't find it
-                _gxf.SetValue(gp, -1);
+                _gridPosX.SetValue(gp, -1);
                 // The grid position is a struct, so the boxed copy must be written back to the
                 // item or the change is lost.
-                _gpf.SetValue(item, gp);
+                _gridPosField.SetValue(item, gp);
             }
         }
 
@@ -56,7 +56,7 @@ namespace EnvReporter
             // Empty when Prefix skipped this inventory, which makes Postfix a no-op for ordinary
             // containers.
             if (_saved.Count == 0) return;
-            if (_gxf == null || _gyf == null) { _saved.Clear(); return; }
+            if (_gridPosX == null || _gridPosY == null) { _saved.Clear(); return; }
 
             // Only items still in the source after the move get their old slot back; moved items
             // keep whatever the target assigned.
@@ -64,10 +64,10 @@ namespace EnvReporter
             {
                 if (_saved.TryGetValue(item, out var orig))
                 {
-                    object gp = _gpf.GetValue(item);
-                    _gxf.SetValue(gp, orig.x);
-                    _gyf.SetValue(gp, orig.y);
-                    _gpf.SetValue(item, gp);
+                    object gp = _gridPosField.GetValue(item);
+                    _gridPosX.SetValue(gp, orig.x);
+                    _gridPosY.SetValue(gp, orig.y);
+                    _gridPosField.SetValue(item, gp);
                 }
             }
             _saved.Clear();

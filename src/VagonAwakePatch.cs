@@ -9,7 +9,7 @@ using static EnvReporter.Common;
 namespace EnvReporter
 {
     // ---------------------------------------------------------------------------
-    // Mechanic 1a — Restore size on cart spawn (covers zone-exit/re-entry)
+    // Restore size on cart spawn (covers zone-exit/re-entry)
     // ---------------------------------------------------------------------------
 
     [HarmonyPatch(typeof(Vagon), "Awake")]
@@ -43,7 +43,7 @@ namespace EnvReporter
             // Awake order left it unset.
             if (inv != null) InventorySavePatch.CartViews[inv] = nv;
 
-            VagonFixedUpdatePatch.EnsurePin(vagon);
+            VagonUpdatePatch.EnsurePin(vagon);
         }
     }
 }

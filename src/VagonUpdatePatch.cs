@@ -14,7 +14,7 @@ namespace EnvReporter
     // -----------------------------------------------------------------------
 
     [HarmonyPatch(typeof(Vagon), "Update")]
-    internal static class VagonFixedUpdatePatch
+    internal static class VagonUpdatePatch
     {
         private static readonly BindingFlags RF = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
@@ -95,8 +95,8 @@ namespace EnvReporter
             for (int i = 5; i < args.Length; i++)
                 args[i] = ps[i].DefaultValue ?? Activator.CreateInstance(ps[i].ParameterType);
 
-            var pin2 = _addPinMethod.Invoke(Minimap.instance, args) as Minimap.PinData;
-            if (pin2 != null) _cartPins[id] = pin2;
+            var newPin = _addPinMethod.Invoke(Minimap.instance, args) as Minimap.PinData;
+            if (newPin != null) _cartPins[id] = newPin;
         }
 
         // Postfix on Update — runs after the original every frame.
@@ -112,13 +112,13 @@ namespace EnvReporter
                 Rigidbody rb = __instance.GetComponent<Rigidbody>();
                 if (rb != null)
                 {
-                    ZDOID id2 = nv.GetZDO().m_uid;
+                    ZDOID cartId = nv.GetZDO().m_uid;
                     // The first drag seen on the owner becomes the baseline; only this owner
                     // branch writes the drag, after the baseline is stored, so it is the cart's own.
-                    if (!_origDrags.ContainsKey(id2))
-                        _origDrags[id2] = (rb.drag, rb.angularDrag);
+                    if (!_origDrags.ContainsKey(cartId))
+                        _origDrags[cartId] = (rb.drag, rb.angularDrag);
 
-                    var orig = _origDrags[id2];
+                    var orig = _origDrags[cartId];
                     // Re-read brake state every frame so releasing the brake takes effect.
                     bool on  = nv.GetZDO()?.GetBool("ath_cart_brake", false) ?? false;
                     rb.drag        = on ? 80f : orig.lin;
