@@ -100,11 +100,11 @@ namespace EnvReporter
             if (hold || !alt) return true;                     // only intercept alt+E
             if (!__instance.HaveAttachment()) return true;
 
-            int m_hash = __instance.GetAttachedItem();
+            int attachedHash = __instance.GetAttachedItem();
             // A zero hash or a prefab the scene cannot find yields an empty key, which returns
             // true and leaves the stand to the game.
-            string trophyKey = m_hash == 0 ? "" :
-                ZNetScene.instance?.GetPrefab(m_hash)?.name ??
+            string trophyKey = attachedHash == 0 ? "" :
+                ZNetScene.instance?.GetPrefab(attachedHash)?.name ??
                 "";
             Console.instance?.AddString($"[EnvR] ItemStand attached='{trophyKey}' hasAttach={__instance.HaveAttachment()}");
             if (string.IsNullOrEmpty(trophyKey)) return true;

@@ -104,14 +104,14 @@ namespace EnvReporter
     [HarmonyPatch(typeof(ObjectDB), "Awake")]
     internal class ObjectDBAwakePatch
     {
-        static ObjectDB _done;
+        static ObjectDB _registeredDb;
 
         static void Postfix(ObjectDB __instance)
         {
             // ObjectDB.Awake runs again for each world loaded; the last database set up is kept so
             // the same one never gets the effects twice, while a later one gets its own.
-            if (_done == __instance) return;
-            _done = __instance;
+            if (_registeredDb == __instance) return;
+            _registeredDb = __instance;
 
             var se = ScriptableObject.CreateInstance<SE_GuidingWind>();
             se.name             = "SE_GuidingWind";
@@ -124,17 +124,17 @@ namespace EnvReporter
             Plugin.GuidingWindSE = se;
             Plugin.Log.LogInfo("[EnvR] Registered SE_GuidingWind");
 
-            var sewWater = ScriptableObject.CreateInstance<SE_WaterWalk>();
-            sewWater.name           = "SE_WaterWalk";
-            sewWater.m_name         = "Still Waters";
-            sewWater.m_tooltip      = "The sea is glass beneath your feet.";
+            var waterWalkSE = ScriptableObject.CreateInstance<SE_WaterWalk>();
+            waterWalkSE.name           = "SE_WaterWalk";
+            waterWalkSE.m_name         = "Still Waters";
+            waterWalkSE.m_tooltip      = "The sea is glass beneath your feet.";
             // A TTL of zero means the base effect sets no time limit; remaining time comes from
             // Plugin.WaterWalkExpiry instead.
-            sewWater.m_ttl          = 0f;
-            sewWater.m_startMessage = "";
-            sewWater.m_stopMessage  = "";
-            __instance.m_StatusEffects.Add(sewWater);
-            Plugin.WaterWalkSE = sewWater;
+            waterWalkSE.m_ttl          = 0f;
+            waterWalkSE.m_startMessage = "";
+            waterWalkSE.m_stopMessage  = "";
+            __instance.m_StatusEffects.Add(waterWalkSE);
+            Plugin.WaterWalkSE = waterWalkSE;
 
             var giantSE = ScriptableObject.CreateInstance<SE_Giant>();
             giantSE.name           = "SE_Giant";
@@ -278,7 +278,7 @@ namespace EnvReporter
 
         public override string GetIconText()
         {
-            float rem = Mathf.Max(0f, Plugin.FlamingSwordExpiry - Time.time);
+            float rem = Mathf.Max(0f, Plugin.LegendaryExpiry - Time.time);
             int m = (int)(rem / 60f), s = (int)(rem % 60f);
             return m > 0 ? $"{m}m {s:D2}s" : $"{s}s";
         }
@@ -366,10 +366,9 @@ namespace EnvReporter
             if (_target == null) return;
             foreach (var s in _saved)
             {
-                var m = s.m;
                 // Restored patches are registered under the original owner's id again, so a later
                 // Suppress finds them.
-                var hm = new HarmonyMethod(m);
+                var hm = new HarmonyMethod(s.m);
                 switch (s.t)
                 {
                     case HarmonyPatchType.Prefix:     _owner.Patch(_target, prefix: hm);     break;
@@ -442,9 +441,9 @@ namespace EnvReporter
         {
             if (Plugin.Cfg.Trophies.Enabled && __instance.HaveAttachment())
             {
-                int m_hash = __instance.GetAttachedItem();
-                string trophyKey = m_hash == 0 ? "" :
-                    ZNetScene.instance?.GetPrefab(m_hash)?.name ?? "";
+                int attachedHash = __instance.GetAttachedItem();
+                string trophyKey = attachedHash == 0 ? "" :
+                    ZNetScene.instance?.GetPrefab(attachedHash)?.name ?? "";
                 // The "Shift+E" check keeps the hint from being appended twice when another patch
                 // has added it already.
                 if (Plugin.TrophyToPower.ContainsKey(trophyKey) && !__result.Contains("Shift+E"))

@@ -198,12 +198,12 @@ namespace EnvReporter
                 else Plugin.BurdenExpiry = 0f;
             }
 
-            // Flaming Sword timer
-            if (Plugin.FlamingSwordExpiry > 0f && Time.time >= Plugin.FlamingSwordExpiry)
+            // Legendary weapon timer
+            if (Plugin.LegendaryExpiry > 0f && Time.time >= Plugin.LegendaryExpiry)
             {
                 Player p = Player.m_localPlayer;
                 if (p != null) Plugin.DeactivateLegendaryWeapon(p, false);
-                else Plugin.FlamingSwordExpiry = 0f;
+                else Plugin.LegendaryExpiry = 0f;
             }
 
             // Sync local player ZDO so other clients can read the target scale
@@ -291,11 +291,11 @@ namespace EnvReporter
                 }
             }
 
-            Player local2 = Player.m_localPlayer;
-            if (local2 == null) return;
+            Player localPlayer = Player.m_localPlayer;
+            if (localPlayer == null) return;
 
             if (Input.GetKeyDown(Plugin.RelinquishKey) && Plugin._legendaryActivePrefab != null)
-                Plugin.DeactivateLegendaryWeapon(local2, true);
+                Plugin.DeactivateLegendaryWeapon(localPlayer, true);
 
             if (Input.GetKeyDown(Plugin.CartReleaseKey))
             {
@@ -305,9 +305,9 @@ namespace EnvReporter
                 float nearestDist = 15f;
                 foreach (Vagon v in FindObjectsOfType<Vagon>())
                 {
-                    float d = Vector3.Distance(local2.transform.position,
+                    float d = Vector3.Distance(localPlayer.transform.position,
                         v.transform.position);
-                    if (d < nearestDist && v.IsAttached(local2))
+                    if (d < nearestDist && v.IsAttached(localPlayer))
                     {
                         nearestDist = d;
                         nearest = v;
@@ -316,11 +316,11 @@ namespace EnvReporter
                 if (nearest != null)
                 {
                     // Interact on an attached cart toggles the attachment off.
-                    nearest.Interact(local2, false, false);
-                    local2.Message(MessageHud.MessageType.Center, "Cart released.");
+                    nearest.Interact(localPlayer, false, false);
+                    localPlayer.Message(MessageHud.MessageType.Center, "Cart released.");
                 }
                 else
-                    local2.Message(MessageHud.MessageType.Center,
+                    localPlayer.Message(MessageHud.MessageType.Center,
                         $"[{Plugin.CartReleaseKey}] No cart nearby.");
             }
 
@@ -329,7 +329,7 @@ namespace EnvReporter
                 Vagon vagonUnderPlayer = null;
                 foreach (Vagon v in FindObjectsOfType<Vagon>())
                 {
-                    if (v.IsAttached(local2)) { vagonUnderPlayer = v; break; }
+                    if (v.IsAttached(localPlayer)) { vagonUnderPlayer = v; break; }
                 }
                 if (vagonUnderPlayer != null)
                 {
@@ -343,7 +343,7 @@ namespace EnvReporter
                         // press flips it.
                         bool current = nv.GetZDO()?.GetBool("ath_cart_brake", false) ?? false;
                         nv.GetZDO().Set("ath_cart_brake", !current);
-                        local2.Message(MessageHud.MessageType.Center,
+                        localPlayer.Message(MessageHud.MessageType.Center,
                             current ? "Handbrake OFF." : "Handbrake ON.");
                     }
                 }
@@ -375,8 +375,7 @@ namespace EnvReporter
                     // Only birds within 150 m of the player are taken over.
                     if (Vector3.Distance(mb.transform.position, localPlayer.transform.position) > 150f)
                         continue;
-                    MonoBehaviour captured = mb;
-                    StartCoroutine(DelayedRedirect(captured.gameObject, fwd, speed, 10f));
+                    StartCoroutine(DelayedRedirect(mb.gameObject, fwd, speed, 10f));
                 }
             }
 

@@ -28,14 +28,14 @@ namespace EnvReporter
             // rituals for that domain.
             Player player = Player.m_localPlayer;
             Dictionary<string, RitualItemConfig> items = Plugin.Cfg.Rituals.Items;
-            bool ra(string key) => items.TryGetValue(key, out var c) && c.Enabled
+            bool isListed(string key) => items.TryGetValue(key, out var c) && c.Enabled
                 && (player == null || Plugin.IsRitualKnown(player, key));
             var domainOrder = new List<string>();
             var domains = new Dictionary<string, List<(string key, string label, string hover)>>();
             var candKeys = new HashSet<string>();
             var progKeys = new HashSet<string>();
             var seen = new HashSet<string>();
-            foreach (var (oldKey, _, key, label) in Plugin.RitualItemMap)
+            foreach (var (_, _, key, label) in Plugin.RitualItemMap)
             {
                 // A key can appear more than once in RitualItemMap; only its first occurrence
                 // counts, so totals and lists have no duplicates.
@@ -44,9 +44,9 @@ namespace EnvReporter
                 candKeys.Add(key);
                 if (player != null && Plugin.IsRitualKnown(player, key)) progKeys.Add(key);
                 // candKeys counts every enabled ritual, while sections list only known ones. With
-                // no local player, ra treats every enabled ritual as known, but progress still
+                // no local player, isListed treats every enabled ritual as known, but progress still
                 // shows 0 learned.
-                if (!ra(key)) continue;
+                if (!isListed(key)) continue;
                 string dom = string.IsNullOrEmpty(ic.Domain) ? "Blessings" : ic.Domain;
                 if (!domains.ContainsKey(dom)) { domains[dom] = new List<(string, string, string)>(); domainOrder.Add(dom); }
                 domains[dom].Add((key, label, ic.HoverText));
@@ -63,12 +63,12 @@ namespace EnvReporter
             int selLearned = 0, selCand = 0;
             {
                 var seenKeys = new HashSet<string>();
-                foreach (var (oldKey, _, key, label) in Plugin.RitualItemMap)
+                foreach (var (_, _, key, _) in Plugin.RitualItemMap)
                 {
                     if (!seenKeys.Add(key)) continue;
-                    if (!items.TryGetValue(key, out var c2) || !c2.Enabled) continue;
-                    string d2 = string.IsNullOrEmpty(c2.Domain) ? "Blessings" : c2.Domain;
-                    if (d2 != section) continue;
+                    if (!items.TryGetValue(key, out var cfg) || !cfg.Enabled) continue;
+                    string domain = string.IsNullOrEmpty(cfg.Domain) ? "Blessings" : cfg.Domain;
+                    if (domain != section) continue;
                     selCand++;
                     if (player != null && Plugin.IsRitualKnown(player, key)) selLearned++;
                 }
@@ -106,7 +106,7 @@ namespace EnvReporter
                 string secColor = selLearned < selCand ? "yellow" : "green";
                 string secProg = $" <color={secColor}>{selLearned}/{selCand}</color>";
                 __result += "\n<color=orange>" + section + secProg + estimateText + "</color>";
-                foreach (var (key, bpName, hover) in sel)
+                foreach (var (key, label, hover) in sel)
                 {
                     string tag = "";
                     if (Plugin.StructureRitualKeys.Contains(key))
@@ -125,7 +125,7 @@ namespace EnvReporter
                             _structureNext[id] = now + 2f;
                             Vector3 fpPos = __instance.transform.position;
                             GameObject fpGo = __instance.gameObject;
-                            var colliders = UnityEngine.Physics.OverlapSphere(fpPos, 60f);
+                            var colliders = UnityEngine.Physics.OverlapSphere(fpPos, Plugin.StructureRange);
                             // Several colliders can belong to one piece, so Distinct collapses
                             // them to a single WearNTear. The fireplace's own piece is excluded
                             // from the count.
@@ -147,7 +147,7 @@ namespace EnvReporter
                             // seed, the worker stores the "build a structure" hint rather than a
                             // count of zero.
                             var seedIdxs = allWnt.Select((w, i) => (w, i))
-                                .Where(x => Vector3.Distance(x.w.transform.position, fpPos) <= 2f)
+                                .Where(x => Vector3.Distance(x.w.transform.position, fpPos) <= Plugin.StructureSeedRange)
                                 .Select(x => x.i).ToList();
                             // The flood fill runs off the main thread, so it reads only the plain
                             // Vector3 arrays and index lists built above; allWnt is used here just
@@ -175,7 +175,7 @@ namespace EnvReporter
                                                 // other. Each step compares every snap point of the
                                                 // current piece with every snap point of every
                                                 // unvisited piece.
-                                                if (Vector3.Distance(sA, sB) <= 0.35f) { touches = true; break; }
+                                                if (Vector3.Distance(sA, sB) <= Plugin.SnapTouch) { touches = true; break; }
                                             }
                                             if (touches) { visited.Add(j); queue.Enqueue(j); }
                                         }
@@ -190,7 +190,7 @@ namespace EnvReporter
                             });
                         }
                     }
-                    __result += "\n  <color=yellow>" + bpName + "</color> — " + hover + tag;
+                    __result += "\n  <color=yellow>" + label + "</color> — " + hover + tag;
                 }
                 string pageIndicator = pageCount > 1 ? $" <color=grey>({Plugin.HintPage + 1}/{pageCount})</color>" : "";
                 string nextHint = pageCount > 1 ? "  <color=grey>[R] Next page</color>" : "";

@@ -648,7 +648,7 @@ namespace EnvReporter
 
         // Expiries in Time.time, watched by EnvScheduler; 0 when not running.
         internal static float ClearSkiesExpiry, RainExpiry, GiantRainExpiry, WaterWalkExpiry;
-        internal static float GiantExpiry, BurdenExpiry, FlamingSwordExpiry;
+        internal static float GiantExpiry, BurdenExpiry, LegendaryExpiry;
 
         /// <summary>
         /// The scale the local player grows toward; EnvScheduler writes it to "ath_scale" so
@@ -867,7 +867,7 @@ namespace EnvReporter
             _activeLegendaryDef = def;
             player.EquipItem(weapon, true);
             float duration = RitualDuration(def.Key, 60f) * multiplier;
-            FlamingSwordExpiry = Time.time + duration;
+            LegendaryExpiry = Time.time + duration;
             AddTimed(player, LegendarySE, duration);
             player.Message(MessageHud.MessageType.Center, message);
             Log?.LogInfo($"[Pilgrim] Legendary {def.Prefab} for {duration:F0}s");
@@ -882,7 +882,7 @@ namespace EnvReporter
             // Cleared first, so the patches that guard the weapon let it be taken.
             string prefab = _legendaryActivePrefab;
             _activeLegendaryDef = default;
-            FlamingSwordExpiry = 0f;
+            LegendaryExpiry = 0f;
             Inventory inv = player.GetInventory();
             foreach (var item in inv.GetAllItems().Where(i => ItemUtil.PrefabName(i) == prefab).ToList())
             {
@@ -961,7 +961,7 @@ namespace EnvReporter
         private const float MistClearRange = 40f;
         // The hover panel's structure rule: pieces within 60 of the fire, seeded by those within
         // 2 of it, joined where snap points lie within 0.35 of each other.
-        private const float StructureRange = 60f, StructureSeedRange = 2f, SnapTouch = 0.35f;
+        internal const float StructureRange = 60f, StructureSeedRange = 2f, SnapTouch = 0.35f;
 
         private const string TarMoatPrefab = "TarPool";
         private const string FireWallPrefab = "FireWall";

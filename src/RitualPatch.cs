@@ -427,14 +427,14 @@ namespace EnvReporter
             {
                 // If nothing matches, Array.Find returns a default struct whose Key is null, and
                 // that is what the test below relies on.
-                var _d = Array.Find(Plugin.HuntDefs, d =>
+                var huntDef = Array.Find(Plugin.HuntDefs, d =>
                     prefab == Plugin.HuntIngredient(d) && IsRitualReady(d.Key));
-                if (_d.Key != null)
+                if (huntDef.Key != null)
                 {
                     // A hunt uses up the item only when ActivateHunt reports success, so a failed
                     // hunt costs nothing but still blocks normal use.
-                    if (Plugin.ActivateHunt(_d, __instance, fp, ResolveMessage(_d.Key, _d.DefaultMessage)))
-                        ConsumeOffering(_d.Key);
+                    if (Plugin.ActivateHunt(huntDef, __instance, fp, ResolveMessage(huntDef.Key, huntDef.DefaultMessage)))
+                        ConsumeOffering(huntDef.Key);
                     return false;
                 }
             }
@@ -447,12 +447,12 @@ namespace EnvReporter
 
                     // The right-hand item is read by reflection. If it is missing or the skill
                     // does not match, the offering is refused and kept.
-                    var plTypeItem = typeof(Humanoid).GetField("m_rightItem",
+                    var rightItem = typeof(Humanoid).GetField("m_rightItem",
                         System.Reflection.BindingFlags.NonPublic |
                         System.Reflection.BindingFlags.Public |
                         System.Reflection.BindingFlags.Instance)
                         ?.GetValue(__instance) as ItemDrop.ItemData;
-                    if (plTypeItem?.m_shared?.m_skillType != legDef.SkillType)
+                    if (rightItem?.m_shared?.m_skillType != legDef.SkillType)
                     {
                         __instance.Message(MessageHud.MessageType.Center,
                             "You must hold a " + legDef.SkillLabel + " to answer the call.");
@@ -513,16 +513,16 @@ namespace EnvReporter
                 foreach (var plant in UnityEngine.Object.FindObjectsOfType<Plant>())
                 {
                     if (Vector3.Distance(plant.transform.position, pos) > 50f) continue;
-                    var znv9 = plant.GetComponent<ZNetView>();
-                    if (znv9 == null || !znv9.IsValid()) continue;
+                    var plantView = plant.GetComponent<ZNetView>();
+                    if (plantView == null || !plantView.IsValid()) continue;
                     // Ownership is claimed before the ZDO is written, so this client's change
                     // takes priority over the current owner's.
-                    znv9.ClaimOwnership();
+                    plantView.ClaimOwnership();
                     // Setting the plant time 10000 seconds back makes the plant look overdue, so
                     // Grow() finishes it at once. This assumes no crop needs longer than that to
                     // grow.
-                    long tt = (ZNet.instance.GetTime() - TimeSpan.FromSeconds(10000.0)).Ticks;
-                    znv9.GetZDO().Set(ZDOVars.s_plantTime, tt);
+                    long plantTicks = (ZNet.instance.GetTime() - TimeSpan.FromSeconds(10000.0)).Ticks;
+                    plantView.GetZDO().Set(ZDOVars.s_plantTime, plantTicks);
                     plant.Grow();
                     planted++;
                 }
@@ -541,12 +541,12 @@ namespace EnvReporter
                 foreach (var tameable in UnityEngine.Object.FindObjectsOfType<Tameable>())
                 {
                     if (Vector3.Distance(tameable.transform.position, pos) > 50f) continue;
-                    var znv10 = tameable.GetComponent<ZNetView>();
-                    if (znv10 == null || !znv10.IsValid()) continue;
+                    var tameableView = tameable.GetComponent<ZNetView>();
+                    if (tameableView == null || !tameableView.IsValid()) continue;
                     // A missing tame timer reads as -1 and the creature is skipped, so only
                     // creatures whose taming has started are finished.
-                    if (znv10.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, -1f) < 0f) continue;
-                    znv10.ClaimOwnership();
+                    if (tameableView.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, -1f) < 0f) continue;
+                    tameableView.ClaimOwnership();
                     var ch = tameable.GetComponent<Character>();
                     if (ch != null) ch.SetTamed(true);
                     tamed++;
@@ -566,22 +566,22 @@ namespace EnvReporter
                 foreach (var fermenter in UnityEngine.Object.FindObjectsOfType<Fermenter>())
                 {
                     if (Vector3.Distance(fermenter.transform.position, pos) > 50f) continue;
-                    var znv11 = fermenter.GetComponent<ZNetView>();
-                    if (znv11 == null || !znv11.IsValid()) continue;
-                    string content = znv11.GetZDO().GetString(ZDOVars.s_content, "");
+                    var fermenterView = fermenter.GetComponent<ZNetView>();
+                    if (fermenterView == null || !fermenterView.IsValid()) continue;
+                    string content = fermenterView.GetZDO().GetString(ZDOVars.s_content, "");
                     if (string.IsNullOrEmpty(content)) continue;
-                    long startTicks = znv11.GetZDO().GetLong(ZDOVars.s_startTime, 0L);
+                    long startTicks = fermenterView.GetZDO().GetLong(ZDOVars.s_startTime, 0L);
                     if (startTicks == 0L) continue;
                     // Fermenters that are already done are skipped, so the count shows only those
                     // this blessing actually sped up.
                     if ((ZNet.instance.GetTime() - new System.DateTime(startTicks)).TotalSeconds
                         >= fermenter.m_fermentationDuration) continue;
-                    znv11.ClaimOwnership();
+                    fermenterView.ClaimOwnership();
                     // The start is set back by exactly one fermentation duration, so the mead
                     // counts as ready now and is not aged any further.
-                    long rt = (ZNet.instance.GetTime() - TimeSpan.FromSeconds(
+                    long ripeTicks = (ZNet.instance.GetTime() - TimeSpan.FromSeconds(
                         fermenter.m_fermentationDuration)).Ticks;
-                    znv11.GetZDO().Set(ZDOVars.s_startTime, rt);
+                    fermenterView.GetZDO().Set(ZDOVars.s_startTime, ripeTicks);
                     ripened++;
                 }
 
@@ -608,7 +608,7 @@ namespace EnvReporter
 
             if (sleep)
             {
-                if (!__instance.m_customData.TryGetValue("ath_tree_stand_pieces", out var styleData))
+                if (!__instance.m_customData.TryGetValue("ath_tree_stand_pieces", out var pieces))
                     return;
 
                 // The key is removed before the pieces are destroyed, so a malformed entry cannot
@@ -617,14 +617,14 @@ namespace EnvReporter
 
                 // Each entry is "userId:id" for one ZDOID; entries that don't split into two
                 // numeric parts are skipped rather than stopping the loop.
-                foreach (var script in styleData.Split('|'))
+                foreach (var entry in pieces.Split('|'))
                 {
-                    var parts = script.Split(':');
+                    var parts = entry.Split(':');
                     if (parts.Length != 2) continue;
                     if (!long.TryParse(parts[0], out var userId)) continue;
-                    if (!uint.TryParse(parts[1], out var zoneId)) continue;
+                    if (!uint.TryParse(parts[1], out var id)) continue;
 
-                    var zdoid = new ZDOID(userId, zoneId);
+                    var zdoid = new ZDOID(userId, id);
                     GameObject? instance = ZNetScene.instance?.FindInstance(zdoid);
                     if (instance != null) ZNetScene.instance.Destroy(instance);
                 }
@@ -671,17 +671,17 @@ namespace EnvReporter
                 Quaternion rot = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
                 float scale = UnityEngine.Random.Range(0.95f, 1.05f);
 
-                GameObject spawned_go = UnityEngine.Object.Instantiate(prefab, pos, rot);
+                GameObject tree = UnityEngine.Object.Instantiate(prefab, pos, rot);
 
                 // Apply a slight random scale
-                var tr = spawned_go.GetComponent<ZNetView>();
+                var treeView = tree.GetComponent<ZNetView>();
                 // The scale is written to the ZDO so other clients and reloads see the same size;
                 // the transform scale below only covers this client.
-                if (tr != null && tr.IsValid())
+                if (treeView != null && treeView.IsValid())
                 {
-                    tr.GetZDO().Set(ZDOVars.s_scaleHash, scale);
+                    treeView.GetZDO().Set(ZDOVars.s_scaleHash, scale);
                 }
-                spawned_go.transform.localScale = Vector3.one * scale;
+                tree.transform.localScale = Vector3.one * scale;
 
                 spawned++;
             }

@@ -177,7 +177,7 @@ public class BlessingTests
         Input.Press(Plugin.RelinquishKey);
         HostLoop.Step(0.02f);
         Assert.Same(iron, _p.GetCurrentWeapon());
-        Assert.Equal(0f, Plugin.FlamingSwordExpiry);
+        Assert.Equal(0f, Plugin.LegendaryExpiry);
         Assert.Equal("You give the legendary weapon back.", TestHost.LastMessage);
     }
 
