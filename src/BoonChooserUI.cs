@@ -80,9 +80,9 @@ internal sealed class BoonChooserUI : MonoBehaviour
         {
             _root = new GameObject("PilgrimBoonChooserRoot", typeof(RectTransform));
             _root.transform.SetParent(parent.transform, false);
-            var rt2 = (RectTransform)_root.transform;
-            rt2.anchorMin = Vector2.zero; rt2.anchorMax = Vector2.one;
-            rt2.offsetMin = Vector2.zero; rt2.offsetMax = Vector2.zero;
+            var rootRT = (RectTransform)_root.transform;
+            rootRT.anchorMin = Vector2.zero; rootRT.anchorMax = Vector2.one;
+            rootRT.offsetMin = Vector2.zero; rootRT.offsetMax = Vector2.zero;
             // Draw above every game panel.
             _root.transform.SetAsLastSibling();
         }
@@ -169,7 +169,7 @@ internal sealed class BoonChooserUI : MonoBehaviour
         btRT.pivot = new Vector2(0.5f, 0.5f);
         btRT.sizeDelta = new Vector2(BW, BH);
         // Card centers sit at -260, 0 and 260: the width of 244 plus a 16 gap.
-        btRT.anchoredPosition = new Vector2((i - 1) * (BW + 16f), rowY);
+        btRT.anchoredPosition = new Vector2((i - 1) * (BW + BGAP), rowY);
 
         // Rarity glow halo BEHIND the card, explicit rect center.
         bt.halo = UiKit.Img("Halo" + i, _panel.transform, UiKit.SoftBoxGlow(), UiKit.Gold);
@@ -177,7 +177,7 @@ internal sealed class BoonChooserUI : MonoBehaviour
         haloRT.anchorMin = haloRT.anchorMax = new Vector2(0.5f, 0.5f);
         haloRT.pivot = new Vector2(0.5f, 0.5f);
         haloRT.sizeDelta = new Vector2(BW + 84f, BH + 84f);
-        haloRT.anchoredPosition = new Vector2((i - 1) * (BW + 16f), rowY);
+        haloRT.anchoredPosition = new Vector2((i - 1) * (BW + BGAP), rowY);
         bt.halo.raycastTarget = false;
         // Set as first sibling so the halo draws behind every card, the title included.
         bt.halo.transform.SetAsFirstSibling();
@@ -206,14 +206,13 @@ internal sealed class BoonChooserUI : MonoBehaviour
         bt.hi = hi;
 
         // Each lambda captures its own index, so every card reports its own slot.
-        int idx = i;   // stable per-iteration copy: never capture the loop var
-        btn.onClick.AddListener(() => BoonHud.PickIndex(idx));
+        btn.onClick.AddListener(() => BoonHud.PickIndex(i));
 
         var et = btn.gameObject.AddComponent<EventTrigger>();
-        AddTrigger(et, EventTriggerType.PointerEnter, () => { _hoverIdx = idx; });
+        AddTrigger(et, EventTriggerType.PointerEnter, () => { _hoverIdx = i; });
         // Exit only clears the hover if this card still owns it, so a quick move onto the next
         // card keeps the new index.
-        AddTrigger(et, EventTriggerType.PointerExit, () => { if (_hoverIdx == idx) _hoverIdx = -1; });
+        AddTrigger(et, EventTriggerType.PointerExit, () => { if (_hoverIdx == i) _hoverIdx = -1; });
 
         // Center-anchored text stack: rarity → name → up to 4 value lines
         // (or one keystone flavor block).
@@ -370,7 +369,7 @@ internal sealed class BoonChooserUI : MonoBehaviour
             }
             else
             {
-                float bY = -18f;
+                float lineY = -18f;
                 // Only as many lines as rolls, up to the available slots.
                 int n = b.Rolls.Count;
                 for (int li = 0; li < bt.lines.Length; li++)
@@ -388,10 +387,10 @@ internal sealed class BoonChooserUI : MonoBehaviour
                     line.text = Boon.Line(b.Rolls[li]);
                     // A net of zero counts as a take and gets the take color.
                     line.color = b.Rolls[li].Net > 0 ? UiKit.Give : UiKit.Take;
-                    lRT.anchoredPosition = new Vector2(0f, bY);
+                    lRT.anchoredPosition = new Vector2(0f, lineY);
                     // The step is 22, so the rows fall at -18, -40, -62 and -84. This replaces the
                     // build-time spacing of BGAP, which is 16.
-                    bY -= 22f;
+                    lineY -= 22f;
                 }
             }
 

@@ -87,14 +87,7 @@ namespace EnvReporter
         }
         else
         {
-          // The delayed spawn captures copies made inside the loop body, so each layer's closure
-          // keeps its own settings.
-          string n = name;
-          float d = density;
-          float s = scale;
-          float l = life;
-          Color? t = tint;
-          Plugin.Scheduler?.RunDelayed(delay, () => { SpawnByName(n, d, s, l, t); });
+          Plugin.Scheduler?.RunDelayed(delay, () => { SpawnByName(name, density, scale, life, tint); });
           // A delayed layer counts as spawned even though its name is only checked when it fires,
           // so a bad delayed name never triggers the candidate dump.
           spawned = true;

@@ -102,9 +102,9 @@ internal sealed class BoonHud : MonoBehaviour
         // than in Awake.
         if (_small != null) return;
         _small = new GUIStyle(GUI.skin.label) { fontSize = 11, alignment = TextAnchor.MiddleCenter };
-        _small.normal.textColor = new Color(0.88f, 0.82f, 0.7f);
+        _small.normal.textColor = UiKit.Ink;
         _iconStyle = new GUIStyle(GUI.skin.label) { fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-        _iconStyle.normal.textColor = new Color(0.92f, 0.8f, 0.44f);
+        _iconStyle.normal.textColor = UiKit.Gold;
     }
     /// <summary>
     /// Shrinks every side by n, e.g. (10, 10, 100, 50) inset 2 gives (12, 12, 96, 46).
@@ -201,6 +201,6 @@ internal sealed class BoonHud : MonoBehaviour
 
     private void OnGUI()
     {
-        // The boon buttons + chooser are unity_ui Images (BoonHudUI/BoonChooserUI), so this draws nothing.
+        // The boon buttons + chooser are Unity UI Images (BoonHudUI/BoonChooserUI), so this draws nothing.
     }
 }

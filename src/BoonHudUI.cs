@@ -242,7 +242,7 @@ namespace EnvReporter
       // The bar is as tall as the food bar and as wide as configured.
       _barBg.sizeDelta = new Vector2(barW, fH);
       // The ratio is clamped to 0..1, so surplus XP shows a full bar.
-      _barFill.fillAmount = Mathf.Clamp01((float)st.Xp / (float)BoonCfg.NeedForNext(st.Level));
+      _barFill.fillAmount = Mathf.Clamp01((float)st.Xp / BoonCfg.NeedForNext(st.Level));
 
       // Icon below the bar's centre
       _iconRt.sizeDelta = new Vector2(diaSize, diaSize);

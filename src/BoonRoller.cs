@@ -133,13 +133,13 @@ internal static class BoonRoller
         }
 
         // Example: lines +6, +5, -2 give 2 - 1 + (11 - 2) / 4 = 3.25, so strength rarity 1.
-        float sig = pos - neg + (pMag - nMag) / 4f;
-        int byStr = sig >= 6f ? 2 : sig >= 3f ? 1 : 0;
-        int r2 = Math.Max(floor, byStr);
+        float strength = pos - neg + (pMag - nMag) / 4f;
+        int byStr = strength >= 6f ? 2 : strength >= 3f ? 1 : 0;
+        int rarity = Math.Max(floor, byStr);
 
-        if (b.Rolls.Any(r => Axes.Def[r.Axis].General)) r2 = Math.Max(r2, 2);
+        if (b.Rolls.Any(r => Axes.Def[r.Axis].General)) rarity = Math.Max(rarity, 2);
 
-        return r2;
+        return rarity;
     }
 
     private static Boon RollKeystone(HashSet<KeystoneId> owned, HashSet<KeystoneId> offered)

@@ -127,9 +127,9 @@ namespace EnvReporter
             // Scale the 9-slice PPU together with the panel so the bevel keeps
             // its look when Scale / Zoom shrink-or-grow the quad. Both panels share
             // the same multiplier so the four corners visually match.
-            float _ppu = _basePPU / Mathf.Max(0.01f, CharSheetCfg.PanelZoom);
-            _panelImg.pixelsPerUnitMultiplier = _ppu;
-            _legPanel.pixelsPerUnitMultiplier = _ppu;
+            float ppu = _basePPU / Mathf.Max(0.01f, CharSheetCfg.PanelZoom);
+            _panelImg.pixelsPerUnitMultiplier = ppu;
+            _legPanel.pixelsPerUnitMultiplier = ppu;
             _panel.localScale = Vector3.one * Mathf.Max(0.1f, CharSheetCfg.Scale);
 
             // ---------------- scrolling ----------------
@@ -392,11 +392,11 @@ namespace EnvReporter
                 // This assumes at least one axis has a non-empty noun; an empty longK would throw
                 // here.
                 longK = char.ToUpper(longK[0]) + longK.Substring(1);
-                float _kw = _keys[0].GetPreferredValues(longK).x;
+                float longKeyW = _keys[0].GetPreferredValues(longK).x;
                 // The sample text is a width probe for a wide signed percentage, not a value the
                 // sheet can produce.
-                float _vw = _vals[0].GetPreferredValues("-9999%").x;
-                _minContentW = _kw + GAP + _vw;
+                float longValW = _vals[0].GetPreferredValues("-9999%").x;
+                _minContentW = longKeyW + GAP + longValW;
             }
             // The width never drops below the title width or the longest possible row, so the
             // frame keeps its size as values change.
@@ -447,20 +447,19 @@ namespace EnvReporter
             _scrollThumb.gameObject.SetActive(overflow);
             if (overflow)
             {
-                float trackTop = bodyTop;
                 float trackH = vis * ROWH;
                 var trt = _scrollTrack.rectTransform;
-                trt.sizeDelta = new Vector2(6f, trackH);
-                trt.anchoredPosition = new Vector2(trackRight, trackTop);
+                trt.sizeDelta = new Vector2(SBW, trackH);
+                trt.anchoredPosition = new Vector2(trackRight, bodyTop);
                 // The thumb is at least 18 tall, so it stays grabbable with long lists. Example:
                 // trackH 270, vis 10, grants 15 gives a thumb of 180 and 90 units of travel.
-                float thumbH = Mathf.Max(18f, trackH * vis / (float)grants);
+                float thumbH = Mathf.Max(18f, trackH * vis / grants);
                 float travel = trackH - thumbH;
                 // The guard on _maxScroll avoids a divide by zero. Inside this branch overflow
                 // already means _maxScroll > 0.
-                float thumbY = trackTop - travel * (_maxScroll == 0 ? 0f : (_scroll / (float)_maxScroll));
+                float thumbY = bodyTop - travel * (_maxScroll == 0 ? 0f : (_scroll / (float)_maxScroll));
                 var thrt = _scrollThumb.rectTransform;
-                thrt.sizeDelta = new Vector2(6f, thumbH);
+                thrt.sizeDelta = new Vector2(SBW, thumbH);
                 thrt.anchoredPosition = new Vector2(trackRight, thumbY);
             }
 
@@ -534,18 +533,17 @@ namespace EnvReporter
             _legThumb.gameObject.SetActive(overflow);
             if (overflow)
             {
-                // -16 matches the PAD top offset of the first sidecar row.
-                float lbodyTop = -16f;            // first body row starts at anchored (0,-16)
+                float lbodyTop = -PAD;            // first body row starts at anchored (0,-16)
                 float ltrackH = vis * ROWH;
                 float ltrackRight = lw - PAD - 2f;
                 var ltrt = _legTrack.rectTransform;
-                ltrt.sizeDelta = new Vector2(6f, ltrackH);
+                ltrt.sizeDelta = new Vector2(SBW, ltrackH);
                 ltrt.anchoredPosition = new Vector2(ltrackRight, lbodyTop);
-                float lthumbH = Mathf.Max(18f, ltrackH * vis / (float)total);
+                float lthumbH = Mathf.Max(18f, ltrackH * vis / total);
                 float lTravel = ltrackH - lthumbH;
                 float lthumbY = lbodyTop - lTravel * (_legMaxScroll == 0 ? 0f : (_legScroll / (float)_legMaxScroll));
                 var lthrt = _legThumb.rectTransform;
-                lthrt.sizeDelta = new Vector2(6f, lthumbH);
+                lthrt.sizeDelta = new Vector2(SBW, lthumbH);
                 lthrt.anchoredPosition = new Vector2(ltrackRight, lthumbY);
             }
         }
@@ -667,10 +665,10 @@ namespace EnvReporter
                 }
                 // Cost axes show with the sign flipped, while the colour still follows v. So a
                 // positive cost reads as a negative number shown in green.
-                int sign = ax.Cost ? -v : v;
+                int shownValue = ax.Cost ? -v : v;
                 string unit = ax.Percent ? "%" : "";
                 string dc = v > 0 ? "#7FB950" : "#C56B57";
-                effects.Add(new Row(key, $"<color={dc}>{(sign>0?"+":"")}{sign}{unit}</color>"));
+                effects.Add(new Row(key, $"<color={dc}>{(shownValue>0?"+":"")}{shownValue}{unit}</color>"));
             }
             // Ordinal sort of labels keeps the order stable. Uppercase letters sort before
             // lowercase.

@@ -1,7 +1,7 @@
 using UnityEngine;
 namespace EnvReporter;
 
-/// <summary>Live accessors into BepInEx config for char-sheet (blessings/covenants/omens) panel.
+/// <summary>Live accessors into the settings file for char-sheet (blessings/covenants/omens) panel.
 /// Sprites + toggle key are configurable.
 /// All have valid defaults so panel works with or without admin config.</summary>
 internal static class CharSheetCfg

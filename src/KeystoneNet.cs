@@ -167,7 +167,7 @@ internal static class Grace_CheatDeath
         __instance.SetHealth(1f);
         Grace.LastProc = Time.time;
 
-        ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center, "With your dying breath");
+        Player.m_localPlayer.Message(MessageHud.MessageType.Center, "With your dying breath");
     }
 }
 
@@ -218,18 +218,18 @@ internal static class Resent_Reflect
             return;
 
         // Only block power beyond the hit's blockable damage is sent back, as blunt damage.
-        float blocked = blocker.GetBlockPower(__instance.GetSkillFactor(Skills.SkillType.Blocking)) - hit.GetTotalBlockableDamage();
+        float excess = blocker.GetBlockPower(__instance.GetSkillFactor(Skills.SkillType.Blocking)) - hit.GetTotalBlockableDamage();
 
-        if (blocked <= 0f)
+        if (excess <= 0f)
             return;
 
-        var ret = new HitData();
-        ret.m_damage.m_blunt = blocked;
-        ret.m_point = attacker.transform.position;
-        ret.m_dir = (attacker.transform.position - __instance.transform.position).normalized;
-        ret.SetAttacker(__instance);
+        var reflectHit = new HitData();
+        reflectHit.m_damage.m_blunt = excess;
+        reflectHit.m_point = attacker.transform.position;
+        reflectHit.m_dir = (attacker.transform.position - __instance.transform.position).normalized;
+        reflectHit.SetAttacker(__instance);
 
-        __state = ret; // measured before the block takes its share of the hit
+        __state = reflectHit; // measured before the block takes its share of the hit
     }
 
     // Only a hit the game did block sends the excess block power back at the attacker.
