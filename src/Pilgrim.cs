@@ -13,7 +13,6 @@ using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 using TMPro;
 using Color = UnityEngine.Color;
-using Logger = UnityEngine.Logger;
 
 namespace EnvReporter
 {
@@ -103,7 +102,7 @@ namespace EnvReporter
         }
     }
 
-    // Block 2: direct inventory.MoveItemToThis(fromInventory, item)
+    // Direct inventory.MoveItemToThis(fromInventory, item)
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), new[] { typeof(Inventory), typeof(ItemDrop.ItemData) })]
     internal static class CrateMoveBlockPatch
     {
@@ -190,7 +189,7 @@ namespace EnvReporter
     }
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), new[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int) })]
-    internal static class LegendaryMoveBlockPatch2
+    internal static class LegendaryMoveToSlotBlockPatch
     {
         // Same rule as LegendaryMoveBlockPatch for the overload that takes a target slot and
         // amount.
@@ -509,9 +508,7 @@ namespace EnvReporter
                 // Only show upgrade costs for proper upgrades; fall back to creation resources at max quality
                 if (nextQuality < 2 || nextQuality >= Plugin.CrateUpgrades.Length)
                 { Plugin._crateRecipe.m_resources = Plugin._crateCraftResources; return; }
-                (string itemName2, int totalCost2) = Plugin.CrateUpgrades[nextQuality];
-                string itemName     = itemName2;
-                int    total        = totalCost2;
+                (string itemName, int total) = Plugin.CrateUpgrades[nextQuality];
                 GameObject prefab   = ObjectDB.instance?.GetItemPrefab(itemName);
                 var itemUsed    = prefab?.GetComponent<ItemDrop>();
                 if (itemUsed == null) { Plugin._crateRecipe.m_resources = Plugin._crateCraftResources; return; }

@@ -101,11 +101,11 @@ namespace EnvReporter
             string hull = HullName(ship);
             if (IsLater(hull))
             {
-                Spec? fp = Cfg.FirePit ? FirePitSpec(ship) : (Spec?)null;
-                Spec? tt = Cfg.KarveTorch ? TorchSpec(ship) : (Spec?)null;
-                if (fp != null && CanAfford(player, fp.Value)) return fp;
-                if (tt != null && CanAfford(player, tt.Value)) return tt;
-                return fp ?? tt;
+                Spec? firePit = Cfg.FirePit ? FirePitSpec(ship) : (Spec?)null;
+                Spec? torch = Cfg.KarveTorch ? TorchSpec(ship) : (Spec?)null;
+                if (firePit != null && CanAfford(player, firePit.Value)) return firePit;
+                if (torch != null && CanAfford(player, torch.Value)) return torch;
+                return firePit ?? torch;
             }
             return GetSpec(ship);
         }

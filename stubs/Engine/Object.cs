@@ -105,8 +105,3 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine
-{
-    /// <summary>Named by a using alias in the mod (to tell it from the loader's Logger); it has no members in use.</summary>
-    public partial class Logger { }
-}
